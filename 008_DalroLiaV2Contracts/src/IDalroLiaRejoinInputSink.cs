@@ -1,0 +1,10 @@
+namespace DalroLia.V2.Contracts
+{
+    /// <summary>
+    /// Receives rejoin telemetry snapshots pushed in from outside the module.
+    /// </summary>
+    public interface IDalroLiaRejoinInputSink
+    {
+        void UpdateRejoinTelemetry(ModuleRejoinTelemetrySnapshot snapshot);
+    }
+}
