@@ -43,7 +43,15 @@ namespace DalroLia.V2.Contracts
         Starting = 1,
         Healthy = 2,
         Warning = 3,
-        Failed = 4
+        Failed = 4,
+        Faulted = Failed,
+        Error = Failed,
+        Ready = Healthy,
+        Running = Healthy,
+        Degraded = Warning,
+        Unknown = Warning,
+        Disabled = Stopped,
+        Safe = Stopped
     }
 
     public enum StrategyDistanceSource
@@ -55,7 +63,9 @@ namespace DalroLia.V2.Contracts
         Unknown = 0,
         FixedCounters = 1,
         TimedOwnPace = 2,
-        TimedPracticeBasis = 3
+        TimedPracticeBasis = 3,
+        ReferenceLapEstimate = TimedOwnPace,
+        PracticeBasis = TimedPracticeBasis
     }
 
     public enum StrategyPaceSource
@@ -71,6 +81,8 @@ namespace DalroLia.V2.Contracts
         Unknown = 0,
         ServiceOnly = 1,
         FullPitLanePassage = 2,
-        NetRaceLoss = 3
+        NetRaceLoss = 3,
+        PitLaneAverageTrackSection = FullPitLanePassage,
+        ComplaintFree = FullPitLanePassage
     }
 }
