@@ -63,6 +63,7 @@ namespace DalroLia.V2.SimHub
             _frame = data != null && data.GameRunning && data.NewData != null ? data : null;
             _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
             if (_host == null) return;
+            // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;
