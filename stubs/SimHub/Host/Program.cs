@@ -110,6 +110,12 @@ namespace SimHubHost
                 for (int i = 0; i < items.Count; i++) array.SetValue(Convert(items[i], type.GetElementType()), i);
                 return array;
             }
+            if (items != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(type);
+                foreach (object item in items) list.Add(Convert(item, type.GetGenericArguments()[0]));
+                return list;
+            }
             if (type == typeof(TimeSpan)) return TimeSpan.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture);
             if (type == typeof(object)) return value;
             return System.Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, System.Globalization.CultureInfo.InvariantCulture);

@@ -70,9 +70,10 @@ namespace GameReaderCommon
     }
 
     /// <summary>
-    /// One frame of normalised game data. Times are in seconds here.
+    /// One frame of normalised game data. The fields of single feeds stand in the other
+    /// StatusDataBase*.cs files.
     /// </summary>
-    public class StatusDataBase
+    public partial class StatusDataBase
     {
         public double SpeedKmh { get; set; }
         public double Fuel { get; set; }
@@ -85,10 +86,47 @@ namespace GameReaderCommon
         public TimeSpan LastLapTime { get; set; }
         public TimeSpan BestLapTime { get; set; }
 
+        public string PlayerName { get; set; }
+        public string TrackName { get; set; }
+        public string TrackId { get; set; }
+        public double TrackPositionPercent { get; set; }
+        public double[] CarCoordinates { get; set; }
+        public int Position { get; set; }
+        public TimeSpan CurrentLapTime { get; set; }
+        public int IsInPitLane { get; set; }
+        public int IsInPit { get; set; }
+        public int PitLimiterOn { get; set; }
+        public int SpotterCarLeft { get; set; }
+        public int SpotterCarRight { get; set; }
+        public int Flag_Yellow { get; set; }
+        public int Flag_Blue { get; set; }
+        public int Flag_Green { get; set; }
+        public int Flag_Black { get; set; }
+        public int Flag_Checkered { get; set; }
+        public int EngineIgnitionOn { get; set; }
+        public int EngineStarted { get; set; }
+        public List<Opponent> Opponents { get; set; }
+
         /// <summary>The reader's raw data object; for LMU it carries the native telemetry.</summary>
         public object RawData { get; set; }
 
         public object GetRawDataObject() { return RawData; }
+    }
+
+    /// <summary>Another car of the session, as the game reader lists it (the player's car too).</summary>
+    public class Opponent
+    {
+        public string Name { get; set; }
+        public string CarName { get; set; }
+        public string CarClass { get; set; }
+        public int Position { get; set; }
+        public bool IsPlayer { get; set; }
+        public double? TrackPositionPercent { get; set; }
+        public double? Speed { get; set; }
+        public double? GaptoPlayer { get; set; }
+        public double[] Coordinates { get; set; }
+        public bool IsCarInPitLane { get; set; }
+        public bool IsCarInPit { get; set; }
     }
 
     /// <summary>LMU's raw data object: the native shared-memory telemetry the game reader hands over.</summary>
