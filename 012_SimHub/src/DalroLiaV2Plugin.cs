@@ -52,7 +52,7 @@ namespace DalroLia.V2.SimHub
                 null, // race signals
                 readPitMenu: null,
                 applyPitFuelTarget: null,
-                readVoiceRaceContext: null,
+                readVoiceRaceContext: ReadVoiceRaceContext,
                 readLmuStrategy: null);
             _host.Discover();
             PublishProperties();
