@@ -151,7 +151,8 @@ namespace DalroLia.V2.Voice
                 Rejoin();
                 Chief(now);
                 VoiceCommandMessage command;
-                if (_commands.TryRead(out command)) Answer(command.Command, false, now);
+                if (_commands.TryRead(out command))
+                    _context.Logger.Information("Spraakcommando " + command.Command + ": " + Answer(command.Command, false, now).Message);
             }
         }
 
