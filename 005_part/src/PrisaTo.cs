@@ -70,7 +70,7 @@ internal static class PrisaTo
             // The key is sent as a hardware scan code: type 1 is keyboard input, 0x0008 means use
             // wScan and ignore wVk, and 0x0002 marks a release. MapVirtualKey with map type 0
             // turns the virtual-key code into that scan code.
-            INPUT input=new INPUT();input.type=1;input.ki.wVk=0;input.ki.wScan=(ushort)MapVirtualKey(code,0);input.ki.dwFlags=(uint)(0x0008|(down?0:0x0002));
+            try{INPUT input=new INPUT();input.type=1;input.ki.wVk=0;input.ki.wScan=(ushort)MapVirtualKey(code,0);input.ki.dwFlags=(uint)(0x0008|(down?0:0x0002));
              // Insert, Delete, Home, Page Up, Page Down and numpad Divide share scan codes with
              // other keys, so they need the extended-key flag (0x0001). Without it the game
              // receives the numpad or main-keyboard twin instead.
@@ -78,7 +78,8 @@ internal static class PrisaTo
             // SendInput rejects the call unless the size argument matches the native INPUT size,
             // which is why the struct carries padding. The method reports true once a mapping is
             // found, whatever SendInput returns.
-            SendInput(1,new[]{input},Marshal.SizeOf(typeof(INPUT)));return true;
+            // Where user32 is missing (Mono) the call fails: it is logged like any other failure and the program goes on.
+            SendInput(1,new[]{input},Marshal.SizeOf(typeof(INPUT)));}catch(Exception e){try{Directory.CreateDirectory(Root);File.AppendAllText(Path.Combine(Root,"PrisaTo.log"),DateTime.Now+" "+e+Environment.NewLine);}catch{}}return true;
     }
     /// <summary>
     /// Only actions listed here write a command. Display-only buttons such as pit lane or gaps
