@@ -349,9 +349,9 @@ namespace DalroLia.V2.UI
         {
             ModuleActionResult result = _studio.SaveStudioProfile(_profile);
             SetStatus(result);
-            // After a successful save the profile is reloaded from the module. _current and the
-            // selectors are not rebuilt here.
-            if (result != null && result.Success) _profile = _studio.GetStudioProfile();
+            // After a successful save the profile is reloaded from the module, and _current is
+            // pointed at the same effect in it, so later edits land in the reloaded profile.
+            if (result != null && result.Success) { _profile = _studio.GetStudioProfile(); SelectCurrentEffect(); }
         }
 
         private void StartPreview()

@@ -29,6 +29,9 @@ namespace DalroLia.V2.SimHub
 
         internal ModuleHost Host { get { return _host; } }
 
+        /// <summary>The running plug-in, for its settings page.</summary>
+        internal static DalroLiaV2Plugin Current { get; private set; }
+
         public void Init(PluginManager pluginManager)
         {
             PluginManager = pluginManager;
@@ -55,6 +58,7 @@ namespace DalroLia.V2.SimHub
                 readVoiceRaceContext: null,
                 readLmuStrategy: null);
             _host.Discover();
+            Current = this;
             PublishProperties();
         }
 
