@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using DalroLia.V2.Contracts;
-using DalroLia.V2.TeamPitwall.Protocol;
 
 namespace DalroLia.V2.TeamPitwall.Transport.Preview
 {
@@ -34,7 +33,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 using (System.Threading.CancellationTokenSource cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5)))
                 {
                     client.Options.SetRequestHeader("Origin", "https://team.pitwall.example");
-                    client.ConnectAsync(new Uri("wss://team.pitwall.example/team"), cancel.Token).GetAwaiter().GetResult();
+                    client.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("DALROLIA_TEAM_SERVER") ?? "wss://team.pitwall.example/team"), cancel.Token).GetAwaiter().GetResult();
                     // Any failure, including the five-second cancellation, yields false instead of
                     // an exception.
                     return client.State == System.Net.WebSockets.WebSocketState.Open;

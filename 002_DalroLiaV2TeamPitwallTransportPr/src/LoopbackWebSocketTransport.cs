@@ -69,7 +69,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
             int generation;
             lock (_sync)
             {
-                if (_state == TeamPitwallTransportState.Connecting ||
+                if (_state == TeamPitwallTransportState.Opening ||
                     _state == TeamPitwallTransportState.Open)
                 {
                     error = "Loopbacktransport is al actief.";
@@ -90,7 +90,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 _socket = socket;
                 _cancellation = cancellation;
                 _sendSignal = sendSignal;
-                _state = TeamPitwallTransportState.Connecting;
+                _state = TeamPitwallTransportState.Opening;
             }
             // This method is async void and never throws. BeginOpen returns before the connection
             // exists, so callers poll State.
@@ -280,7 +280,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
             {
                 // This fails if Close or Cancel ran during ConnectAsync. The caller then returns
                 // and the finally block disposes the socket.
-                if (generation != _generation || _state != TeamPitwallTransportState.Connecting) return false;
+                if (generation != _generation || _state != TeamPitwallTransportState.Opening) return false;
                 _state = TeamPitwallTransportState.Open;
                 return true;
             }

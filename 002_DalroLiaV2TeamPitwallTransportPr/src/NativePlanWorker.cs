@@ -17,6 +17,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
  private CancellationTokenSource cancellation;
  private string status = "Stintplan niet verbonden";
  private string packet;
+ private string proposalOutcome;
  private long packetRevision = -1L;
  private DateTime received;
  private DateTime expires;
@@ -41,6 +42,11 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
  public string Packet { get { lock(sync) return cancellation != null && DateTime.UtcNow < expires && DateTime.UtcNow - received < TimeSpan.FromSeconds(12) ? packet : null; } }
  public string Status { get { lock(sync) return status; } }
  public bool Running { get { lock(sync) return cancellation != null; } }
+ /// <summary>
+ /// "decisionId|SAVED|revision", "decisionId|REJECTED|-1" or "decisionId|FAILED|-1" for the last
+ /// proposal that finished; null before any.
+ /// </summary>
+ public string ProposalOutcome { get { lock(sync) return proposalOutcome; } }
 
  public void Start(string eventValue, string teamValue, string roleValue, string tokenValue, string plannerTokenValue, DateTime expiry, string memberIdValue = null, string memberNameValue = null) {
   // Ids and tokens must match strict character sets, since they are concatenated into JSON
@@ -73,7 +79,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
  public bool QueueEdit(string action, int index) {
   // The action is checked against a fixed vocabulary before anything is queued. Fuel is 0 to 500
   // with one decimal, energy 0 to 100. Index ranges from 0 to 100.
-  if(!Regex.IsMatch(action ?? "", @"\A(add|delete|driver-next|driver-set-(?:[1-9]|1[0-6])|minutes-down|minutes-up|minutes-set-(?:30|45|60|75|90|105|120|150)|pit-auto|pit-down|pit-up|pit-set-(?:0|30|45|60|75|90|120|180)|tyres-next|tyres-set-(?:none|left|right|all)|fuel-auto|fuel-set-(?:500(?:\.0)?|(?:[0-4]?\d{1,2})(?:\.\d)?)|energy-auto|energy-set-(?:100(?:\.0)?|(?:\d{1,2})(?:\.\d)?)|stock-down|stock-up|command-(?:box|save|push|normal))\z") || index < 0 || index > 100) return false;
+  if(!Regex.IsMatch(action ?? "", @"\A(add|delete|driver-next|driver-set-(?:[1-9]|1[0-6])|minutes-down|minutes-up|minutes-set-(?:30|45|60|75|90|105|120|150)|pit-auto|pit-down|pit-up|pit-set-(?:0|30|45|60|75|90|120|180)|tyres-next|tyres-set-(?:none|(?:left|right|all)(?:-auto)?|all-(?:medium|wet|soft|hard|intermediate))|fuel-auto|fuel-set-(?:500(?:\.0)?|(?:[0-4]?\d{1,2})(?:\.\d)?)|energy-auto|energy-set-(?:100(?:\.0)?|(?:\d{1,2})(?:\.\d)?)|stock-down|stock-up|command-(?:box|save|push|normal))\z") || index < 0 || index > 100) return false;
   lock(sync) {
    var own = cancellation;
    if(own == null || DateTime.UtcNow >= expires) return false;
@@ -83,7 +89,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
   }
  }
 
- public bool QueueProposal(long expectedRevision, int currentIndex, int suggestedStops, int suggestedMinutes, int suggestedPitSeconds, string suggestedDriver, string suggestedTyres) {
+ public bool QueueProposal(long expectedRevision, int currentIndex, int suggestedStops, int suggestedMinutes, int suggestedPitSeconds, string suggestedDriver, string suggestedTyres, string decisionId) {
   // currentIndex -1 means the proposal targets an empty plan. Tyres must be one of the four known
   // values.
   if(expectedRevision < 0L || currentIndex < -1 || currentIndex > 99 || suggestedStops < 0 || suggestedStops > 99 || suggestedMinutes < 1 || suggestedMinutes > 240 || suggestedPitSeconds < 0 || suggestedPitSeconds > 1800 || (suggestedDriver ?? string.Empty).Length > 80 || Regex.IsMatch(suggestedDriver ?? string.Empty, @"[\x00-\x1f\x7f]") || (suggestedTyres != "none" && suggestedTyres != "left" && suggestedTyres != "right" && suggestedTyres != "all")) return false;
@@ -91,7 +97,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
    var own = cancellation;
    if(own == null || DateTime.UtcNow >= expires) return false;
    status = "Planvoorstel opslaan...";
-   Task.Run(() => ApplyProposal(expectedRevision, currentIndex, suggestedStops, suggestedMinutes, suggestedPitSeconds, suggestedDriver, suggestedTyres, own));
+   Task.Run(() => ApplyProposal(expectedRevision, currentIndex, suggestedStops, suggestedMinutes, suggestedPitSeconds, suggestedDriver, suggestedTyres, decisionId, own));
    return true;
   }
  }
@@ -123,7 +129,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
    if(cancellation != null) cancellation.Cancel();
    // Clearing the source makes in-flight tasks see `cancellation != own` and discard their
    // results.
-   cancellation = null; packet = null; packetRevision = -1L; status = "Stintplan niet verbonden";
+   cancellation = null; packet = null; packetRevision = -1L; proposalOutcome = null; status = "Stintplan niet verbonden";
    eventId = teamId = role = token = plannerToken = memberId = memberName = null;
   }
  }
@@ -218,7 +224,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
   } finally { if(entered) editGate.Release(); }
  }
 
- private async Task ApplyProposal(long expectedRevision, int currentIndex, int suggestedStops, int suggestedMinutes, int suggestedPitSeconds, string suggestedDriver, string suggestedTyres, CancellationTokenSource own) {
+ private async Task ApplyProposal(long expectedRevision, int currentIndex, int suggestedStops, int suggestedMinutes, int suggestedPitSeconds, string suggestedDriver, string suggestedTyres, string decisionId, CancellationTokenSource own) {
   bool entered=false;
   try {
    try {
@@ -238,12 +244,12 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
       if(Type(response,"PLAN_STATE")) break;
       if(Type(response,"PLAN_ERROR") || Type(response,"ERROR")) throw new InvalidOperationException(ErrorCode(response));
      }
-     lock(sync) if(cancellation==own) { AcceptPacketLocked(response,"Planvoorstel overgenomen"); status="Planvoorstel overgenomen"; }
+     lock(sync) if(cancellation==own) { AcceptPacketLocked(response,"Planvoorstel overgenomen"); status="Planvoorstel overgenomen"; proposalOutcome=decisionId+"|SAVED|"+Revision(response).ToString(CultureInfo.InvariantCulture); }
     } finally { socket.Dispose(); }
    } catch(OperationCanceledException) { } catch(InvalidOperationException error) {
-    lock(sync) if(cancellation==own) status=(error.Message=="STALE_PROPOSAL" || error.Message=="REVISION_CONFLICT")?"Voorstel verouderd; nieuw voorstel berekenen":"Voorstel opslaan mislukt; huidig plan behouden";
+    lock(sync) if(cancellation==own) { bool stale=error.Message=="STALE_PROPOSAL" || error.Message=="REVISION_CONFLICT"; status=stale?"Voorstel verouderd; nieuw voorstel berekenen":"Voorstel opslaan mislukt; huidig plan behouden"; proposalOutcome=decisionId+(stale?"|REJECTED|-1":"|FAILED|-1"); }
    } catch {
-    lock(sync) if(cancellation==own) status="Voorstel opslaan mislukt; huidig plan behouden";
+    lock(sync) if(cancellation==own) { status="Voorstel opslaan mislukt; huidig plan behouden"; proposalOutcome=decisionId+"|FAILED|-1"; }
    }
   } finally { if(entered) editGate.Release(); }
  }
@@ -327,7 +333,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
 
  private async Task<ClientWebSocket> Connect(CancellationToken ct) {
   var socket=new ClientWebSocket();
-  try { socket.Options.SetRequestHeader("Origin","https://plan.pitwall.example"); using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct)){timeout.CancelAfter(5000);await (socket.ConnectAsync(new Uri("wss://plan.pitwall.example/planner/team"),timeout.Token)).ConfigureAwait(false);}return socket; }
+  try { socket.Options.SetRequestHeader("Origin","https://plan.pitwall.example"); using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct)){timeout.CancelAfter(5000);await (socket.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("DALROLIA_PLAN_SERVER") ?? "wss://plan.pitwall.example/planner/team"),timeout.Token)).ConfigureAwait(false);}return socket; }
   catch { socket.Dispose(); throw; }
  }
  private async Task Authenticate(ClientWebSocket socket, CancellationToken ct) {

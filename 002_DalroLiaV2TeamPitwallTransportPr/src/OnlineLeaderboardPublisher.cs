@@ -48,7 +48,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                     socket.Options.SetRequestHeader("Origin", "https://team.pitwall.example");
                     socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(10);
                     // The linked source lets Stop or expiry also abort the 5-second connect wait.
-                    using (var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(own.Token)) { connectTimeout.CancelAfter(5000); await socket.ConnectAsync(new Uri("wss://team.pitwall.example/team"), connectTimeout.Token).ConfigureAwait(false); }
+                    using (var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(own.Token)) { connectTimeout.CancelAfter(5000); await socket.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("DALROLIA_TEAM_SERVER") ?? "wss://team.pitwall.example/team"), connectTimeout.Token).ConfigureAwait(false); }
                     string node = "hub-" + Guid.NewGuid().ToString("N"); string session = ",\"version\":3,\"eventId\":\"" + eventId + "\",\"teamId\":\"" + teamId + "\",\"carId\":\"player\",\"nodeId\":\"" + node + "\",\"role\":\"DRIVER\",\"token\":\"" + token + "\"";
                     await Send(socket, "{\"type\":\"AUTH\"" + session + "}", own.Token).ConfigureAwait(false); string welcome = await Receive(socket, own.Token).ConfigureAwait(false);
                     if (!Regex.IsMatch(welcome, "\"type\"\\s*:\\s*\"WELCOME\"")) throw new InvalidOperationException();

@@ -62,7 +62,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
             string last="Live teamfeed opnieuw verbinden."; try{
              // Every wait below ends by token expiry at the latest.
              own.CancelAfter(expiresUtc-DateTime.UtcNow);
-             using(ClientWebSocket socket=new ClientWebSocket()){ socket.Options.SetRequestHeader("Origin","https://team.pitwall.example"); socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(10); using(CancellationTokenSource connectTime=CancellationTokenSource.CreateLinkedTokenSource(own.Token)){connectTime.CancelAfter(5000);await socket.ConnectAsync(new Uri("wss://team.pitwall.example/team"),connectTime.Token).ConfigureAwait(false);}
+             using(ClientWebSocket socket=new ClientWebSocket()){ socket.Options.SetRequestHeader("Origin","https://team.pitwall.example"); socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(10); using(CancellationTokenSource connectTime=CancellationTokenSource.CreateLinkedTokenSource(own.Token)){connectTime.CancelAfter(5000);await socket.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("DALROLIA_TEAM_SERVER") ?? "wss://team.pitwall.example/team"),connectTime.Token).ConfigureAwait(false);}
              // These fields are concatenated without escaping. This relies on SafeId allowing only
              // [A-Za-z0-9_.-] and the token being lowercase hex, so none of them holds a quote or
              // backslash.

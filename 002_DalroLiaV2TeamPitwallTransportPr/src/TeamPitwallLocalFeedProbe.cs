@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
-using DalroLia.V2.TeamPitwall.Transport.Preview.Transport;
 
 namespace DalroLia.V2.TeamPitwall.Transport.Preview
 {
@@ -64,8 +62,8 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 if (!WaitForOpen(pitwallTransport) || !WaitForOpen(driverTransport) ||
                     !pitwall.NotifyTransportOpened(DateTime.UtcNow, out error) ||
                     !driver.NotifyTransportOpened(DateTime.UtcNow, out error) ||
-                    !WaitForMessage(pitwall, TeamPitwallServerMessageType.Joined, null, out error) ||
-                    !WaitForMessage(driver, TeamPitwallServerMessageType.Joined, null, out error))
+                    !WaitForMessage(pitwall, TeamPitwallServerMessageType.Welcome, null, out error) ||
+                    !WaitForMessage(driver, TeamPitwallServerMessageType.Welcome, null, out error))
                 { error = "Lokale DalroLia-testclients kregen geen veilige verbinding."; return false; }
 
                 // Telemetry is sent with sequence 1 and the car list with sequence 2.
@@ -79,7 +77,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 // The fallbacks chain. Speed always falls back to 247.5. Fuel falls back to 42.5
                 // only when no speed is given, and fuel per lap falls back to 2.7 only when
                 // neither speed nor fuel is given. Otherwise each falls back to NaN.
-                if (!driver.TryPublish(TeamPitwallSocketDataType.Telemetry, sequence, packetTimestamp,
+                if (!driver.TryPublish(TeamPitwallSocketDataType.Data, sequence, packetTimestamp,
                     DataPacket(teamId, driverAccess, sequence,
                         speedKmh.HasValue ? speedKmh.Value : 247.5, fuelLitres.HasValue ? fuelLitres.Value : speedKmh.HasValue ? double.NaN : 42.5,
                         fuelPerLap.HasValue ? fuelPerLap.Value : (speedKmh.HasValue || fuelLitres.HasValue) ? double.NaN : 2.7,
@@ -90,14 +88,14 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                         bestLapSeconds.HasValue ? bestLapSeconds.Value : defaultRaceSample ? 140.8 : double.NaN), out error))
                 { error = "Lokale rijdertestdata kon niet worden verzonden."; return false; }
                 TeamPitwallServerMessage telemetry;
-                if (!WaitForMessage(pitwall, TeamPitwallServerMessageType.Data, TeamPitwallSocketDataType.Telemetry, out telemetry, out error)) return false;
+                if (!WaitForMessage(pitwall, TeamPitwallServerMessageType.Feed, TeamPitwallSocketDataType.Data, out telemetry, out error)) return false;
 
                 long carsSequence = 2, carsTimestamp = UnixMilliseconds();
                 if (!driver.TryPublish(TeamPitwallSocketDataType.Cars, carsSequence, carsTimestamp,
                     CarsPacket(teamId, driverAccess, carsSequence), out error))
                 { error = "Lokale autolijst kon niet worden verzonden."; return false; }
                 TeamPitwallServerMessage cars;
-                if (!WaitForMessage(pitwall, TeamPitwallServerMessageType.Data, TeamPitwallSocketDataType.Cars, out cars, out error)) return false;
+                if (!WaitForMessage(pitwall, TeamPitwallServerMessageType.Feed, TeamPitwallSocketDataType.Cars, out cars, out error)) return false;
                 result = new TeamPitwallLocalFeedResult(telemetry, cars); error = string.Empty; return true;
             }
             catch { result = null; error = "De lokale serverfeedtest is veilig gestopt."; return false; }
@@ -145,7 +143,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 {
                     // The first message processed must be the expected one. Any other message, or
                     // a null one, ends the wait with failure rather than being skipped. So the
-                    // pitwall must get Joined, then telemetry, then cars, with nothing in between.
+                    // pitwall must get WELCOME, then telemetry, then cars, with nothing in between.
                     if (message != null && message.Type == expectedType && (!expectedDataType.HasValue || message.DataType == expectedDataType.Value))
                     { result = message; error = string.Empty; return true; }
                     error = "De lokale server stuurde een onverwacht bericht."; return false;
