@@ -53,8 +53,11 @@ namespace DalroLia.V2.Tests.TeamPitwall
                     Assert.True(reader.QueueEdit("add", 0));
                     Assert.True(WaitFor(() => (reader.Packet ?? string.Empty).Contains("\"revision\":1")), reader.Status);
                     Assert.Contains("\"stints\":[{\"driver\":\"driver-1\"", reader.Packet);
+                    // The tyre menu's choice names, as the module sends them.
+                    Assert.True(reader.QueueEdit("tyres-set-all-medium", 0));
+                    Assert.True(WaitFor(() => (reader.Packet ?? string.Empty).Contains("\"tyres\":\"all-medium\"")), reader.Status);
                 }
-                finally { reader.Stop(); Environment.SetEnvironmentVariable("DALROLIA_PLAN_SERVER", null); }
+                finally { reader.Stop(); }
             }
         }
 
@@ -78,7 +81,7 @@ namespace DalroLia.V2.Tests.TeamPitwall
                     Assert.True(state.TryApplyPacket(carsPacket, DateTime.UtcNow, out error), error);
                     Assert.Equal(201, state.GetSnapshot(DateTime.UtcNow).Telemetry.SpeedKmh);
                 }
-                finally { feed.Stop(); Environment.SetEnvironmentVariable("DALROLIA_TEAM_SERVER", null); }
+                finally { feed.Stop(); }
             }
         }
 
