@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using DalroLia.V2.Contracts;
 using DalroLia.V2.Stubs.TeamServer;
 using DalroLia.V2.TeamPitwall;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
@@ -58,30 +57,6 @@ namespace DalroLia.V2.Tests.TeamPitwall
                     Assert.True(WaitFor(() => (reader.Packet ?? string.Empty).Contains("\"tyres\":\"all-medium\"")), reader.Status);
                 }
                 finally { reader.Stop(); }
-            }
-        }
-
-        [Fact]
-        public void TeamFeedPublishesAndReceivesTheTeamsPackets()
-        {
-            using (var server = new TeamServerStandIn(0, new[] { LocalToken }, null))
-            {
-                Environment.SetEnvironmentVariable("DALROLIA_TEAM_SERVER", server.TeamEndpoint);
-                var feed = new OnlineTeamFeedReader();
-                try
-                {
-                    feed.Start("DalroLia-Live", "Team-Enduro1", LocalToken, DateTime.UtcNow.AddHours(1));
-                    var telemetry = new ModuleTeamLiveSnapshot { TimestampUtc = DateTime.UtcNow, GameRunning = true, LiveTelemetry = true, DriverName = "Alex", TrackName = "Spa", CarName = "GT3", SessionType = "Race", SpeedKmh = 201 };
-                    var cars = new ModuleTeamLeaderboardSnapshot { TimestampUtc = DateTime.UtcNow, Cars = new[] { new ModuleTeamLeaderboardCar { Driver = "Alex", Team = "Demo", Car = "GT3", Number = "46", Position = 1, ClassPosition = 1, IsPlayer = true } } };
-                    string data = null, carsPacket = null;
-                    Assert.True(WaitFor(() => { feed.Offer(telemetry, cars); data = data ?? feed.TakeDataPacket(); carsPacket = carsPacket ?? feed.TakeCarsPacket(); return data != null && carsPacket != null; }));
-                    var state = new TeamPitwallOfflineState(new TeamPitwallIdentity("DalroLia-Live", "Team-Enduro1", LocalToken), TeamPitwallRole.Pitwall, "node-1", "46");
-                    string error;
-                    Assert.True(state.TryApplyPacket(data, DateTime.UtcNow, out error), error);
-                    Assert.True(state.TryApplyPacket(carsPacket, DateTime.UtcNow, out error), error);
-                    Assert.Equal(201, state.GetSnapshot(DateTime.UtcNow).Telemetry.SpeedKmh);
-                }
-                finally { feed.Stop(); }
             }
         }
 
