@@ -222,7 +222,7 @@ namespace DalroLia.V2.Debrief
             {
                 inPitLane = brakeSnapshot.InPitLane;
             }
-            else if (_pitMenu != null && _pitMenu.TryReadPitMenu(ref pitSnapshot) && pitSnapshot != null)
+            else if (_pitMenu != null && _pitMenu.TryReadPitMenu(out pitSnapshot) && pitSnapshot != null)
             {
                 // Without brake telemetry, fall back to the pit bridge's
                 // InPitLane value.
@@ -235,7 +235,7 @@ namespace DalroLia.V2.Debrief
             if (session.IndexOf("RACE", StringComparison.OrdinalIgnoreCase) >= 0 && _raceSignals != null)
             {
                 ModuleRaceSignalTelemetrySnapshot signalSnapshot = null;
-                if (_raceSignals.TryReadRaceSignals(ref signalSnapshot) && signalSnapshot != null &&
+                if (_raceSignals.TryReadRaceSignals(out signalSnapshot) && signalSnapshot != null &&
                     signalSnapshot.GamePhaseAvailable && signalSnapshot.GamePhase >= 2 && signalSnapshot.GamePhase <= 4 &&
                     signalSnapshot.TimestampUtc <= now && (now - signalSnapshot.TimestampUtc).TotalSeconds <= 2D)
                 {
