@@ -54,6 +54,7 @@ namespace DalroLia.V2.SimHub
                 applyPitFuelTarget: null,
                 readVoiceRaceContext: null,
                 readLmuStrategy: null);
+            _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
             _host.Discover();
             PublishProperties();
         }

@@ -28,9 +28,9 @@ namespace DalroLia.V2.Debrief
         public ModuleDebriefEntry Capture(ModuleDebriefSnapshot snapshot)
         {
             if (snapshot == null || !snapshot.HasSession) return null;
-            // The id comes from the session start ticks, so capturing the same session again reads
-            // and updates the same file.
-            string id = "local-" + snapshot.StartedUtc.Ticks.ToString(CultureInfo.InvariantCulture);
+            // The id comes from the session start ticks, cut to the milliseconds the JSON keeps, so
+            // capturing the same session again (also after a restart) reads and updates the same file.
+            string id = "local-" + (snapshot.StartedUtc.Ticks - snapshot.StartedUtc.Ticks % TimeSpan.TicksPerMillisecond).ToString(CultureInfo.InvariantCulture);
             string path = Path.Combine(_directory, id + ".json");
             var entry = File.Exists(path) ? Read(path) : new ModuleDebriefEntry { Id = id };
             var old = entry.Snapshot;
@@ -101,6 +101,9 @@ namespace DalroLia.V2.Debrief
                     // becomes NaN.
                     if (dict[key] == null && new[] { "FuelUsedLitres", "VirtualEnergyUsedPercent", "BestLapSeconds", "ConsistencySeconds", "AverageFuelPerLap", "AverageVirtualEnergyPerLap" }.Contains(key)) dict[key] = double.NaN;
                     else RestoreUnknownNumbers(dict[key]);
+                    // Mono's ConvertToType fills a List<T> from an ArrayList only, not from the
+                    // object[] its parser gives; .NET takes either.
+                    if (dict[key] is object[]) dict[key] = new System.Collections.ArrayList((object[])dict[key]);
                 }
                 return;
             }

@@ -1,0 +1,101 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using DalroLia.V2.Contracts;
+using GameReaderCommon;
+
+namespace DalroLia.V2.SimHub
+{
+    /// <summary>
+    /// The debrief context (ModuleHost.DebriefContextReader): driver, circuit, conditions, damage,
+    /// sectors and aids from SimHub's game data, and the session weather the game serves over its
+    /// REST API.
+    /// </summary>
+    public partial class DalroLiaV2Plugin
+    {
+        /// <summary>The game's (LMU) session weather on its REST API on this machine.</summary>
+        internal const string LmuWeatherUrl = "http://127.0.0.1:6397/rest/sessions/weather";
+
+        private volatile LmuSessionWeather _weather;
+        private int _weatherFetching;
+        private DateTime _weatherRequestedUtc;
+
+        private ModuleDebriefContext ReadDebriefContext()
+        {
+            StatusDataBase d = Data();
+            if (d == null) return null;
+            DateTime now = DateTime.UtcNow;
+            RefreshWeather(now);
+            var context = new ModuleDebriefContext
+            {
+                TimestampUtc = now,
+                Driver = d.PlayerName,
+                Circuit = d.TrackName,
+                AirCelsius = d.AirTemperature,
+                RoadCelsius = d.RoadTemperature,
+                Damage = d.CarDamagesAvg,
+                TractionControl = Level(d.TCLevel),
+                AbsLevel = Level(d.ABSLevel),
+                BrakeBiasPercent = d.BrakeBias > 0 ? d.BrakeBias : (double?)null,
+                CurrentSector = d.CurrentSectorIndex,
+                Sector1LastSeconds = Seconds(d.Sector1LastLapTime),
+                Sector2LastSeconds = Seconds(d.Sector2LastLapTime),
+                Sector3LastSeconds = Seconds(d.Sector3LastLapTime),
+                Sector1BestSeconds = Seconds(d.Sector1BestLapTime),
+                Sector2BestSeconds = Seconds(d.Sector2BestLapTime),
+                Sector3BestSeconds = Seconds(d.Sector3BestLapTime),
+            };
+            LmuSessionWeather weather = _weather;
+            if (weather != null && weather.Matches(d.TrackName, d.SessionTypeName, now))
+            {
+                context.RainPercent = weather.DryRainPercent(d.TrackName, d.SessionTypeName, now);
+                context.RainDetected = !weather.NoRain;
+                context.AveragePathWetnessRaw = weather.AverageWetness;
+                context.MaximumPathWetnessRaw = weather.MaximumWetness;
+            }
+            return context;
+        }
+
+        /// <summary>
+        /// Asks the game for its weather at most once a second, off SimHub's data thread; a report
+        /// counts for three seconds (LmuSessionWeather.Matches). Without the game the context goes
+        /// without weather.
+        /// </summary>
+        private void RefreshWeather(DateTime now)
+        {
+            if ((now - _weatherRequestedUtc).TotalSeconds < 1 || Interlocked.CompareExchange(ref _weatherFetching, 1, 0) != 0) return;
+            _weatherRequestedUtc = now;
+            Task.Run(() =>
+            {
+                try
+                {
+                    var request = (HttpWebRequest)WebRequest.Create(LmuWeatherUrl);
+                    request.Timeout = 2000;
+                    request.Proxy = null;
+                    using (WebResponse response = request.GetResponse())
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        LmuSessionWeather weather = LmuSessionWeather.Parse(reader.ReadToEnd(), DateTime.UtcNow);
+                        if (weather != null) _weather = weather;
+                    }
+                }
+                catch (Exception) { }
+                finally { Interlocked.Exchange(ref _weatherFetching, 0); }
+            });
+        }
+
+        private static string Level(double? value)
+        {
+            return value.HasValue ? value.Value.ToString("0.##", CultureInfo.InvariantCulture) : null;
+        }
+
+        private static double? Seconds(TimeSpan time)
+        {
+            return time > TimeSpan.Zero ? time.TotalSeconds : (double?)null;
+        }
+    }
+}
