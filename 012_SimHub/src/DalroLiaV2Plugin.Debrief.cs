@@ -35,8 +35,9 @@ namespace DalroLia.V2.SimHub
                 TimestampUtc = now,
                 Driver = d.PlayerName,
                 Circuit = d.TrackName,
-                AirCelsius = d.AirTemperature,
-                RoadCelsius = d.RoadTemperature,
+                // SimHub leaves both temperatures at zero when the game gives none.
+                AirCelsius = d.AirTemperature != 0 || d.RoadTemperature != 0 ? d.AirTemperature : (double?)null,
+                RoadCelsius = d.AirTemperature != 0 || d.RoadTemperature != 0 ? d.RoadTemperature : (double?)null,
                 Damage = d.CarDamagesAvg,
                 TractionControl = Level(d.TCLevel),
                 AbsLevel = Level(d.ABSLevel),
