@@ -22,7 +22,7 @@ namespace DalroLia.V2.Tests.Debrief
         private static void Observe(dynamic builder, int lap, double left, double last)
         {
             dynamic observation = Activator.CreateInstance(Module.GetType("DalroLia.V2.Debrief.DebriefObservation"));
-            observation.TimestampUtc = Start.AddSeconds(1800 - left);
+            observation.TimestampUtc = Start.AddSeconds(7200 - left);
             observation.SessionType = "RACE";
             observation.VehicleKey = "Ferrari 499P";
             observation.CurrentLap = lap;
@@ -34,16 +34,17 @@ namespace DalroLia.V2.Tests.Debrief
         }
 
         [Fact]
-        public void ALapAfterAGapInTheLapCountOrReplayedAfterARewindIsNotCounted()
+        public void ALapAfterAGapInTheLapCountOrReplayedAfterARewindOrOfImplausibleLengthIsNotCounted()
         {
             dynamic builder = NewBuilder();
-            Observe(builder, 1, 1800, double.NaN);
-            Observe(builder, 2, 1710, 90);     // lap 1, numbered by the lap then begun
-            Observe(builder, 5, 1440, 90.3);   // frames missed: laps 2 to 4 not counted
-            Observe(builder, 6, 1350, 90.1);   // counted
-            Observe(builder, 5, 1400, 90.1);   // rewind by one lap: same session
-            Observe(builder, 6, 1350, 90.1);   // the same line again: not counted twice
-            Observe(builder, 7, 1260, 90.2);   // counted
+            Observe(builder, 1, 5000, double.NaN);
+            Observe(builder, 2, 4910, 90);     // lap 1, numbered by the lap then begun
+            Observe(builder, 5, 4640, 90.3);   // frames missed: laps 2 to 4 not counted
+            Observe(builder, 6, 4550, 90.1);   // counted
+            Observe(builder, 5, 4600, 90.1);   // rewind by one lap: same session
+            Observe(builder, 6, 4550, 90.1);   // the same line again: not counted twice
+            Observe(builder, 7, 4460, 90.2);   // counted
+            Observe(builder, 8, 2560, 1900);   // a lap of more than 1800 s: not counted
 
             ModuleDebriefSnapshot snapshot = builder.CurrentSnapshot;
             Assert.Equal(new[] { 2, 6, 7 }, snapshot.Laps.Select(l => l.LapNumber));
