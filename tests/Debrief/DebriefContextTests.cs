@@ -10,11 +10,8 @@ using Xunit;
 
 namespace DalroLia.V2.Tests.Debrief
 {
-    /// <summary>Tests that serve the game's REST API on its fixed port share this collection, one at a time.</summary>
-    [CollectionDefinition("LMU REST 127.0.0.1:6397")]
-    public class LmuRestPort { }
-
-    [Collection("LMU REST 127.0.0.1:6397")]
+    /// <summary>Tests that serve the game's REST API on its fixed port share one collection, run one at a time.</summary>
+    [Collection("LMU REST 6397")]
     public class DebriefContextTests
     {
         private const string Weather = "{{\"trackName\":\"Circuit de la Sarthe\",\"session\":\"RACE1\",\"raining\":{0},\"averagePathWetness\":{1},\"maxPathWetness\":{2}}}";
