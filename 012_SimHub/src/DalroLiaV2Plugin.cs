@@ -57,6 +57,7 @@ namespace DalroLia.V2.SimHub
                 applyPitFuelTarget: null,
                 readVoiceRaceContext: null,
                 readLmuStrategy: null);
+            _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
             _host.Discover();
             Current = this;
             PublishProperties();
