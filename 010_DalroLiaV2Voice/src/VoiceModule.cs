@@ -181,6 +181,8 @@ namespace DalroLia.V2.Voice
             bool shown = reader != null && reader.TryReadRejoinVoice(out rejoin) && rejoin.Running && rejoin.Visible && rejoin.SpotterEnabled;
             rejoin = shown ? rejoin : null;
             string level = rejoin == null ? string.Empty : rejoin.AlertLevel ?? string.Empty;
+            // Only CARE, WAIT and CLEAR have a rejoin call; any other level counts as none.
+            if (level != "CARE" && level != "WAIT" && level != "CLEAR") level = string.Empty;
             string previous = _rejoinLevel;
             if (level == previous) return;
             _rejoinLevel = level;
