@@ -14,8 +14,8 @@ namespace DalroLia.V2.SimHub
     {
         private readonly object _voiceRaceSync = new object();
         private readonly LmuImpactObservation _impactObservation = new LmuImpactObservation();
-        private string _connectionFingerprint;
-        private long _connectionEpoch;
+        private string _voiceConnectionFingerprint;
+        private long _voiceConnectionEpoch;
 
         private ModuleVoiceRaceContextSnapshot ReadVoiceRaceContext()
         {
@@ -30,7 +30,8 @@ namespace DalroLia.V2.SimHub
                 GapBehindSeconds = double.NaN,
                 ClosestCarBehindGapSeconds = double.NaN,
                 CarDamageMaximum = data.CarDamagesMax,
-                CurrentSector = data.CurrentSectorIndex,
+                // SimHub counts sectors from 1; the context from 0, with -1 unknown.
+                CurrentSector = data.CurrentSectorIndex > 0 ? data.CurrentSectorIndex - 1 : -1,
                 Sector1LastSeconds = data.Sector1LastLapTime.TotalSeconds,
                 Sector2LastSeconds = data.Sector2LastLapTime.TotalSeconds,
                 Sector3LastSeconds = data.Sector3LastLapTime.TotalSeconds,
@@ -81,12 +82,12 @@ namespace DalroLia.V2.SimHub
                 // readers take a fresh baseline.
                 string fingerprint = ContentConnectionIdentity.Fingerprint(true, data.TrackId, null, data.CarModel,
                     data.SessionTypeName, player == null ? null : player.CarClass, data.PlayerName);
-                if (fingerprint != _connectionFingerprint) { _connectionFingerprint = fingerprint; _connectionEpoch++; }
+                if (fingerprint != _voiceConnectionFingerprint) { _voiceConnectionFingerprint = fingerprint; _voiceConnectionEpoch++; }
                 DateTime received;
                 object native = _nativeSamples.Read(now, out received);
                 string status;
                 context.Impact = _impactObservation.Observe(
-                    LmuImpactReader.Read(native, received, now, _connectionEpoch, data.CarModel), now, out status);
+                    LmuImpactReader.Read(native, received, now, _voiceConnectionEpoch, data.CarModel), now, out status);
             }
             return context;
         }
