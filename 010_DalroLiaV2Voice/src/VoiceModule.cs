@@ -139,13 +139,14 @@ namespace DalroLia.V2.Voice
             lock (_sync)
             {
                 if (!_running) return;
-                DateTime now = _clock();
                 ModuleRaceSignalTelemetrySnapshot signals;
                 var signalReader = _context as IModuleRaceSignalTelemetryReader;
                 _signals = signalReader != null && signalReader.TryReadRaceSignals(out signals) ? signals : null;
                 ModuleEngineerVoiceSnapshot engineer;
                 var engineerReader = _context as IModuleEngineerVoiceReader;
                 _engineer = engineerReader != null && engineerReader.TryReadEngineerVoice(out engineer) ? engineer : null;
+                // Read after the snapshots, whose stamps may not lie in the future.
+                DateTime now = _clock();
                 bool pitLane = _pitLane.Suppress(_signals, _engineer, now);
                 Spotter(pitLane, now);
                 Rejoin();

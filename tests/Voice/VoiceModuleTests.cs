@@ -154,7 +154,8 @@ namespace DalroLia.V2.Tests.Voice
             return new ModuleContext("dalrolia.v2.voice", userRoot, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
                 () => new ModuleRaceSignalTelemetrySnapshot
                 {
-                    TimestampUtc = _now, PitLimiterAvailable = true, PitLimiterOn = _pitLimiter,
+                    // Stamped as read, a moment after the tick began, as the plug-in does.
+                    TimestampUtc = _now = _now.AddMilliseconds(1), PitLimiterAvailable = true, PitLimiterOn = _pitLimiter,
                     SpotterLeftAvailable = true, SpotterLeft = _left, SpotterRightAvailable = true
                 },
                 readEngineerVoice: () => _engineer);
