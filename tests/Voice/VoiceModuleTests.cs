@@ -100,6 +100,21 @@ namespace DalroLia.V2.Tests.Voice
             finally { host.Stop("dalrolia.v2.voice"); }
         }
 
+        /// <summary>Through the host example: the module loads from its folder and its listener stand-in runs.</summary>
+        [Fact]
+        public void TheHostExampleStartsTheVoiceModuleWithItsListener()
+        {
+            string home = TestFolders.New();
+            string state = Path.Combine(home, "DalroLia2", "Config", "ModuleState");
+            Directory.CreateDirectory(state);
+            File.WriteAllText(Path.Combine(state, "dalrolia.v2.voice.enabled"), "true");
+
+            string output = DalroLia.V2.Tests.SimHub.HostRun.Run(home, Path.Combine(TestFolders.SimHub, "sample-frames.jsonl"));
+
+            Assert.Contains("DalroLia.Voice.ListenerState = LISTENING", output);
+            Assert.Contains("Radiomodule gestopt.", File.ReadAllText(Path.Combine(home, "DalroLia2", "Logs", "Modules", "dalrolia.v2.voice", "module.log")));
+        }
+
         [Fact]
         public void TheSpotterIsSilentInThePitLane()
         {
