@@ -17,6 +17,7 @@ namespace DalroLia.V2.Tests.Voice
         private bool _left;
         private bool _pitLimiter;
         private ModuleEngineerVoiceSnapshot _engineer;
+        private string _rejoin;
 
         [Fact]
         public void ACarAlongsideThenClearGivesCarLeftThenClearOnTheSpotter()
@@ -35,6 +36,24 @@ namespace DalroLia.V2.Tests.Voice
 
             Assert.Equal(new[] { "car_left", "clear" }, radio.Played);
             Assert.Equal("SPOTTER", module.GetVoiceSnapshot().LastRole);
+        }
+
+        [Fact]
+        public void ARejoinWarningThenClearIsCalledByTheSpotter()
+        {
+            var radio = new RecordingRadio();
+            VoiceModule module = Start(radio, () => _now);
+
+            _rejoin = "WAIT";
+            module.DataUpdate();
+            radio.WaitFor(1);
+            module.DataUpdate();
+            _rejoin = "CLEAR";
+            module.DataUpdate();
+            radio.WaitFor(2);
+            module.Stop();
+
+            Assert.Equal(new[] { "rejoin_wait", "rejoin_clear" }, radio.Played);
         }
 
         [Fact]
@@ -173,7 +192,11 @@ namespace DalroLia.V2.Tests.Voice
                     TimestampUtc = _now = _now.AddMilliseconds(1), PitLimiterAvailable = true, PitLimiterOn = _pitLimiter,
                     SpotterLeftAvailable = true, SpotterLeft = _left, SpotterRightAvailable = true
                 },
-                readEngineerVoice: () => _engineer);
+                readEngineerVoice: () => _engineer,
+                readRejoinVoice: () => _rejoin == null ? null : new ModuleRejoinVoiceSnapshot
+                {
+                    TimestampUtc = _now, Running = true, SpotterEnabled = true, Visible = true, AlertLevel = _rejoin, Message = _rejoin
+                });
         }
 
         private void Tick(VoiceModule module, int milliseconds, bool left)
