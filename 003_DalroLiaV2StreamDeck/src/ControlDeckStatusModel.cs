@@ -4,5 +4,5 @@ namespace DalroLia.V2.StreamDeck {
     /// </summary>
     public enum ControlDeckPitWindow { Unknown, Open, NoStop, Soon, Later }
     public enum ControlDeckFinishCheck { Unknown, Safe, Short }
-    public enum ControlDeckTrackFlag { Unknown, Clear, Green, Blue, Yellow, Red }
+    public enum ControlDeckTrackFlag { Unknown, Clear, Green, Blue, Yellow, Red, Unavailable }
 }
