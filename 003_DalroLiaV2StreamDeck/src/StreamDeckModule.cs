@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using DalroLia.V2.Contracts;
 using System.Globalization;
+using System.IO;
+using System.Text;
 
 namespace DalroLia.V2.StreamDeck {
     /// <summary>
@@ -9,6 +11,8 @@ namespace DalroLia.V2.StreamDeck {
     /// flag-light and question commands to the hub. Disabled by default.
     /// </summary>
     public sealed class StreamDeckModule : IDalroLiaModule, IDalroLiaActivationPreference, IDalroLiaPropertySource, IDalroLiaDataUpdateModule {
+        /// <summary>The status the Stream Deck program reads, beside the command file.</summary>
+        public const string StatusFileName = "PrisaTo.status";
         private static readonly IList<string> Properties;
         /// <summary>
         /// Flag-light commands allowed through; matching is ordinal and case-sensitive.
@@ -24,6 +28,7 @@ namespace DalroLia.V2.StreamDeck {
         private IModuleControlDeckCommandBridge _commandBridge;
         private ControlDeckCommandFileReader _commandReader;
         private ControlDeckRaceSignalSource _raceSignalSource;
+        private readonly ControlDeckOfflineCoreMapper _coreMapper = new ControlDeckOfflineCoreMapper();
         private ControlDeckStatusModelResult _preview;
         private DateTime _lastPreviewReadUtc;
         private DateTime _lastCommandReadUtc;
@@ -128,6 +133,7 @@ namespace DalroLia.V2.StreamDeck {
             }
             // The file read and dispatch run outside the lock, so slow disk or hub calls do not
             // block property reads.
+            WriteStatus(now, reader);
             ControlDeckCommandReadResult command = reader.ReadOnce(now);
             // Forward only accepted commands that are in the flag-light set or that
             // GeorgeButtonCommands.Question returns non-null for. Anything else is dropped without
@@ -145,6 +151,47 @@ namespace DalroLia.V2.StreamDeck {
                 State = DalroLia.V2.Contracts.ModuleHealthState.Healthy,
                 Message = "Statuspreview, iFlags en George-vraagknoppen actief via HUB 2.0."
             };
+        }
+        /// <summary>
+        /// Writes the offline status model's key=value lines, from the host's race status readers
+        /// and the race signals, to PrisaTo.status. Keys without a value stay absent. A file held
+        /// open by the reader is written on the next pass.
+        /// </summary>
+        private void WriteStatus(DateTime now, ControlDeckCommandFileReader reader) {
+            ControlDeckStatusModelResult signals;
+            if (_raceSignalSource == null || !_raceSignalSource.TryRead(out signals)) signals = null;
+            StringBuilder text = new StringBuilder();
+            foreach (ControlDeckStatusModelResult model in new[] { _coreMapper.Map(ReadCoreStatus(now)), signals })
+                if (model != null) foreach (KeyValuePair<string, string> field in model.Fields) text.Append(field.Key).Append('=').Append(field.Value).Append('\n');
+            string folder = Path.GetDirectoryName(reader.CommandFilePath);
+            try {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, StatusFileName), text.ToString());
+            } catch (IOException) { }
+        }
+        private ControlDeckCoreStatusInput ReadCoreStatus(DateTime now) {
+            ControlDeckCoreStatusInput input = new ControlDeckCoreStatusInput { CapturedUtc = now };
+            double value;
+            int lap, totalLaps;
+            IModuleTelemetryReader telemetry = _context as IModuleTelemetryReader;
+            if (telemetry != null && telemetry.TryReadFuelLitres(out value)) input.FuelLitres = value;
+            if (telemetry != null && telemetry.TryReadFuelPerLap(out value)) input.FuelPerLapLitres = value;
+            if (telemetry != null && telemetry.TryReadCurrentLap(out lap)) input.CurrentLap = lap;
+            IModuleStrategyTelemetryReader strategy = _context as IModuleStrategyTelemetryReader;
+            if (strategy != null && input.CurrentLap.HasValue && strategy.TryReadTotalLaps(out totalLaps)) input.RemainingRaceLaps = RaceFinishPolicy.ProjectRemainingLaps(totalLaps, input.CurrentLap.Value, double.NaN, double.NaN, double.NaN);
+            IModuleLapTimeTelemetryReader laps = _context as IModuleLapTimeTelemetryReader;
+            if (laps != null && laps.TryReadLastLapSeconds(out value)) input.LastLapSeconds = value;
+            if (laps != null && laps.TryReadBestLapSeconds(out value)) input.BestLapSeconds = value;
+            IModuleSessionTelemetryReader session = _context as IModuleSessionTelemetryReader;
+            if (session != null && session.TryReadSessionTimeLeftSeconds(out value)) input.SessionTimeLeftSeconds = value;
+            IModuleBrakeTelemetryReader brakeReader = _context as IModuleBrakeTelemetryReader;
+            ModuleBrakeTelemetrySnapshot brakes;
+            if (brakeReader != null && brakeReader.TryReadBrakeTelemetry(out brakes)) {
+                input.InPitLane = brakes.InPitLane;
+                input.BrakeFrontLeftC = brakes.BrakeFrontLeftC; input.BrakeFrontRightC = brakes.BrakeFrontRightC;
+                input.BrakeRearLeftC = brakes.BrakeRearLeftC; input.BrakeRearRightC = brakes.BrakeRearRightC;
+            }
+            return input;
         }
         private void EnsureInitialized() {
             if (_context == null) throw new InvalidOperationException("Stream Deck is nog niet geïnitialiseerd.");

@@ -228,10 +228,11 @@ namespace DalroLia.V2.Core
                 if (snapshot == null || snapshot.TimestampUtc == DateTime.MinValue) return false;
                 string level = snapshot.AlertLevel ?? string.Empty;
                 string message = snapshot.Message ?? string.Empty;
-                // AlertLevel must be empty or one of CLEAR, CARE or WAIT, with null treated as
-                // empty; the message may be up to 80 characters.
+                // AlertLevel must be empty or one of the levels Rejoin Assist gives (NONE, CLEAR,
+                // CARE, WAIT, PIT_TRAFFIC), with null treated as empty; the message may be up to 80
+                // characters.
                 return level.Length <= 16 && message.Length <= 80 &&
-                    (level.Length == 0 || level == "CLEAR" || level == "CARE" || level == "WAIT");
+                    (level.Length == 0 || level == "NONE" || level == "CLEAR" || level == "CARE" || level == "WAIT" || level == "PIT_TRAFFIC");
             }
             catch
             {

@@ -52,7 +52,7 @@ namespace DalroLia.V2.SimHub
                 () => Value(d => d.MaxFuel),
                 () => { var d = Data(); return d == null ? (int?)null : d.TotalLaps; },
                 null, // tyre telemetry
-                null, // race signals
+                ReadRaceSignals, // race signals
                 readPitMenu: null,
                 applyPitFuelTarget: null,
                 readVoiceRaceContext: null,
@@ -68,6 +68,7 @@ namespace DalroLia.V2.SimHub
             _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
+            FeedRejoin();
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;

@@ -24,6 +24,13 @@ namespace GameReaderCommon
         public double mFuelCapacity;
         public double mLastImpactET;
         public double mLastImpactMagnitude;
+        public LmuWheel[] mWheels;
+    }
+
+    public class LmuWheel
+    {
+        /// <summary>0 dry, 1 wet, 2 grass, 3 dirt, 4 gravel, 5 rumble strip, 6 special.</summary>
+        public byte mSurfaceType;
     }
 
     public class LmuScoring
