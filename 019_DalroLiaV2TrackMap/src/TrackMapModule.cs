@@ -135,6 +135,7 @@ namespace DalroLia.V2.TrackMap
         {
             lock (_sync)
             {
+                if (propertyName == null) return null;
                 if (propertyName == "DalroLia.TrackMap.Ready") return _ready;
                 if (propertyName == "DalroLia.TrackMap.TrackKey") return _trackKey;
                 if (propertyName == "DalroLia.TrackMap.TurnCount") return _turnCount;
