@@ -311,7 +311,7 @@ namespace DalroLia.V2.Support
             // A fresh GUID boundary makes it very unlikely that the log or message text contains
             // the delimiter.
             string boundary = "dalrolia-" + Guid.NewGuid().ToString("N");
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ReportEndpoint);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("DALROLIA_SUPPORT_ENDPOINT") ?? ReportEndpoint);
             request.Method = "POST";
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             request.Accept = "application/json";

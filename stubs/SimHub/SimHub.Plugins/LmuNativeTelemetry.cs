@@ -38,6 +38,7 @@ namespace GameReaderCommon
         public double mCurrentET;
         public int mNumVehicles;
         public bool mInRealtime;
+        public byte mGamePhase;
     }
 
     public class LmuVehicleScoring
