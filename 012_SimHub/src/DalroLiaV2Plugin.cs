@@ -69,6 +69,8 @@ namespace DalroLia.V2.SimHub
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
             FeedRejoin();
+            FeedTrackMap();
+            FeedIFlags(data);
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;
