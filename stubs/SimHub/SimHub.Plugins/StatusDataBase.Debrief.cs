@@ -1,4 +1,4 @@
-// Stand-in of SimHub's game data (SimHub can't be had here): the fields the debrief context reads.
+// Stand-in of SimHub's game data (SimHub can't be had here): the fields the debrief context and the track-map feed read.
 using System;
 
 namespace GameReaderCommon
@@ -11,6 +11,7 @@ namespace GameReaderCommon
         public double? TCLevel { get; set; }
         public double? ABSLevel { get; set; }
         public double BrakeBias { get; set; }
+        /// <summary>The player's current sector, 1 to 3.</summary>
         public int CurrentSectorIndex { get; set; }
         public TimeSpan Sector1LastLapTime { get; set; }
         public TimeSpan Sector2LastLapTime { get; set; }
