@@ -45,15 +45,16 @@ namespace DalroLia.V2.SimHub
                 () => Value(d => d.LastLapTime.TotalSeconds),
                 () => Value(d => d.BestLapTime.TotalSeconds),
                 () => Number(pluginManager.GetPropertyValue(VirtualEnergyProperty)),
-                null, // brake telemetry
+                ReadBrakeTelemetry, // brake telemetry
                 () => Value(d => d.MaxFuel),
                 () => { var d = Data(); return d == null ? (int?)null : d.TotalLaps; },
-                null, // tyre telemetry
+                ReadTyreTelemetry, // tyre telemetry
                 null, // race signals
-                readPitMenu: null,
-                applyPitFuelTarget: null,
+                readPitMenu: ReadPitMenu,
+                applyPitFuelTarget: ApplyPitFuelTarget,
                 readVoiceRaceContext: null,
                 readLmuStrategy: null);
+            _host.ContentTelemetryReader = ReadContentTelemetry;
             _host.Discover();
             PublishProperties();
         }

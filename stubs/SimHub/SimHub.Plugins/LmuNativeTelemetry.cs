@@ -24,6 +24,14 @@ namespace GameReaderCommon
         public double mFuelCapacity;
         public double mLastImpactET;
         public double mLastImpactMagnitude;
+        public double mUnfilteredSteering;
+        public LmuWheel[] mWheels;
+    }
+
+    public class LmuWheel
+    {
+        public bool mFlat;
+        public bool mDetached;
     }
 
     public class LmuScoring
@@ -46,5 +54,6 @@ namespace GameReaderCommon
         public byte[] mDriverName;
         public bool mIsPlayer;
         public int mControl;
+        public int mPitState;
     }
 }
