@@ -28,13 +28,21 @@ namespace DalroLia.V2.Tests.Engineer
             Directory.CreateDirectory(state);
             File.WriteAllText(Path.Combine(state, "dalrolia.v2.engineer.enabled"), "true");
             int port = FreePort();
-            string output;
-            using (var game = new LmuRest(port, Path.Combine(Repository, "stubs", "Lmu", "pitmenu-engineer.json"), "none", "none"))
+            string output, menu;
+            // The game's stand-in runs as its own program, as the game does.
+            using (Process game = Mono(Path.GetDirectoryName(typeof(LmuRest).Assembly.Location), "LmuRest.exe -port " + port + " -menu \"" +
+                Path.Combine(Repository, "stubs", "Lmu", "pitmenu-engineer.json") + "\"", null, null))
             {
-                output = Run(home, port, Path.Combine(Repository, "stubs", "SimHub", "Host", "engineer-frames.jsonl"));
-                Assert.Contains("\"VIRTUAL ENERGY:\",\"currentSetting\":95", game.MenuJson);
-                Assert.Contains("\"FUEL RATIO:\",\"currentSetting\":20", game.MenuJson);
+                try
+                {
+                    string url = "http://127.0.0.1:" + port + "/rest/garage/PitMenu/receivePitMenu";
+                    for (int i = 0; i < 100 && Get(url) == null; i++) System.Threading.Thread.Sleep(100);
+                    output = Run(home, port, Path.Combine(Repository, "stubs", "SimHub", "Host", "engineer-frames.jsonl"));
+                    menu = Get(url);
+                }
+                finally { game.Kill(); }
             }
+            Assert.True(menu.Contains("\"VIRTUAL ENERGY:\",\"currentSetting\":95") && menu.Contains("\"FUEL RATIO:\",\"currentSetting\":20"), output);
             Assert.Contains("DalroLia.Engineer.PitWindowStatus = WINDOW OPEN", output);
             Assert.Contains("DalroLia.Engineer.FuelLockTargetPercent = 95", output);
             Assert.Contains("DalroLia.Engineer.FuelLockState = CALCULATED", output);
@@ -223,22 +231,34 @@ namespace DalroLia.V2.Tests.Engineer
         /// <summary>The host example under Mono, HOME at home, the game's REST API on the stand-in's port.</summary>
         private static string Run(string home, int port, string frames)
         {
-            var start = new ProcessStartInfo("mono", "SimHubHost.exe \"" + frames + "\" --hz 5 --interval 0.5")
-            {
-                WorkingDirectory = TestFolders.SimHub,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.EnvironmentVariables["HOME"] = home;
-            start.EnvironmentVariables["DALROLIA_LMU_REST_URL"] = "http://127.0.0.1:" + port;
-            using (var process = Process.Start(start))
+            using (Process process = Mono(TestFolders.SimHub, "SimHubHost.exe \"" + frames + "\" --hz 5 --interval 0.5", home, "http://127.0.0.1:" + port))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 Assert.True(process.ExitCode == 0, output);
                 return output;
             }
+        }
+
+        private static Process Mono(string folder, string arguments, string home, string lmuRest)
+        {
+            var start = new ProcessStartInfo("mono", arguments)
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = home == null,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            if (home != null) start.EnvironmentVariables["HOME"] = home;
+            if (lmuRest != null) start.EnvironmentVariables["DALROLIA_LMU_REST_URL"] = lmuRest;
+            return Process.Start(start);
+        }
+
+        private static string Get(string url)
+        {
+            try { using (var client = new WebClient()) return client.DownloadString(url); }
+            catch (WebException) { return null; }
         }
     }
 }
