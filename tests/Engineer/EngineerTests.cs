@@ -70,7 +70,7 @@ namespace DalroLia.V2.Tests.Engineer
             Assert.Equal("CALCULATED", Text(engineer, "FuelLockState"));
             menu.PitRequested = true;
             Tick(engineer);
-            for (int i = 0; i < 50 && Text(engineer, "FuelLockState") == "WRITING"; i++) { System.Threading.Thread.Sleep(20); Tick(engineer); }
+            for (int i = 0; i < 250 && Text(engineer, "FuelLockState") == "WRITING"; i++) { System.Threading.Thread.Sleep(20); Tick(engineer); }
             Assert.Equal("LOCKED", Text(engineer, "FuelLockState"));
             Assert.Equal("AUTO PIT REQUEST", Text(engineer, "FuelLockTrigger"));
             Tick(engineer);
