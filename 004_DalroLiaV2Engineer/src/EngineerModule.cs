@@ -309,7 +309,9 @@ namespace DalroLia.V2.Engineer
                 Set("FuelLockReservePercent", _settings.ReservePercent);
                 Set("FuelLockVerified", _verified);
                 Set("FuelLockStatus", Text(LockStatus(target)));
-                Set("BrakeState", brake == null ? BrakeAdvisorState.NoData.ToString() : brake.State.ToString());
+                // Without data the brake and tyre states stay empty, which the voice code reads as
+                // nothing to report.
+                Set("BrakeState", brake == null || brake.State == BrakeAdvisorState.NoData ? string.Empty : brake.State.ToString());
                 Set("TyreState", tyreState);
                 Set("TyreAttentionWheel", attention);
                 Set("TyreFrontLeftStatus", wheels[0]);
@@ -517,7 +519,7 @@ namespace DalroLia.V2.Engineer
                 (pressureState == TyrePressureAdvisorState.PossibleLeak && tyreState != TyreAdvisorState.Detached && tyreState != TyreAdvisorState.Flat) ||
                 (pressureState == TyrePressureAdvisorState.Imbalance && tyreState != TyreAdvisorState.Detached &&
                  tyreState != TyreAdvisorState.Flat && tyreState != TyreAdvisorState.CriticalWear);
-            state = pressureFirst ? pressureState.ToString() : tyreState.ToString();
+            state = pressureFirst ? pressureState.ToString() : tyreState == TyreAdvisorState.NoData ? string.Empty : tyreState.ToString();
             wheel = pressureFirst ? pressure.AttentionWheel : tyre == null ? "--" : tyre.AttentionWheel;
         }
 
