@@ -18,7 +18,7 @@ namespace DalroLia.V2.SimHub
     public partial class DalroLiaV2Plugin
     {
         /// <summary>The game's (LMU) session weather on its REST API on this machine.</summary>
-        internal const string LmuWeatherUrl = "http://127.0.0.1:6397/rest/sessions/weather";
+        internal const string LmuWeatherRoute = "/rest/sessions/weather";
 
         private volatile LmuSessionWeather _weather;
         private int _weatherFetching;
@@ -74,7 +74,7 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(LmuWeatherUrl);
+                    var request = (HttpWebRequest)WebRequest.Create(LmuRestBase + LmuWeatherRoute);
                     request.Timeout = 2000;
                     request.Proxy = null;
                     using (WebResponse response = request.GetResponse())
