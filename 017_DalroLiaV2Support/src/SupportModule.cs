@@ -373,10 +373,10 @@ namespace DalroLia.V2.Support
         {
             Uri uri;
             if (!Uri.TryCreate(target, UriKind.Absolute, out uri)) return false;
-            // For mailto URIs, AbsolutePath holds the recipient part, which must begin with the
-            // contact address.
+            // For mailto URIs, the recipient (user info and host) must begin with the contact
+            // address.
             if (string.Equals(uri.Scheme, Uri.UriSchemeMailto, StringComparison.OrdinalIgnoreCase))
-                return uri.AbsolutePath.StartsWith(ContactAddress, StringComparison.OrdinalIgnoreCase);
+                return (uri.UserInfo + "@" + uri.Host).StartsWith(ContactAddress, StringComparison.OrdinalIgnoreCase);
             // Plain http and every other scheme are refused.
             if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) return false;
             return string.Equals(uri.Host, "team.dalrolia.example", StringComparison.OrdinalIgnoreCase)

@@ -33,10 +33,7 @@ namespace DalroLia.V2.Tests.Support
                 {
                     Assert.StartsWith("Listening", receiver.StandardOutput.ReadLine());
                     Environment.SetEnvironmentVariable("DALROLIA_SUPPORT_ENDPOINT", "http://127.0.0.1:" + port + "/contact.php");
-                    var host = new ModuleHost(Path.Combine(TestFolders.SimHub, "DalroLia2", "Modules"), TestFolders.New());
-                    host.Discover();
-                    Assert.True(host.Start("dalrolia.v2.support"));
-                    var actions = (IDalroLiaActionModule)host.Modules.Single(m => m.Manifest != null && m.Manifest.ModuleId == "dalrolia.v2.support").Instance;
+                    IDalroLiaActionModule actions = StartSupport();
 
                     ModuleActionResult result;
                     using (var timer = new Timer { Interval = 100 })
@@ -65,6 +62,23 @@ namespace DalroLia.V2.Tests.Support
                     receiver.Kill();
                 }
             }
+        }
+
+        /// <summary>The mail links go to the contact address, which the link check lets through.</summary>
+        [Fact]
+        public void MailLinksToTheContactAddressPassTheLinkCheck()
+        {
+            ModuleActionResult result = StartSupport().ExecuteAction("contact");
+
+            Assert.NotEqual("De koppeling is om veiligheidsredenen geweigerd.", result.Message);
+        }
+
+        private static IDalroLiaActionModule StartSupport()
+        {
+            var host = new ModuleHost(Path.Combine(TestFolders.SimHub, "DalroLia2", "Modules"), TestFolders.New());
+            host.Discover();
+            Assert.True(host.Start("dalrolia.v2.support"));
+            return (IDalroLiaActionModule)host.Modules.Single(m => m.Manifest != null && m.Manifest.ModuleId == "dalrolia.v2.support").Instance;
         }
 
         private int _ticks;
