@@ -29,6 +29,9 @@ namespace DalroLia.V2.SimHub
 
         internal ModuleHost Host { get { return _host; } }
 
+        /// <summary>The running plug-in, for its settings page.</summary>
+        internal static DalroLiaV2Plugin Current { get; private set; }
+
         public void Init(PluginManager pluginManager)
         {
             PluginManager = pluginManager;
@@ -49,12 +52,14 @@ namespace DalroLia.V2.SimHub
                 () => Value(d => d.MaxFuel),
                 () => { var d = Data(); return d == null ? (int?)null : d.TotalLaps; },
                 null, // tyre telemetry
-                null, // race signals
+                ReadRaceSignals, // race signals
                 readPitMenu: null,
                 applyPitFuelTarget: null,
                 readVoiceRaceContext: null,
                 readLmuStrategy: null);
+            _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
             _host.Discover();
+            Current = this;
             PublishProperties();
         }
 
@@ -64,6 +69,7 @@ namespace DalroLia.V2.SimHub
             _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
+            FeedRejoin();
             FeedTrackMap();
             FeedIFlags(data);
             foreach (ModuleRuntime runtime in _host.Modules)
