@@ -24,6 +24,7 @@ namespace GameReaderCommon
         public double mFuelCapacity;
         public double mLastImpactET;
         public double mLastImpactMagnitude;
+        public double mUnfilteredSteering;
         public LmuWheel[] mWheels;
     }
 
@@ -31,6 +32,8 @@ namespace GameReaderCommon
     {
         /// <summary>0 dry, 1 wet, 2 grass, 3 dirt, 4 gravel, 5 rumble strip, 6 special.</summary>
         public byte mSurfaceType;
+        public bool mFlat;
+        public bool mDetached;
     }
 
     public class LmuScoring
@@ -54,5 +57,6 @@ namespace GameReaderCommon
         public byte[] mDriverName;
         public bool mIsPlayer;
         public int mControl;
+        public int mPitState;
     }
 }
