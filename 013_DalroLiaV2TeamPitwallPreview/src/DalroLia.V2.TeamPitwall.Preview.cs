@@ -44,7 +44,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
 
             var qualityReader = _context as IModuleLapQualityTelemetryReader;
             ModuleLapQualityTelemetrySnapshot quality = null;
-            var qualityRead = localConfirmed && qualityReader != null && qualityReader.TryReadLapQuality(ref quality);
+            var qualityRead = localConfirmed && qualityReader != null && qualityReader.TryReadLapQuality(out quality);
             // Lap quality must describe the same lap as the planner and be at most 2 s old.
             var qualityFresh = qualityRead && quality != null && quality.CurrentLap == data.CurrentLap && quality.TimestampUtc != DateTime.MinValue && quality.TimestampUtc <= now && (now - quality.TimestampUtc).TotalSeconds <= 2.0;
 
@@ -136,7 +136,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             }
             var reader = _context as IModuleLmuStrategyReader;
             ModuleLmuStrategySnapshot strategy = null;
-            if (reader == null || !reader.TryReadLmuStrategy(ref strategy) || strategy == null)
+            if (reader == null || !reader.TryReadLmuStrategy(out strategy) || strategy == null)
             {
                 // With no strategy snapshot, the review still advances with null so that it can
                 // time out or cancel.
@@ -185,7 +185,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         private void UpdatePitLossEvidenceLocked(NativePlanAutomaticData data, ModuleContentTelemetrySnapshot content, ModuleLapQualityTelemetrySnapshot quality, ModuleDebriefContext live, bool coherent, DateTime now, string upstreamBlockers)
         {
             ModuleRaceSignalTelemetrySnapshot signal = null; var signalRead = false; var signalFailed = false;
-            try { var reader = _context as IModuleRaceSignalTelemetryReader; if (coherent && reader != null) signalRead = reader.TryReadRaceSignals(ref signal); }
+            try { var reader = _context as IModuleRaceSignalTelemetryReader; if (coherent && reader != null) signalRead = reader.TryReadRaceSignals(out signal); }
             catch (Exception) { signal = null; signalFailed = true; }
             // Race signals have a stricter 0.5 s freshness window than the 2 s used for debrief
             // and lap quality. The game phase is required only in a race session.
@@ -262,7 +262,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             var reader = _context as IModuleLmuStrategyReader;
             // A reader exception counts as no strategy. The review still begins so that the pit
             // entry is registered.
-            if (localConfirmed && reader != null) { try { reader.TryReadLmuStrategy(ref strategy); } catch { strategy = null; } }
+            if (localConfirmed && reader != null) { try { reader.TryReadLmuStrategy(out strategy); } catch { strategy = null; } }
             _nativePlanPitService.Begin(strategy, _latestTeamCars, _nativePlanPitEntryDriver, lap, localConfirmed, DateTime.UtcNow);
         }
 

@@ -1,5 +1,4 @@
 using System;
-using DalroLia.V2.TeamPitwall.Protocol;
 
 namespace DalroLia.V2.TeamPitwall.Preview
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using DalroLia.V2.Contracts;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
 
 namespace DalroLia.V2.TeamPitwall.Preview

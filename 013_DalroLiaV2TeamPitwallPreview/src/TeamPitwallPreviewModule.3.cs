@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using DalroLia.V2.Contracts;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
 
 namespace DalroLia.V2.TeamPitwall.Preview

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using DalroLia.V2.Contracts;
 using DalroLia.V2.TeamPitwall;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
 
 namespace DalroLia.V2.TeamPitwall.Preview
@@ -220,7 +219,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 DalroLia.V2.Contracts.ModuleRaceSignalTelemetrySnapshot signals = null;
                 // Local race signals are accepted only within two seconds of now, in either
                 // direction. Each flag also needs its availability bit.
-                if (raceSignalSource.TryReadRaceSignals(ref signals) && signals != null &&
+                if (raceSignalSource.TryReadRaceSignals(out signals) && signals != null &&
                     signals.TimestampUtc != DateTime.MinValue &&
                     Math.Abs((DateTime.UtcNow - signals.TimestampUtc).TotalSeconds) <= 2.0)
                 {
@@ -265,7 +264,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             {
                 var engineerVoiceSource = _context as DalroLia.V2.Contracts.IModuleEngineerVoiceReader;
                 DalroLia.V2.Contracts.ModuleEngineerVoiceSnapshot engineerVoice = null;
-                if (engineerVoiceSource != null && engineerVoiceSource.TryReadEngineerVoice(ref engineerVoice) &&
+                if (engineerVoiceSource != null && engineerVoiceSource.TryReadEngineerVoice(out engineerVoice) &&
                     engineerVoice != null && !double.IsNaN(engineerVoice.CarDamageMaximum) && !double.IsInfinity(engineerVoice.CarDamageMaximum) &&
                     engineerVoice.CarDamageMaximum >= 0 && engineerVoice.CarDamageMaximum <= 100)
                     data.DamagePercent = engineerVoice.CarDamageMaximum;
@@ -315,7 +314,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 else if (localActualDriver && engineerVoice != null)
                 {
                     DalroLia.V2.Contracts.ModuleEngineerVoiceSnapshot voice = null;
-                    if (engineerVoice.TryReadEngineerVoice(ref voice) && voice != null &&
+                    if (engineerVoice.TryReadEngineerVoice(out voice) && voice != null &&
                         (voice.PenaltyCount > 0 || voice.CarDamageMaximum > 5.0))
                         cleanRacePace = false;
                 }

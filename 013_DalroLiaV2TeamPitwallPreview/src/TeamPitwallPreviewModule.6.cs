@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using DalroLia.V2.Contracts;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
 
 namespace DalroLia.V2.TeamPitwall.Preview

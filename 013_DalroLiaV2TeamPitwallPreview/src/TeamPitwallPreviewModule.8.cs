@@ -529,7 +529,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             if (!_state.TryApplyPacket(
                     DataPacket(driversSequence, _selectedTeamId),
                     now,
-                    ref rejectReason))
+                    out rejectReason))
             {
                 return ModuleActionResult.Failed(
                     "Lokale rijderdata werd geweigerd: " + rejectReason);
@@ -537,7 +537,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             if (!_state.TryApplyPacket(
                     CarsPacket(carsSequence, _selectedTeamId),
                     now,
-                    ref rejectReason))
+                    out rejectReason))
             {
                 // If the cars packet is rejected, the state is reset so the already applied
                 // drivers packet does not stay behind on its own.

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Security;
 using System.Security.Cryptography;
 using DalroLia.V2.Contracts;
-using DalroLia.V2.TeamPitwall.Protocol;
 using DalroLia.V2.TeamPitwall.Transport.Preview;
 
 namespace DalroLia.V2.TeamPitwall.Preview
