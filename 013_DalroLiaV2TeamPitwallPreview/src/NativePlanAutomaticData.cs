@@ -330,6 +330,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
             if (document.Laps == null) document.Laps = new List<ComparisonLap>();
         }
 
+        /// <summary>
+        /// The driver who started a completed lap owns it; a driver change seen during that lap
+        /// makes the boundary unsafe.
+        /// </summary>
+        public static bool IsStableCompletedLapDriver(string lapDriver, string currentDriver, bool driverChangedDuringLap)
+        {
+            return !string.IsNullOrWhiteSpace(lapDriver) && !driverChangedDuringLap;
+        }
+
         public void Reset()
         {
             document = new ComparisonDocument();

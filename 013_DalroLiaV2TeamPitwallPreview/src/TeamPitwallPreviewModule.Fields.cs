@@ -42,7 +42,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         private readonly Dictionary<int, double> _nativePlanObservedStintEnds = new Dictionary<int, double>();
         private readonly string[] _remoteTrackMapImagePaths = new string[8];
 
-        private string _selectedTeamId = TeamPitwallPreviewSettingsStore.DefaultTeamId;
+        private string _selectedTeamId;
         private string _plannerAutomationMode = TeamPitwallPreviewSettingsStore.ReviewMode;
         private string _plannerApprovalStatus = string.Empty;
         private string _onlineTeamToken = string.Empty;
@@ -618,7 +618,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     _nativePlanLastPitSeconds = stop.StopSeconds;
                     if (_pitStopMemoryStore != null && !string.IsNullOrWhiteSpace(_nativePlanTrackKey) && !string.IsNullOrWhiteSpace(_nativePlanVehicleKey))
                     {
-                        try { _pitStopMemoryStore.RecordLmuService(_nativePlanTrackKey, _nativePlanVehicleKey, key, stop.StopSeconds, stop.TyreSelectionKnown ? stop.ChangedTyres : -1, stop.DriverSwap); }
+                        try { _pitStopMemoryStore.RecordLmuService(_nativePlanTrackKey, _nativePlanVehicleKey, key, stop.StopSeconds, stop.TyreSelectionKnown ? stop.ChangedTyres : -1, stop.DriverSwap, DateTime.UtcNow.Ticks); }
                         catch (Exception error) { if (_context != null && _context.Logger != null) _context.Logger.Warning("LMU-stoptijd kon niet worden bewaard: " + error.Message); }
                     }
                 }
@@ -628,8 +628,8 @@ namespace DalroLia.V2.TeamPitwall.Preview
 
         private double PlannedPitSecondsForStop(int stintIndex)
         {
-            int service; int tyres; string mode;
-            return _nativePlanView.TryGetStintService(stintIndex, out service, out tyres, out mode) ? service : double.NaN;
+            double start, end, pitSeconds;
+            return _nativePlanView.TryGetStintTiming(stintIndex, out start, out end, out pitSeconds) ? pitSeconds : double.NaN;
         }
 
         /// <summary>
@@ -703,8 +703,6 @@ namespace DalroLia.V2.TeamPitwall.Preview
     internal sealed class TeamPitwallFuelRatioEstimator
     {
         private double ratio = double.NaN;
-
-        public double Ratio { get { return ratio; } }
 
         public void Reset() { ratio = double.NaN; }
     }
