@@ -654,14 +654,26 @@ namespace DalroLia.V2.TeamPitwall.Preview
             Set("ActionUrgent", margin.Urgent);
             Set("ActionFingerprint", margin.ActionRequired ? margin.Level + "|" + margin.Reason : string.Empty);
 
-            // Replan: only in a live race, outside the pit lane, with complete data.
-            bool replan = race && live && !data.InPitLane && !currentInPit && ready && stintCount > 0;
+            // Replan: only in a race with complete data, outside the pit lane; without stints the
+            // first base plan is proposed.
+            bool replan = race && !data.InPitLane && !currentInPit && ready && stintCount > 0 && (live || count == 0);
             string nextDriver = Value(Prefix + "DriverStrategyRecommendedDriver") as string;
             if (string.IsNullOrEmpty(nextDriver)) nextDriver = Value(Prefix + "NextDriver") as string ?? string.Empty;
             string tyres = Value(Prefix + "UpcomingStopTyres") as string ?? "none";
+            string actualDriver = ResolveRosterDriver(data.ActualDriver);
+            double stintLeft = Num("CurrentRemainingSeconds");
+            string reason = !replan ? string.Empty
+                : count == 0 ? "EERSTE BASISPLAN"
+                : !planSafe ? "RIJTIJDPLAN TEKORT"
+                : Finite(range) && Finite(reference) && Finite(stintLeft) && range * reference < stintLeft ? "BEREIK KORTER DAN STINT"
+                : Finite(difference) && difference < -120d ? "VERVOLGSTINT ONTBREEKT"
+                : actualDriver != null && !string.Equals(actualDriver, Value(Prefix + "CurrentDriver") as string, StringComparison.OrdinalIgnoreCase) ? "COUREUR WIJKT AF"
+                : suggestedStops != plannedStops ? "STOPAANTAL WIJKT AF"
+                : "PLAN PAST";
+            bool proposal = replan && reason != "PLAN PAST";
             Set("ReplanAvailable", replan);
-            Set("ReplanStatus", replan ? "HERPLAN BESCHIKBAAR" : !race ? "GEEN RACE" : data.InPitLane || currentInPit ? "IN PITSTRAAT" : "WACHT OP DATA");
-            Set("ReplanReason", !replan ? string.Empty : suggestedStops != plannedStops ? "STOPAANTAL WIJKT AF" : Math.Abs(difference) > 120d ? "PLANDUUR WIJKT AF" : "PLAN PAST");
+            Set("ReplanStatus", replan ? (proposal ? "NIEUW PLANVOORSTEL" : "PLAN PAST") : !race ? "GEEN RACE" : data.InPitLane || currentInPit ? "IN PITSTRAAT" : "WACHT OP DATA");
+            Set("ReplanReason", reason);
             Set("ReplanConfidence", label);
             Set("ReplanConstraintsKnown", constraints);
             Set("ReplanSafe", planSafe);
@@ -680,13 +692,13 @@ namespace DalroLia.V2.TeamPitwall.Preview
             Set("ReplanUncertaintySeconds", uncertainty);
             Set("ReplanProposalMain", replan ? suggestedStops.ToString(CultureInfo.InvariantCulture) + " STOPS // " + stintLaps.ToString(CultureInfo.InvariantCulture) + " RONDEN" : string.Empty);
             Set("ReplanProposalService", replan && Finite(service) ? Whole(service) + " S // " + tyres.ToUpperInvariant() : string.Empty);
-            Set("ReplanProposalVisible", replan && suggestedStops != plannedStops);
-            Set("ReplanCanApply", replan && suggestedStops != plannedStops && planSafe);
+            Set("ReplanProposalVisible", proposal);
+            Set("ReplanCanApply", proposal && planSafe);
             Set("ReplanActionStatus", string.Empty);
             Set("ReplanMessage", replan ? "ADVIES: " + suggestedStops.ToString(CultureInfo.InvariantCulture) + " STOPS" : "GEEN HERPLAN");
             Set("AdviceAvailable", replan);
             Set("AdviceConfidence", label);
-            Set("AdviceMessage", replan ? (suggestedStops == plannedStops ? "PLAN AANHOUDEN" : suggestedStops.ToString(CultureInfo.InvariantCulture) + " STOPS RIJDEN") : "GEEN ADVIES");
+            Set("AdviceMessage", proposal ? reason + " // NIEUW PLANVOORSTEL" : replan ? "PLAN AANHOUDEN" : "GEEN ADVIES");
             Set("AdviceExpectedGainSeconds", ranked.Length >= 2 ? nearest : double.NaN);
             Set("AdviceUncertaintyDisplaySeconds", ranked.Length > 0 ? ranked[0].UncertaintySeconds : double.NaN);
             Set("AdviceReasonDisplay", margin.Known ? margin.Reason : string.Empty);
