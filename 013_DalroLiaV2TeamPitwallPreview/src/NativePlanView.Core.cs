@@ -49,7 +49,9 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     Text(Get(root, "eventId"), 64) != eventId || Text(Get(root, "teamId"), 64) != teamId)
                     throw new FormatException();
                 revision = (long)Number(Get(root, "revision"), 0, long.MaxValue);
-                plan = Obj(Get(root, "plan"));
+                // A team without a saved plan gets "plan": null, which reads as an empty plan.
+                object planValue = Get(root, "plan");
+                plan = planValue == null ? new Dictionary<string, object> { { "drivers", new object[0] }, { "stints", new object[0] } } : Obj(planValue);
                 minimumMinutes = plan.ContainsKey("minimumMinutes") && plan["minimumMinutes"] != null ? Number(plan["minimumMinutes"], 0, 1440) : 0d;
                 var driverList = Get(plan, "drivers") as object[];
                 var stintList = Get(plan, "stints") as object[];

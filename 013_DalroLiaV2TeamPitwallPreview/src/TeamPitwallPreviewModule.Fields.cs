@@ -113,18 +113,17 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     return !string.IsNullOrEmpty(path) && File.Exists(path) ? path : string.Empty;
                 }
                 if (_state == null) return null;
-                var view = new TeamPitwallPropertyView(_state.GetSnapshot(DateTime.UtcNow), _running, ConnectionStatusLocked());
-                return view.GetValue(name);
+                TeamPitwallStateSnapshot snapshot = _state.GetSnapshot(DateTime.UtcNow);
+                return new TeamPitwallPropertyView(snapshot, _running, ConnectionStatusLocked(snapshot)).GetValue(name);
             }
         }
 
-        private string ConnectionStatusLocked()
+        /// <summary>"LIVE" while a team feed runs or the state holds fresh team data.</summary>
+        private string ConnectionStatusLocked(TeamPitwallStateSnapshot snapshot)
         {
             if (!_running) return "UIT";
-            if (_liveSpeedSession != null && _liveSpeedSession.Running) return "LIVE";
-            if (_onlineTeamFeed.Running) return "ONLINE";
-            if (_serverHost != null && _serverHost.Running) return "LOKAAL";
-            return "OFFLINE";
+            bool feed = _onlineTeamFeed.Running || (_liveSpeedSession != null && _liveSpeedSession.Running) || (_serverHost != null && _serverHost.Running);
+            return feed || (snapshot != null && snapshot.DataFresh) ? "LIVE" : "OFFLINE";
         }
 
         private void EnsureInitialized()
