@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using DalroLia.V2.Contracts;
 using DalroLia.V2.Core;
 using DalroLia.V2.Stubs.TeamServer;
 using DalroLia.V2.TeamPitwall.Preview;
@@ -61,6 +62,46 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
                 }
                 finally { module.Stop(); Environment.SetEnvironmentVariable("DALROLIA_PLAN_SERVER", null); }
             }
+        }
+
+        [Fact]
+        public void LeaderboardAndLmuStopsOfTheLocalDriverReachTrafficAndPitStopMemory()
+        {
+            var context = new ModuleContext("dalrolia.v2.teampitwall-preview", TestFolders.New(), () => 180d, () => 60d, () => 3.2, () => 12,
+                () => "lmgt3", () => "Race", () => 3000d, () => 122d, () => 121d, () => 70d, null, () => 110d, () => 0, null, null,
+                readLmuStrategy: () => new ModuleLmuStrategySnapshot
+                {
+                    TimestampUtc = DateTime.UtcNow,
+                    Teams = new[] { new ModuleLmuStrategyTeam { TeamName = "DalroLia", Stops = new[] { new ModuleLmuStrategyStop { Driver = "Anna", Lap = 10, StopSeconds = 48, TyreSelectionKnown = true, ChangedTyres = 4 } } } }
+                });
+            context.DebriefContextReader = () => new ModuleDebriefContext { Driver = "Anna", IsLiveTelemetry = true, TimestampUtc = DateTime.UtcNow.AddMilliseconds(-100), Circuit = "Silverstone" };
+            context.ContentTelemetryReader = () => new ModuleContentTelemetrySnapshot { Connected = true, TimestampUtc = DateTime.UtcNow.AddMilliseconds(-100), TrackIdentifier = "silverstone", VehicleIdentifier = "lmgt3", SessionType = "Race", PlayerName = "Anna" };
+            var module = new TeamPitwallPreviewModule();
+            module.Initialize(context);
+            module.Start();
+            try
+            {
+                Assert.True(module.SetTextSetting("member-name", "Anna").Success);
+                // Frames arrive once a second, as SimHub feeds them; the first race tick opens the live session.
+                for (int tick = 0; tick < 3; tick++)
+                {
+                    if (tick > 0) Thread.Sleep(1100);
+                    module.UpdateTeamLeaderboard(new ModuleTeamLeaderboardSnapshot
+                    {
+                        TimestampUtc = DateTime.UtcNow,
+                        Cars = new[]
+                        {
+                            new ModuleTeamLeaderboardCar { Driver = "Anna", Team = "DalroLia", ClassName = "LMGT3", IsPlayer = true, Position = 8, ClassPosition = 5, GapToLeaderSeconds = 30, LastLapSeconds = 122 },
+                            new ModuleTeamLeaderboardCar { Driver = "Rivaal", Team = "Rivaal", ClassName = "LMGT3", Position = 1, ClassPosition = 1, GapToLeaderSeconds = 0, LastLapSeconds = 121 }
+                        }
+                    });
+                    module.DataUpdate();
+                }
+                Assert.Equal(5, module.GetPropertyValue("DalroLia.Team.Plan.RaceReportClassPosition"));
+                Assert.Equal(1, module.GetPropertyValue("DalroLia.Team.Plan.LmuServiceSamples"));
+                Assert.Equal(48d, module.GetPropertyValue("DalroLia.Team.Plan.LmuServiceLatestSeconds"));
+            }
+            finally { module.Stop(); }
         }
 
         private static bool WaitFor(TeamPitwallPreviewModule module, Func<bool> condition)
