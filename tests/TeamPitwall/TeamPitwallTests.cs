@@ -8,6 +8,7 @@ using Xunit;
 
 namespace DalroLia.V2.Tests.TeamPitwall
 {
+    [Collection("Server address settings")]
     public class TeamPitwallTests
     {
         private static readonly string DriverAccess = new string('1', 64), PitwallAccess = new string('2', 64), LocalToken = new string('c', 64);

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace DalroLia.V2.Tests.TeamPitwallPreview
 {
+    [Collection("Server address settings")]
     public class TeamPitwallPreviewModuleTests
     {
         private static TeamPitwallPreviewModule StartModule()
