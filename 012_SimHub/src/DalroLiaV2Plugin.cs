@@ -69,6 +69,7 @@ namespace DalroLia.V2.SimHub
             _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
+            FeedTeamLeaderboard(); // team leaderboard (DalroLiaV2Plugin.TeamLeaderboard.cs)
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;

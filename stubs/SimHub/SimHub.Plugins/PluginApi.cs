@@ -117,9 +117,16 @@ namespace GameReaderCommon
     public class Opponent
     {
         public string Name { get; set; }
+        public string TeamName { get; set; }
         public string CarName { get; set; }
         public string CarClass { get; set; }
+        public string CarNumber { get; set; }
         public int Position { get; set; }
+        public int PositionInClass { get; set; }
+        public int? CurrentLap { get; set; }
+        public TimeSpan? LastLapTime { get; set; }
+        public TimeSpan? BestLapTime { get; set; }
+        public double? GaptoLeader { get; set; }
         public bool IsPlayer { get; set; }
         public double? TrackPositionPercent { get; set; }
         public double? Speed { get; set; }
