@@ -48,6 +48,7 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
             using (var server = new TeamServerStandIn(0, null, null))
             {
                 Environment.SetEnvironmentVariable("DALROLIA_PLAN_SERVER", server.PlanEndpoint);
+                Environment.SetEnvironmentVariable("DALROLIA_TEAM_SERVER", server.TeamEndpoint);
                 TeamPitwallPreviewModule module = StartModule();
                 try
                 {
@@ -60,8 +61,15 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
                     Assert.True(WaitFor(module, () => Equals(module.GetPropertyValue("DalroLia.Team.Plan.Count"), 1)), "geen nieuwe PLAN_STATE");
                     Assert.Equal(1L, module.GetPropertyValue("DalroLia.Team.Plan.Revision"));
                     Assert.Equal("Anna", module.GetPropertyValue("DalroLia.Team.Plan.Row01.Driver"));
+                    Assert.True(module.ExecuteAction("native-plan-next").Success);
+                    Assert.True(module.ExecuteAction("toggle-live-pitwall").Success);
                 }
-                finally { module.Stop(); Environment.SetEnvironmentVariable("DALROLIA_PLAN_SERVER", null); }
+                finally
+                {
+                    module.Stop();
+                    Environment.SetEnvironmentVariable("DALROLIA_PLAN_SERVER", null);
+                    Environment.SetEnvironmentVariable("DALROLIA_TEAM_SERVER", null);
+                }
             }
         }
 
