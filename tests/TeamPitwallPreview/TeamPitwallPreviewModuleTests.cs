@@ -30,6 +30,10 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
             TeamPitwallPreviewModule module = StartModule();
             try
             {
+                // Without the server the action checks the module's own sample packets.
+                var sample = module.ExecuteAction("test-local-feed");
+                Assert.True(sample.Success, sample.Message);
+                Assert.Equal("Alex Demo", module.GetPropertyValue("DalroLia.Team.DriverName"));
                 var started = module.ExecuteAction("toggle-local-server");
                 Assert.True(started.Success, started.Message);
                 var feed = module.ExecuteAction("test-local-feed");
