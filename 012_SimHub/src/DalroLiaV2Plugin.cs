@@ -56,7 +56,7 @@ namespace DalroLia.V2.SimHub
                 readPitMenu: null,
                 applyPitFuelTarget: null,
                 readVoiceRaceContext: null,
-                readLmuStrategy: null);
+                readLmuStrategy: ReadLmuStrategy); // LMU strategy (DalroLiaV2Plugin.LmuStrategy.cs)
             _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
             _host.Discover();
             Current = this;
