@@ -58,6 +58,7 @@ namespace DalroLia.V2.SimHub
                 readVoiceRaceContext: null,
                 readLmuStrategy: ReadLmuStrategy); // LMU strategy (DalroLiaV2Plugin.LmuStrategy.cs)
             _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
+            _host.ContentTelemetryReader = ReadContentTelemetry; // content telemetry (DalroLiaV2Plugin.ContentTelemetry.cs)
             _host.Discover();
             Current = this;
             PublishProperties();
