@@ -56,9 +56,9 @@ namespace DalroLia.V2.SimHub
                 readPitMenu: ReadPitMenu,
                 applyPitFuelTarget: ApplyPitFuelTarget,
                 readVoiceRaceContext: null,
-                readLmuStrategy: null);
+                readLmuStrategy: ReadLmuStrategy); // LMU strategy (DalroLiaV2Plugin.LmuStrategy.cs)
             _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
-            _host.ContentTelemetryReader = ReadContentTelemetry;
+            _host.ContentTelemetryReader = ReadContentTelemetry; // content telemetry (DalroLiaV2Plugin.ContentTelemetry.cs)
             _host.Discover();
             Current = this;
             PublishProperties();
@@ -73,6 +73,7 @@ namespace DalroLia.V2.SimHub
             FeedRejoin();
             FeedTrackMap();
             FeedIFlags(data);
+            FeedTeamLeaderboard(); // team leaderboard (DalroLiaV2Plugin.TeamLeaderboard.cs)
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;
