@@ -18,9 +18,6 @@ namespace DalroLia.V2.SimHub
     /// </summary>
     public partial class DalroLiaV2Plugin
     {
-        /// <summary>The game's (LMU) pit menu on its REST API on this machine.</summary>
-        internal const string LmuPitMenuUrl = "http://127.0.0.1:6397/rest/garage/PitMenu/receivePitMenu";
-
         private static readonly string[] TyreEntries = { "FL TIRE:", "FR TIRE:", "RL TIRE:", "RR TIRE:" };
         private volatile ModuleLmuStrategySnapshot _lmuStrategy;
         private int _lmuStrategyFetching;
@@ -45,7 +42,7 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(LmuPitMenuUrl);
+                    var request = (HttpWebRequest)WebRequest.Create(LmuRestBase + PitMenuRoute);
                     request.Timeout = 2000;
                     request.Proxy = null;
                     using (WebResponse response = request.GetResponse())

@@ -19,7 +19,8 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
             ModuleContentTelemetrySnapshot first = plugin.Host.ReadContentTelemetry();
             Assert.True(first.Connected);
             Assert.Equal("silverstone", first.TrackIdentifier);
-            Assert.Equal("Porsche 911 LMGT3", first.VehicleIdentifier);
+            Assert.Equal("porsche-911-lmgt3", first.VehicleIdentifier);
+            Assert.Equal("Porsche 911 LMGT3", first.RawVehicleIdentifier);
             Assert.Equal("Race", first.SessionType);
             Assert.Equal("Anna", first.PlayerName);
             Assert.Equal(25.0, first.LapDistancePercent);
