@@ -48,16 +48,17 @@ namespace DalroLia.V2.SimHub
                 () => Value(d => d.LastLapTime.TotalSeconds),
                 () => Value(d => d.BestLapTime.TotalSeconds),
                 () => Number(pluginManager.GetPropertyValue(VirtualEnergyProperty)),
-                null, // brake telemetry
+                ReadBrakeTelemetry, // brake telemetry
                 () => Value(d => d.MaxFuel),
                 () => { var d = Data(); return d == null ? (int?)null : d.TotalLaps; },
-                null, // tyre telemetry
-                null, // race signals
-                readPitMenu: null,
-                applyPitFuelTarget: null,
+                ReadTyreTelemetry, // tyre telemetry
+                ReadRaceSignals, // race signals
+                readPitMenu: ReadPitMenu,
+                applyPitFuelTarget: ApplyPitFuelTarget,
                 readVoiceRaceContext: ReadVoiceRaceContext,
-                readLmuStrategy: null);
+                readLmuStrategy: ReadLmuStrategy); // LMU strategy (DalroLiaV2Plugin.LmuStrategy.cs)
             _host.DebriefContextReader = ReadDebriefContext; // debrief context (DalroLiaV2Plugin.Debrief.cs)
+            _host.ContentTelemetryReader = ReadContentTelemetry; // content telemetry (DalroLiaV2Plugin.ContentTelemetry.cs)
             _host.Discover();
             Current = this;
             PublishProperties();
@@ -69,6 +70,10 @@ namespace DalroLia.V2.SimHub
             _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
+            FeedRejoin();
+            FeedTrackMap();
+            FeedIFlags(data);
+            FeedTeamLeaderboard(); // team leaderboard (DalroLiaV2Plugin.TeamLeaderboard.cs)
             foreach (ModuleRuntime runtime in _host.Modules)
             {
                 if (!Running(runtime)) continue;

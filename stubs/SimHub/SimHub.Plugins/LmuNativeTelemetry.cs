@@ -24,6 +24,16 @@ namespace GameReaderCommon
         public double mFuelCapacity;
         public double mLastImpactET;
         public double mLastImpactMagnitude;
+        public double mUnfilteredSteering;
+        public LmuWheel[] mWheels;
+    }
+
+    public class LmuWheel
+    {
+        /// <summary>0 dry, 1 wet, 2 grass, 3 dirt, 4 gravel, 5 rumble strip, 6 special.</summary>
+        public byte mSurfaceType;
+        public bool mFlat;
+        public bool mDetached;
     }
 
     public class LmuScoring
@@ -38,6 +48,7 @@ namespace GameReaderCommon
         public double mCurrentET;
         public int mNumVehicles;
         public bool mInRealtime;
+        public byte mGamePhase;
     }
 
     public class LmuVehicleScoring
@@ -46,5 +57,6 @@ namespace GameReaderCommon
         public byte[] mDriverName;
         public bool mIsPlayer;
         public int mControl;
+        public int mPitState;
     }
 }
