@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DalroLia.V2.Contracts;
@@ -74,15 +71,8 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(LmuRestBase + LmuWeatherRoute);
-                    request.Timeout = 2000;
-                    request.Proxy = null;
-                    using (WebResponse response = request.GetResponse())
-                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                    {
-                        LmuSessionWeather weather = LmuSessionWeather.Parse(reader.ReadToEnd(), DateTime.UtcNow);
-                        if (weather != null) _weather = weather;
-                    }
+                    LmuSessionWeather weather = LmuSessionWeather.Parse(PitMenuRequest("GET", LmuWeatherRoute, null), DateTime.UtcNow);
+                    if (weather != null) _weather = weather;
                 }
                 catch (Exception) { }
                 finally { Interlocked.Exchange(ref _weatherFetching, 0); }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -42,15 +39,8 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(LmuRestBase + PitMenuRoute);
-                    request.Timeout = 2000;
-                    request.Proxy = null;
-                    using (WebResponse response = request.GetResponse())
-                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                    {
-                        ModuleLmuStrategySnapshot strategy = ParsePitMenu(reader.ReadToEnd(), DateTime.UtcNow);
-                        if (strategy != null) _lmuStrategy = strategy;
-                    }
+                    ModuleLmuStrategySnapshot strategy = ParsePitMenu(PitMenuRequest("GET", PitMenuRoute, null), DateTime.UtcNow);
+                    if (strategy != null) _lmuStrategy = strategy;
                 }
                 catch (Exception) { }
                 finally { Interlocked.Exchange(ref _lmuStrategyFetching, 0); }
