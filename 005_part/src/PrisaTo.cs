@@ -143,10 +143,10 @@ internal static class PrisaTo
         }
         else if(action.EndsWith(".pitready")){
             string[] ready=ReadPitReady();
-            if(ready[0]=="READY"){ title="VE "+ready[2]+"%\nREADY"; image="green"; }
-            else if(ready[0]=="ERROR"){ title="PIT\nERROR"; image="red"; }
-            else if(ready[0]=="WAIT"){ title="PIT\nWAIT"; image="yellow"; }
-            else if(ready[0]=="MANUAL"){ title="PIT\nMANUAL"; image="yellow"; }
+            if(ready[1]=="READY"){ title="VE "+ready[2]+"%\nREADY"; image="green"; }
+            else if(ready[1]=="ERROR"){ title="PIT\nERROR"; image="red"; }
+            else if(ready[1]=="WAIT"){ title="PIT\nWAIT"; image="yellow"; }
+            else if(ready[1]=="MANUAL"){ title="PIT\nMANUAL"; image="yellow"; }
             else { title="PIT\n---"; image="blue"; }
         }
         else if(action.EndsWith(".pitlimiter")){bool limiter=StatusBool(status,"PitLimiter");title="LIMITER\n"+(limiter?"ON":"OFF");image=limiter?"green":"red";}
@@ -226,7 +226,7 @@ internal static class PrisaTo
     private static string[] ReadPitReady() {
         // Six fields, the same count as a valid file, so callers can index any field without a
         // length check.
-        string[] blank=new[]{"NO_DATA","","","","",""};
+        string[] blank=new[]{"","NO_DATA","","","",""};
         try{
             // Anything over 256 bytes is treated as no data without being parsed.
             if(!File.Exists(PitReadyFile)||new FileInfo(PitReadyFile).Length>256)return blank;

@@ -61,6 +61,26 @@ namespace DalroLia.V2.Tests.StreamDeck
         }
 
         [Fact]
+        public void FreshPitReadyLineShowsItsStatusAndTargetOnTheKey()
+        {
+            string root = TestFolders.New(), file = Path.Combine(root, "PitReady.status");
+            File.WriteAllText(file, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture) + "|READY|64|65|0.92|0.92");
+            using (var deck = Start(root))
+            {
+                deck.Appear("k1", "pitready");
+                Assert.True(Image(deck, "k1", "VE 64%\nREADY", "green"));
+                File.WriteAllText(file, DateTime.UtcNow.AddSeconds(-6).Ticks.ToString(CultureInfo.InvariantCulture) + "|WAIT|64|65|0.92|0.92");
+                Assert.True(Image(deck, "k1", "PIT\n---", "blue"));
+            }
+        }
+
+        private static bool Image(StreamDeckApp deck, string context, string title, string colour)
+        {
+            string expected = "data:image/png;base64," + Convert.ToBase64String(PitMenuIcons.RenderPng("com.dalrolia.prisato.pitready", title, colour));
+            return deck.WaitFor(m => (string)m["event"] == "setImage" && (string)m["context"] == context && (string)((Dictionary<string, object>)m["payload"])["image"] == expected, Wait) != null;
+        }
+
+        [Fact]
         public void CameraKeyDoesNotEndTheProgram()
         {
             string root = TestFolders.New();
