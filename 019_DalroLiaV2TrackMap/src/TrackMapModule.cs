@@ -185,11 +185,13 @@ namespace DalroLia.V2.TrackMap
                 if (_learned.Count > 900) _learned.RemoveAt(0);
             }
             if (_learned.Count < 80) return;
-            var min = _learned.Min(point => point.TrackPositionPercent);
-            var max = _learned.Max(point => point.TrackPositionPercent);
-            // Requires the learned points to span at least 90% of the lap, so a partial lap is
+            var progress = _learned.Select(point => point.TrackPositionPercent).OrderBy(value => value).ToList();
+            var gap = progress[0] + 1 - progress[progress.Count - 1];
+            for (var i = 1; i < progress.Count; i++) gap = Math.Max(gap, progress[i] - progress[i - 1]);
+            // Requires the learned points to cover at least 90% of the lap around the circle (the
+            // largest gap, the one across the line included, at most 10%), so a partial lap is
             // never rendered as the map.
-            if (max - min < 0.9) return;
+            if (1 - gap < 0.9) return;
             // Passes a copy because SetCompleteMapUnsafe clears _learned before refilling it from
             // the list it is given.
             SetCompleteMapUnsafe(_learned.ToList());

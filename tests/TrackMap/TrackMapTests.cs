@@ -42,14 +42,21 @@ namespace DalroLia.V2.Tests.TrackMap
             sink.UpdateTrackMap(Lap(85, 95));
             Assert.Equal(true, source.GetPropertyValue("DalroLia.TrackMap.Ready"));
             Assert.Null(source.GetPropertyValue(null));
+
+            // A lap begun just before the line: its first points lie at 0.96-0.99.
+            sink.UpdateTrackMap(Lap(96, 100, "Grid"));
+            sink.UpdateTrackMap(Lap(0, 76, "Grid"));
+            Assert.Equal(false, source.GetPropertyValue("DalroLia.TrackMap.Ready"));
+            sink.UpdateTrackMap(Lap(76, 88, "Grid"));
+            Assert.Equal(true, source.GetPropertyValue("DalroLia.TrackMap.Ready"));
         }
 
         /// <summary>Points on a circle at each hundredth of the lap from first to last (exclusive).</summary>
-        private static ModuleTrackMapSnapshot Lap(int first, int last)
+        private static ModuleTrackMapSnapshot Lap(int first, int last, string key = "Testbaan")
         {
             return new ModuleTrackMapSnapshot
             {
-                TrackKey = "Testbaan",
+                TrackKey = key,
                 TrackPoints = Enumerable.Range(first, last - first).Select(i => new ModuleTrackMapPoint
                 {
                     X = 300 * System.Math.Cos(i * System.Math.PI / 50), Z = 200 * System.Math.Sin(i * System.Math.PI / 50),
