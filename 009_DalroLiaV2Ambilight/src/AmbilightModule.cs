@@ -162,6 +162,7 @@ namespace DalroLia.V2.Ambilight {
 
         private void Apply() {
             _engine.Configure(_settings.Brightness, _settings.Responsiveness);
+            if (Device() == null) _engine.Stop(false);
             _engine.Start(Device(), _settings.DirectOutput);
         }
 

@@ -71,7 +71,7 @@ namespace DalroLia.V2.SimHub
             var properties = module as IDalroLiaPropertySource;
             if (properties != null && string.Equals(id, AmbilightModuleId, StringComparison.OrdinalIgnoreCase))
                 page.EnableSixZonePreview(
-                    () => Enumerable.Range(1, 6).Select(i => properties.GetPropertyValue("DalroLia.Ambilight.SegmentColorHex" + i) as string).ToList(),
+                    () => new[] { 4, 1, 5, 2, 6, 3 }.Select(i => properties.GetPropertyValue("DalroLia.Ambilight.SegmentColorHex" + i) as string).ToList(),
                     () => properties.GetPropertyValue("DalroLia.Ambilight.Status") as string);
             return page;
         }

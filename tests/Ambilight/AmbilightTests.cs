@@ -44,6 +44,24 @@ namespace DalroLia.V2.Tests.Ambilight
         }
 
         [Fact]
+        public void ClearingTheLampAddressWhileRunningStopsTheMessagesToTheLamp()
+        {
+            using (var screen = new ColouredScreen(Color.FromArgb(0, 200, 0)))
+            using (var lamp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var host = StartModule(lamp, "govee");
+                Receive(lamp, "colorwc", TimeSpan.FromSeconds(10));
+                Assert.True(((IDalroLiaTextSettingsModule)Properties(host)).SetTextSetting("lamp", "").Success);
+                Thread.Sleep(300);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                while (lamp.Available > 0) lamp.Receive(ref from);
+                lamp.Client.ReceiveTimeout = 3000;
+                Assert.Throws<SocketException>(() => lamp.Receive(ref from));
+                host.Stop(Id, false);
+            }
+        }
+
+        [Fact]
         public void SimHubOutputKeepsTheLampSilentAndOnlyChangesTheProperties()
         {
             using (var screen = new ColouredScreen(Color.FromArgb(0, 0, 200)))
