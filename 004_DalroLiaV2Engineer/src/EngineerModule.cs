@@ -13,7 +13,7 @@ namespace DalroLia.V2.Engineer
     /// DalroLia.Engineer.*-eigenschappen die de voice-module en de planner lezen.
     /// </summary>
     public sealed class EngineerModule : IDalroLiaModule, IDalroLiaPropertySource, IDalroLiaDataUpdateModule,
-        IModuleEngineerStrategyReader, IModuleEngineerVoiceReader, IDalroLiaSettingsModule, IDalroLiaChoiceSettingsModule
+        IModuleEngineerStrategyReader, IModuleEngineerVoiceReader, IDalroLiaActionModule, IDalroLiaSettingsModule, IDalroLiaChoiceSettingsModule
     {
         private const string Prefix = "DalroLia.Engineer.";
         private const string ReserveSetting = "fuel-reserve";
@@ -46,7 +46,8 @@ namespace DalroLia.V2.Engineer
         private ModuleEngineerVoiceSnapshot _voiceSnapshot;
 
         // Lap bookkeeping: a lap counts for the energy use and the reference lap time only when the
-        // next lap follows it directly and it was neither driven through the pit lane nor invalid.
+        // next lap follows it directly, it was seen whole (not the first lap seen) and it was neither
+        // driven through the pit lane nor invalid.
         private int _lapNumber = -1;
         private double _lapStartEnergy = double.NaN;
         private bool _lapDoesNotCount;
@@ -137,6 +138,9 @@ namespace DalroLia.V2.Engineer
             lock (_sync) snapshot = _voiceSnapshot;
             return snapshot != null;
         }
+
+        public IList<ModuleAction> GetActions() { return new List<ModuleAction>(); }
+        public ModuleActionResult ExecuteAction(string actionId) { return ModuleActionResult.Failed("Onbekende Engineer-actie."); }
 
         public IList<ModuleSetting> GetSettings()
         {
@@ -489,9 +493,9 @@ namespace DalroLia.V2.Engineer
                     if (!double.IsNaN(used) && used > 0 && used <= 50) _energyPerLap = used;
                     if (!double.IsNaN(lastLap)) _referenceLapSeconds = lastLap;
                 }
+                _lapDoesNotCount = _lapNumber < 0;
                 _lapNumber = currentLap;
                 _lapStartEnergy = energy;
-                _lapDoesNotCount = false;
             }
             if (quality != null && quality.CurrentLap == currentLap && (quality.InPitLane || !quality.CurrentLapIsValid))
                 _lapDoesNotCount = true;

@@ -65,6 +65,7 @@ namespace DalroLia.V2.Tests.Engineer
                     SelectedVirtualEnergyPercent = target.TargetVirtualEnergyPercent, SelectedFuelSetting = target.ExactFuelSettingTarget };
                 return ModuleActionResult.Succeeded("ok");
             });
+            car.Lap(engineer, 0, 80.6);
             car.Lap(engineer, 1, 80.0);
             car.Lap(engineer, 2, 76.8);
             Assert.Equal("CALCULATED", Text(engineer, "FuelLockState"));
@@ -131,6 +132,7 @@ namespace DalroLia.V2.Tests.Engineer
             var car = new Car();
             var engineer = Engineer(car);
             var settings = (IDalroLiaSettingsModule)engineer.Properties;
+            car.Lap(engineer, 0, 80.6);
             car.Lap(engineer, 1, 80.0);
             car.Lap(engineer, 2, 76.8);
             // 28 laps at 3.2 L: 89.6 L plus max(one lap, the share of the 100 L tank).
@@ -146,14 +148,31 @@ namespace DalroLia.V2.Tests.Engineer
         [Fact]
         public void LapThroughThePitLaneDoesNotCountForTheEnergyUse()
         {
-            var car = new Car { InPitLane = true };
+            var car = new Car();
             var engineer = Engineer(car);
+            car.Lap(engineer, 0, 80.6);
+            car.InPitLane = true;
             car.Lap(engineer, 1, 80.0);
             car.InPitLane = false;
             car.Lap(engineer, 2, 76.8);
             Assert.Equal("LEARNING", Text(engineer, "FuelLockState"));
             car.Lap(engineer, 3, 73.6);
             Assert.Equal("CALCULATED", Text(engineer, "FuelLockState"));
+        }
+
+        /// <summary>Joining with a part of lap 8 left: not that part, the first whole lap gives the energy use.</summary>
+        [Fact]
+        public void PartLapSeenFirstDoesNotCountForTheEnergyUse()
+        {
+            var car = new Car { TimeLeft = 1500 };
+            var engineer = Engineer(car);
+            car.Lap(engineer, 8, 56.0);
+            car.Lap(engineer, 9, 55.5);
+            Assert.Equal("LEARNING", Text(engineer, "FuelLockState"));
+            car.Lap(engineer, 10, 50.0);
+            Assert.Equal("CALCULATED", Text(engineer, "FuelLockState"));
+            // 15 laps at 5.5 % plus a lap's reserve.
+            Assert.Equal(88.0, Number(engineer, "FuelLockVirtualEnergyPercent"));
         }
 
         private sealed class Car
