@@ -19,7 +19,7 @@ namespace DalroLia.V2.SimHub
             double steering = LmuOpponentFuelReader.Number(LmuOpponentFuelReader.Member(player, "mUnfilteredSteering"));
             return new ModuleBrakeTelemetrySnapshot
             {
-                TimestampUtc = DateTime.UtcNow,
+                TimestampUtc = _frameUtc,
                 BrakeInput = Math.Max(0, data.Brake / 100.0),
                 DecelerationG = Math.Max(0, -data.AccelerationSurge),
                 SteeringMagnitude = double.IsNaN(steering) ? 0 : Math.Min(1, Math.Abs(steering)),
@@ -44,7 +44,7 @@ namespace DalroLia.V2.SimHub
             bool native = wheels != null && wheels.Count == 4;
             return new ModuleTyreTelemetrySnapshot
             {
-                TimestampUtc = DateTime.UtcNow,
+                TimestampUtc = _frameUtc,
                 VehicleKey = data.CarModel,
                 HasTemperatures = Any(data.TyreTemperatureFrontLeft, data.TyreTemperatureFrontRight, data.TyreTemperatureRearLeft, data.TyreTemperatureRearRight),
                 TemperatureUnit = "C",
@@ -82,7 +82,7 @@ namespace DalroLia.V2.SimHub
         /// <summary>The player's row of the native scoring block (mIsPlayer), or null.</summary>
         private object PlayerScoring()
         {
-            object native = _nativeSamples.Read(DateTime.UtcNow);
+            object native = _nativeSamples.Read(_frameUtc);
             IList rows = LmuOpponentFuelReader.Member(LmuOpponentFuelReader.Member(native, "scoring"), "vehScoringInfo") as IList;
             if (rows == null) return null;
             foreach (object row in rows)
@@ -96,7 +96,7 @@ namespace DalroLia.V2.SimHub
             object player = PlayerScoring();
             if (player == null) return null;
             int id = LmuOpponentFuelReader.Integer(LmuOpponentFuelReader.Member(player, "mID"));
-            object native = _nativeSamples.Read(DateTime.UtcNow);
+            object native = _nativeSamples.Read(_frameUtc);
             IList rows = LmuOpponentFuelReader.Member(LmuOpponentFuelReader.Member(native, "telemetry"), "telemInfo") as IList;
             if (rows == null) return null;
             foreach (object row in rows)

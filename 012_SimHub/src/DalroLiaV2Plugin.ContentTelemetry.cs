@@ -26,7 +26,7 @@ namespace DalroLia.V2.SimHub
 
         private ModuleContentTelemetrySnapshot ReadContentTelemetry()
         {
-            DateTime now = DateTime.UtcNow;
+            DateTime now = _frameUtc;
             StatusDataBase data = Data();
             bool connected = data != null;
             string rawTrack = data == null ? null : (string.IsNullOrWhiteSpace(data.TrackId) ? data.TrackName : data.TrackId);

@@ -25,8 +25,8 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase d = Data();
             if (d == null) return null;
-            DateTime now = DateTime.UtcNow;
-            RefreshWeather(now);
+            DateTime now = _frameUtc;
+            RefreshWeather(DateTime.UtcNow);
             var context = new ModuleDebriefContext
             {
                 TimestampUtc = now,
@@ -71,7 +71,7 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    LmuSessionWeather weather = LmuSessionWeather.Parse(PitMenuRequest("GET", LmuWeatherRoute, null), DateTime.UtcNow);
+                    LmuSessionWeather weather = LmuSessionWeather.Parse(PitMenuRequest("GET", LmuWeatherRoute, null), _frameUtc);
                     if (weather != null) _weather = weather;
                 }
                 catch (Exception) { }

@@ -18,10 +18,10 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase data = frame == null ? null : frame.NewData;
             bool running = frame != null && frame.GameRunning && data != null;
-            object info = NativeMember(NativeMember(_nativeSamples.Read(DateTime.UtcNow), "scoring"), "scoringInfo");
+            object info = NativeMember(NativeMember(_nativeSamples.Read(_frameUtc), "scoring"), "scoringInfo");
             var snapshot = new ModuleIFlagsTelemetrySnapshot
             {
-                TimestampUtc = DateTime.UtcNow,
+                TimestampUtc = _frameUtc,
                 GameRunning = running,
                 EngineStarted = running && data.EngineStarted != 0,
                 PitLimiterOn = running && data.PitLimiterOn != 0,

@@ -24,8 +24,8 @@ namespace DalroLia.V2.SimHub
         internal ModuleLmuStrategySnapshot ReadLmuStrategy()
         {
             if (Data() == null) return null;
-            DateTime now = DateTime.UtcNow;
-            RefreshLmuStrategy(now);
+            DateTime now = _frameUtc;
+            RefreshLmuStrategy(DateTime.UtcNow);
             ModuleLmuStrategySnapshot strategy = _lmuStrategy;
             return strategy != null && (now - strategy.TimestampUtc).TotalSeconds <= 3 ? strategy : null;
         }
@@ -39,7 +39,7 @@ namespace DalroLia.V2.SimHub
             {
                 try
                 {
-                    ModuleLmuStrategySnapshot strategy = ParsePitMenu(PitMenuRequest("GET", PitMenuRoute, null), DateTime.UtcNow);
+                    ModuleLmuStrategySnapshot strategy = ParsePitMenu(PitMenuRequest("GET", PitMenuRoute, null), _frameUtc);
                     if (strategy != null) _lmuStrategy = strategy;
                 }
                 catch (Exception) { }

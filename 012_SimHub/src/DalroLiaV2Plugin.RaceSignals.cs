@@ -8,21 +8,24 @@ namespace DalroLia.V2.SimHub
     {
         /// <summary>
         /// The race-signal reader handed to ModuleHost: pit limiter, spotter and flags from
-        /// SimHub's game data of the current frame. SimHub's normalised data carries no red flag,
-        /// sector yellows, game phase or safety car, so those stay unavailable. Null without a
-        /// running game.
+        /// SimHub's game data of the current frame, the game phase and its red flag (phase 7) from
+        /// LMU's native scoring when the frame has it. Sector yellows and safety car stay
+        /// unavailable. Null without a running game.
         /// </summary>
         private ModuleRaceSignalTelemetrySnapshot ReadRaceSignals()
         {
             StatusDataBase d = Data();
             if (d == null) return null;
+            object phase = NativeMember(NativeMember(NativeMember(_nativeSamples.Read(_frameUtc), "scoring"), "scoringInfo"), "mGamePhase");
             return new ModuleRaceSignalTelemetrySnapshot
             {
-                TimestampUtc = DateTime.UtcNow,
+                TimestampUtc = _frameUtc,
                 PitLimiterAvailable = true, PitLimiterOn = d.PitLimiterOn != 0,
                 SpotterLeftAvailable = true, SpotterLeft = d.SpotterCarLeft != 0,
                 SpotterRightAvailable = true, SpotterRight = d.SpotterCarRight != 0,
                 FlagsAvailable = true,
+                GamePhaseAvailable = phase != null, GamePhase = phase == null ? 0 : Convert.ToInt32(phase),
+                RedFlagAvailable = phase != null, RedFlag = phase != null && Convert.ToInt32(phase) == SessionStoppedPhase,
                 YellowFlagAvailable = true, YellowFlag = d.Flag_Yellow != 0,
                 BlueFlagAvailable = true, BlueFlag = d.Flag_Blue != 0,
                 GreenFlagAvailable = true, GreenFlag = d.Flag_Green != 0,

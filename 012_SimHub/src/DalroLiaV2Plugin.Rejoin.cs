@@ -32,7 +32,7 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase d = Data();
             if (d == null) return null;
-            DateTime now = DateTime.UtcNow;
+            DateTime now = _frameUtc;
             int offTrack = OffTrackWheels(_nativeSamples.Read(now));
             var snapshot = new ModuleRejoinTelemetrySnapshot
             {

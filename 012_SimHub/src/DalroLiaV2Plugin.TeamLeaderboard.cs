@@ -16,7 +16,7 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase d = Data();
             if (d == null || d.Opponents == null || d.Opponents.Count == 0) return;
-            DateTime now = DateTime.UtcNow;
+            DateTime now = _frameUtc;
             string fuelStatus;
             IDictionary<string, LmuOpponentFuelReader.Fuel> fuel = LmuOpponentFuelReader.Read(_nativeSamples.Read(now), out fuelStatus);
             var cars = new List<ModuleTeamLeaderboardCar>();

@@ -28,7 +28,7 @@ namespace DalroLia.V2.SimHub
                 });
             var snapshot = new ModuleTrackMapSnapshot
             {
-                TimestampUtc = DateTime.UtcNow,
+                TimestampUtc = _frameUtc,
                 TrackKey = string.IsNullOrWhiteSpace(data.TrackId) ? data.TrackName : data.TrackId,
                 TrackPoints = points,
                 Cars = (data.Opponents ?? new List<Opponent>()).Where(car => car != null).Select(car => new ModuleTrackMapCar

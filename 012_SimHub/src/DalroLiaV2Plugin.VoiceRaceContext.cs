@@ -21,7 +21,7 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase data = Data();
             if (data == null) return null;
-            DateTime now = DateTime.UtcNow;
+            DateTime now = _frameUtc;
             var context = new ModuleVoiceRaceContextSnapshot
             {
                 TimestampUtc = now,

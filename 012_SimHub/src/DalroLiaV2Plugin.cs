@@ -23,6 +23,8 @@ namespace DalroLia.V2.SimHub
         private readonly LmuNativeSampleCache _nativeSamples = new LmuNativeSampleCache();
         private readonly HashSet<string> _publishedProperties = new HashSet<string>(StringComparer.Ordinal);
         private volatile GameData _frame;
+        /// <summary>When the current frame arrived in DataUpdate: the stamp of every snapshot read from it.</summary>
+        private DateTime _frameUtc;
         private ModuleHost _host;
 
         public PluginManager PluginManager { get; set; }
@@ -40,14 +42,14 @@ namespace DalroLia.V2.SimHub
             _host = new ModuleHost(Path.Combine(simHubRoot, "DalroLia2", "Modules"), userRoot,
                 () => Value(d => d.SpeedKmh),
                 () => Value(d => d.Fuel),
-                () => Number(pluginManager.GetPropertyValue(FuelPerLapProperty)),
+                () => Data() == null ? null : Number(pluginManager.GetPropertyValue(FuelPerLapProperty)),
                 () => { var d = Data(); return d == null ? (int?)null : d.CurrentLap; },
                 () => { var d = Data(); return d == null ? null : d.CarModel; },
                 () => { var d = Data(); return d == null ? null : d.SessionTypeName; },
                 () => Value(d => d.SessionTimeLeft.TotalSeconds),
                 () => Value(d => d.LastLapTime.TotalSeconds),
                 () => Value(d => d.BestLapTime.TotalSeconds),
-                () => Number(pluginManager.GetPropertyValue(VirtualEnergyProperty)),
+                () => Data() == null ? null : Number(pluginManager.GetPropertyValue(VirtualEnergyProperty)),
                 ReadBrakeTelemetry, // brake telemetry
                 () => Value(d => d.MaxFuel),
                 () => { var d = Data(); return d == null ? (int?)null : d.TotalLaps; },
@@ -66,8 +68,9 @@ namespace DalroLia.V2.SimHub
 
         public void DataUpdate(PluginManager pluginManager, ref GameData data)
         {
+            _frameUtc = DateTime.UtcNow;
             _frame = data != null && data.GameRunning && data.NewData != null ? data : null;
-            _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), DateTime.UtcNow);
+            _nativeSamples.Capture(data == null || data.NewData == null ? null : data.NewData.GetRawDataObject(), _frameUtc);
             if (_host == null) return;
             // Feeds of single modules (DalroLiaV2Plugin.*.cs), one line each:
             FeedRejoin();

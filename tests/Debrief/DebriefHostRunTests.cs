@@ -28,5 +28,22 @@ namespace DalroLia.V2.Tests.Debrief
             Assert.Contains("\"AutoCircuit\":\"Circuit de la Sarthe\"", last);
             Assert.Contains("Lucht 21.0 C / Baan 30.0 C", last);
         }
+
+        [Fact]
+        public void AFormationLapInLmusGamePhase3IsNoRaceLap()
+        {
+            string home = TestFolders.New(), frames = Path.Combine(home, "frames.jsonl");
+            var lines = new List<string>();
+            // Lap 1 is the formation lap (phase 3, moving, 1.5 L); laps 2 and 3 are green (phase 5, 3 L each).
+            foreach (int lap in new[] { 1, 2, 3, 4 })
+                for (int i = 0; i < 4; i++)
+                    lines.Add("{\"GameRunning\":true,\"GameName\":\"LMU\",\"NewData\":{\"SpeedKmh\":120,\"Fuel\":" + (lap == 1 ? "60" : (64.5 - 3 * lap).ToString(System.Globalization.CultureInfo.InvariantCulture)) + ",\"CurrentLap\":" + lap + ",\"SessionTypeName\":\"Race\",\"LastLapTime\":\"00:01:30.000\"},\"Native\":{\"scoring\":{\"scoringInfo\":{\"mGamePhase\":" + (lap == 1 ? 3 : 5) + "}}}}");
+            File.WriteAllLines(frames, lines);
+
+            string output = HostRun.Run(home, frames);
+
+            Assert.Contains("DalroLia.Debrief.CompletedLaps = 2", output);
+            Assert.Contains("DalroLia.Debrief.AverageFuelPerLap = 3" + Environment.NewLine, output);
+        }
     }
 }
