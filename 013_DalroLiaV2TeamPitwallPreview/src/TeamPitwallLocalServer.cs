@@ -220,6 +220,8 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     TeamPitwallServerMessage message; string receiveError;
                     while (pitwall.TryProcessNext(DateTime.UtcNow, out message, out receiveError))
                         if (message != null && message.Type == TeamPitwallServerMessageType.Feed) receiveFeed(message);
+                    // The server echoes each PUBLISH to the driver too; draining keeps its queue from filling.
+                    while (driver.TryProcessNext(DateTime.UtcNow, out message, out receiveError)) { }
                     if (failures >= 5)
                     {
                         running = false;

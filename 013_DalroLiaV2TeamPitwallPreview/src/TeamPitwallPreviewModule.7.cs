@@ -584,6 +584,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         public ModuleActionResult ExecuteAction(string actionId)
         {
             ModuleActionResult result = ExecuteActionCore(actionId);
+            lock (_sync) _frameProperties = null;
             // Only ids with a trailing dash match: "native-plan-previous" and "native-plan-next"
             // update the interaction status, but "native-plan" itself does not.
             if (actionId != null && (actionId.StartsWith("native-plan-", StringComparison.Ordinal) || actionId.StartsWith("native-command-", StringComparison.Ordinal)))

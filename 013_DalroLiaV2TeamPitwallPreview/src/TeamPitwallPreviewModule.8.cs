@@ -221,7 +221,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     }
                     else if (_nativePlanMenuType == "minutes")
                     {
-                        int[] minutes = { 30, 45, 60, 75, 90, 105, 120, 150 };
+                        int[] minutes = NativePlanMinuteChoices;
                         // Choice 1 always means automatic. Choices 2 to 9 map onto the list, so
                         // choice 4 gives "minutes-set-60".
                         if (choice == 1) choiceEdit = "minutes-auto";
@@ -234,7 +234,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     }
                     else if (_nativePlanMenuType == "pit")
                     {
-                        int[] minutes = { 0, 30, 45, 60, 75, 90, 120, 180 };
+                        int[] minutes = NativePlanPitChoices;
                         // Same layout as the duration menu: choice 1 is automatic and choice 2
                         // maps to the first entry, giving "pit-set-0".
                         if (choice == 1) choiceEdit = "pit-auto";
@@ -247,7 +247,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     }
                     else if (_nativePlanMenuType == "tyres")
                     {
-                        string[] choices = { "none", "left-auto", "right-auto", "all-auto", "all-medium", "all-wet", "all-soft", "all-hard", "all-intermediate" };
+                        string[] choices = NativePlanTyreChoices;
                         if (choice > choices.Length) return ModuleActionResult.Failed("Deze bandenkeuze bestaat niet.");
                         // Tyre choices are 1-based with no automatic slot. Choice 1 gives "none"
                         // and choice 9 gives "all-intermediate".

@@ -241,6 +241,7 @@ private ModuleActionResult RunLocalServerFeedTestLocked()
         {
             lock (_sync)
             {
+                _frameProperties = null;
                 if (!_running || _state == null)
                     return;
 

@@ -97,12 +97,25 @@ namespace DalroLia.V2.TeamPitwall.Preview
         private DateTime _nativePlanProposalObservedUtc = DateTime.MinValue;
         private DateTime _nativePlanProposalTelemetryUtc = DateTime.MinValue;
 
+        /// <summary>The choices the plan menus offer after Auto (minutes, pit seconds) and the nine tyre choices.</summary>
+        private static readonly int[] NativePlanMinuteChoices = { 30, 45, 60, 75, 90, 105, 120, 150 };
+        private static readonly int[] NativePlanPitChoices = { 0, 30, 45, 60, 75, 90, 120, 180 };
+        private static readonly string[] NativePlanTyreChoices = { "none", "left-auto", "right-auto", "all-auto", "all-medium", "all-wet", "all-soft", "all-hard", "all-intermediate" };
+
+        // The team values of one frame: built at the first read after DataUpdate, an action, a new
+        // state or a start/stop, so the frame's reads cross into the feed worker's AppDomain once.
+        private TeamPitwallPropertyView _frameProperties;
+        private TeamPitwallOfflineState _framePropertiesState;
+        private bool _framePropertiesRunning;
+
         public object GetPropertyValue(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             lock (_sync)
             {
-                if (name.StartsWith(NativePlanView.Prefix, StringComparison.Ordinal)) return _nativePlanView.Value(name);
+                object menuValue;
+                if (name.StartsWith(NativePlanView.Prefix, StringComparison.Ordinal))
+                    return NativePlanMenuValueLocked(name.Substring(NativePlanView.Prefix.Length), out menuValue) ? menuValue : _nativePlanView.Value(name);
                 const string imagePrefix = TeamPitwallPropertyContract.LogicalPrefix + "TrackMapImagePath";
                 if (name.StartsWith(imagePrefix, StringComparison.Ordinal))
                 {
@@ -113,9 +126,54 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     return !string.IsNullOrEmpty(path) && File.Exists(path) ? path : string.Empty;
                 }
                 if (_state == null) return null;
-                TeamPitwallStateSnapshot snapshot = _state.GetSnapshot(DateTime.UtcNow);
-                return new TeamPitwallPropertyView(snapshot, _running, ConnectionStatusLocked(snapshot)).GetValue(name);
+                if (_frameProperties == null || _framePropertiesState != _state || _framePropertiesRunning != _running)
+                {
+                    TeamPitwallStateSnapshot snapshot = _state.GetSnapshot(DateTime.UtcNow);
+                    _frameProperties = new TeamPitwallPropertyView(snapshot, _running, ConnectionStatusLocked(snapshot));
+                    _framePropertiesState = _state;
+                    _framePropertiesRunning = _running;
+                }
+                return _frameProperties.GetValue(name);
             }
+        }
+
+        /// <summary>
+        /// The plan menu and selection from the module's state: the open menu's row (1-6 on its
+        /// page), type and options, the selected stint and a refused action's message for 12 s.
+        /// </summary>
+        private bool NativePlanMenuValueLocked(string suffix, out object value)
+        {
+            bool open = !string.IsNullOrEmpty(_nativePlanMenuType) && _nativePlanMenuRow >= 0;
+            value = null;
+            switch (suffix)
+            {
+                case "SelectedNumber": value = Math.Max(0, _nativePlanSelected + 1); return true;
+                case "EditStatus": value = DateTime.UtcNow < _nativePlanInteractionUntilUtc ? _nativePlanInteractionStatus : string.Empty; return true;
+                case "MenuOpen": value = open; return true;
+                case "MenuRow": value = open ? _nativePlanMenuRow % 6 + 1 : 0; return true;
+                case "MenuType": value = open ? _nativePlanMenuType : string.Empty; return true;
+                case "MenuTitle":
+                    string title = _nativePlanMenuType == "driver" ? "COUREUR" : _nativePlanMenuType == "minutes" ? "STINTDUUR" : _nativePlanMenuType == "pit" ? "PITSTOP" : "BANDEN";
+                    value = open ? title + " STINT " + (_nativePlanMenuRow + 1).ToString(CultureInfo.InvariantCulture) : string.Empty;
+                    return true;
+            }
+            int option;
+            if (!suffix.StartsWith("MenuOption", StringComparison.Ordinal) || suffix.Length < 12 ||
+                !int.TryParse(suffix.Substring(10, 2), NumberStyles.None, CultureInfo.InvariantCulture, out option)) return false;
+            var options = new List<string>();
+            if (open && _nativePlanMenuType == "driver")
+                for (int d = 1; d <= Convert.ToInt32(_nativePlanView.Value(NativePlanView.Prefix + "DriverCount") ?? 0); d++)
+                    options.Add(Convert.ToString(_nativePlanView.Value(NativePlanView.Prefix + "Driver" + d.ToString("00") + "Name")));
+            else if (open && (_nativePlanMenuType == "minutes" || _nativePlanMenuType == "pit"))
+            {
+                options.Add("AUTO");
+                foreach (int choice in _nativePlanMenuType == "pit" ? NativePlanPitChoices : NativePlanMinuteChoices)
+                    options.Add(choice.ToString(CultureInfo.InvariantCulture) + (_nativePlanMenuType == "pit" ? " s" : " min"));
+            }
+            else if (open && _nativePlanMenuType == "tyres") options.AddRange(NativePlanTyreChoices);
+            bool visible = option >= 1 && option <= options.Count;
+            value = suffix.EndsWith("Visible", StringComparison.Ordinal) ? (object)visible : visible ? options[option - 1] : string.Empty;
+            return true;
         }
 
         /// <summary>"LIVE" while a team feed runs or the state holds fresh team data.</summary>
@@ -251,6 +309,9 @@ namespace DalroLia.V2.TeamPitwall.Preview
             if (strategy != null && strategy.TryReadMaxFuelLitres(out number)) snapshot.MaxFuelLitres = number;
             if (strategy != null && strategy.TryReadTotalLaps(out lap)) snapshot.TotalLaps = lap;
             if (energy != null && energy.TryReadVirtualEnergyPercent(out number)) snapshot.VirtualEnergyPercent = number;
+            var brake = _context as IModuleBrakeTelemetryReader;
+            ModuleBrakeTelemetrySnapshot brakeSnapshot;
+            if (brake != null && brake.TryReadBrakeTelemetry(out brakeSnapshot)) snapshot.InPitLane = brakeSnapshot.InPitLane;
             _lastLiveOnlineTelemetry = snapshot;
             _lastLiveOnlineTelemetryUtc = snapshot.TimestampUtc;
             return snapshot;

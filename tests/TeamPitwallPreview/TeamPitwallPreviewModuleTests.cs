@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using DalroLia.V2.Contracts;
 using DalroLia.V2.Core;
@@ -42,6 +43,10 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
                 Assert.Equal(2, module.GetPropertyValue("DalroLia.Team.CarsCount"));
                 Assert.True(module.ExecuteAction("clear-local-feed").Success);
                 Assert.NotEqual("TEAM LIVE", module.GetPropertyValue("DalroLia.Team.FeedStatus"));
+                // Live telemetry runs past the 16 echoes the driver connection can queue (5 Hz).
+                Assert.True(module.ExecuteAction("toggle-live-speed").Success);
+                Thread.Sleep(5000);
+                Assert.Equal("Live telemetrie is volledig gestopt.", module.ExecuteAction("toggle-live-speed").Message);
             }
             finally { module.ExecuteAction("toggle-local-server"); module.Stop(); }
         }
@@ -65,6 +70,13 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
                     Assert.True(WaitFor(module, () => Equals(module.GetPropertyValue("DalroLia.Team.Plan.Count"), 1)), "geen nieuwe PLAN_STATE");
                     Assert.Equal(1L, module.GetPropertyValue("DalroLia.Team.Plan.Revision"));
                     Assert.Equal("Anna", module.GetPropertyValue("DalroLia.Team.Plan.Row01.Driver"));
+                    Assert.True(module.ExecuteAction("native-plan-menu-open-driver-1").Success);
+                    Assert.Equal("driver", module.GetPropertyValue("DalroLia.Team.Plan.MenuType"));
+                    Assert.Equal(1, module.GetPropertyValue("DalroLia.Team.Plan.MenuRow"));
+                    Assert.Equal("Anna", module.GetPropertyValue("DalroLia.Team.Plan.MenuOption01Label"));
+                    Assert.Equal(false, module.GetPropertyValue("DalroLia.Team.Plan.MenuOption02Visible"));
+                    Assert.False(module.ExecuteAction("native-plan-menu-choice-2").Success);
+                    Assert.Equal("Deze coureur is niet beschikbaar.", module.GetPropertyValue("DalroLia.Team.Plan.EditStatus"));
                     Assert.True(module.ExecuteAction("native-plan-next").Success);
                     Assert.True(module.ExecuteAction("toggle-live-pitwall").Success);
                 }
@@ -115,6 +127,46 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
                 Assert.Equal(48d, module.GetPropertyValue("DalroLia.Team.Plan.LmuServiceLatestSeconds"));
             }
             finally { module.Stop(); }
+        }
+
+        [Fact]
+        public void AFrameOffersThePitLaneToTheTeamFeedAndItsReadsCrossToTheWorkerOnce()
+        {
+            var context = new ModuleContext("dalrolia.v2.teampitwall-preview", TestFolders.New(), () => 60d, () => 40d, () => 3.4, () => 6,
+                () => "lmh", () => "Race", () => 3000d, () => 123d, () => 122d, () => 70d,
+                () => new ModuleBrakeTelemetrySnapshot { TimestampUtc = DateTime.UtcNow, InPitLane = true }, () => 100d, () => 0, null, null);
+            context.DebriefContextReader = () => new ModuleDebriefContext { Driver = "Anna", TimestampUtc = DateTime.UtcNow };
+            var module = new TeamPitwallPreviewModule();
+            module.Initialize(context);
+            module.Start();
+            Assert.True(module.SetTextSetting("member-name", "Anna").Success);
+            // The worker that runs in its own AppDomain, replaced by one that counts the calls.
+            var worker = new CountingFeedWorker();
+            object feed = typeof(TeamPitwallPreviewModule).GetField("_onlineTeamFeed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+            feed.GetType().GetField("worker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(feed, worker);
+            try
+            {
+                module.DataUpdate();
+                Assert.True(worker.Offered.InPitLane);
+                worker.Calls = 0;
+                foreach (string name in module.PropertyNames) module.GetPropertyValue(name);
+                Assert.Equal(1, worker.Calls);
+            }
+            finally { module.Stop(); }
+        }
+
+        private sealed class CountingFeedWorker : IOnlineTeamFeedWorker
+        {
+            public int Calls;
+            public ModuleTeamLiveSnapshot Offered;
+            public bool Running { get { Calls++; return true; } }
+            public string Status { get { Calls++; return "LIVE"; } }
+            public void Initialize(string nonce) { }
+            public void Start(string eventId, string teamId, string token, DateTime expiresUtc, string nodeId) { }
+            public void Stop() { }
+            public void Offer(ModuleTeamLiveSnapshot telemetry, ModuleTeamLeaderboardSnapshot cars) { Calls++; Offered = telemetry; }
+            public string TakeDataPacket() { Calls++; return null; }
+            public string TakeCarsPacket() { Calls++; return null; }
         }
 
         private static bool WaitFor(TeamPitwallPreviewModule module, Func<bool> condition)

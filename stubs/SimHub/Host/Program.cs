@@ -116,7 +116,7 @@ namespace SimHubHost
                 foreach (object item in items) list.Add(Convert(item, type.GetGenericArguments()[0]));
                 return list;
             }
-            if (type == typeof(TimeSpan)) return TimeSpan.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture);
+            if ((Nullable.GetUnderlyingType(type) ?? type) == typeof(TimeSpan)) return TimeSpan.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture);
             if (type == typeof(object)) return value;
             return System.Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, System.Globalization.CultureInfo.InvariantCulture);
         }
