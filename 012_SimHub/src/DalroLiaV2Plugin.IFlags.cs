@@ -18,14 +18,13 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase data = frame == null ? null : frame.NewData;
             bool running = frame != null && frame.GameRunning && data != null;
-            object info = NativeMember(NativeMember(_nativeSamples.Read(_frameUtc), "scoring"), "scoringInfo");
             var snapshot = new ModuleIFlagsTelemetrySnapshot
             {
                 TimestampUtc = _frameUtc,
                 GameRunning = running,
                 EngineStarted = running && data.EngineStarted != 0,
                 PitLimiterOn = running && data.PitLimiterOn != 0,
-                RedFlag = running && Convert.ToInt32(NativeMember(info, "mGamePhase") ?? -1) == SessionStoppedPhase,
+                RedFlag = running && NativeGamePhase() == SessionStoppedPhase,
                 YellowFlag = running && data.Flag_Yellow != 0,
                 BlueFlag = running && data.Flag_Blue != 0,
                 GreenFlag = running && data.Flag_Green != 0,
@@ -39,6 +38,13 @@ namespace DalroLia.V2.SimHub
                 try { sink.UpdateIFlags(snapshot); }
                 catch (Exception ex) { runtime.LastError = ex; }
             }
+        }
+
+        /// <summary>LMU's native game phase of the current frame (scoringInfo.mGamePhase); null when absent.</summary>
+        private int? NativeGamePhase()
+        {
+            object phase = NativeMember(NativeMember(NativeMember(_nativeSamples.Read(_frameUtc), "scoring"), "scoringInfo"), "mGamePhase");
+            return phase == null ? (int?)null : Convert.ToInt32(phase);
         }
 
         /// <summary>A public field of SimHub's native LMU object, read by name; null when absent.</summary>

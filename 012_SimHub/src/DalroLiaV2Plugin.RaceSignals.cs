@@ -16,7 +16,7 @@ namespace DalroLia.V2.SimHub
         {
             StatusDataBase d = Data();
             if (d == null) return null;
-            object phase = NativeMember(NativeMember(NativeMember(_nativeSamples.Read(_frameUtc), "scoring"), "scoringInfo"), "mGamePhase");
+            int? phase = NativeGamePhase();
             return new ModuleRaceSignalTelemetrySnapshot
             {
                 TimestampUtc = _frameUtc,
@@ -24,8 +24,8 @@ namespace DalroLia.V2.SimHub
                 SpotterLeftAvailable = true, SpotterLeft = d.SpotterCarLeft != 0,
                 SpotterRightAvailable = true, SpotterRight = d.SpotterCarRight != 0,
                 FlagsAvailable = true,
-                GamePhaseAvailable = phase != null, GamePhase = phase == null ? 0 : Convert.ToInt32(phase),
-                RedFlagAvailable = phase != null, RedFlag = phase != null && Convert.ToInt32(phase) == SessionStoppedPhase,
+                GamePhaseAvailable = phase.HasValue, GamePhase = phase ?? 0,
+                RedFlagAvailable = phase.HasValue, RedFlag = phase == SessionStoppedPhase,
                 YellowFlagAvailable = true, YellowFlag = d.Flag_Yellow != 0,
                 BlueFlagAvailable = true, BlueFlag = d.Flag_Blue != 0,
                 GreenFlagAvailable = true, GreenFlag = d.Flag_Green != 0,
