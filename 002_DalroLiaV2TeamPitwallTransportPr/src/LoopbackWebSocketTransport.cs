@@ -291,7 +291,9 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
             lock (_sync)
             {
                 if (generation != _generation) return;
-                ClearQueuesLocked();
+                // Received messages stay queued so the consumer can still poll them.
+                _outbound.Clear();
+                _outboundBytes = 0;
                 _state = TeamPitwallTransportState.Faulted;
             }
         }
