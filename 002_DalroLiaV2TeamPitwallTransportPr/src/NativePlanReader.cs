@@ -56,22 +56,31 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
 
         public void Stop()
         {
-            AppDomain old;
-            lock (sync)
+            AppDomain old = null;
+            try
             {
-                // The fields are cleared under the lock before unloading, so callers never reach a
-                // worker whose domain is being unloaded.
-                if (worker != null) worker.Stop();
-                worker = null;
-                old = domain;
-                domain = null;
+                lock (sync)
+                {
+                    // The fields are cleared under the lock before unloading, so callers never reach a
+                    // worker whose domain is being unloaded.
+                    try { if (worker != null) worker.Stop(); }
+                    finally
+                    {
+                        worker = null;
+                        old = domain;
+                        domain = null;
+                    }
+                }
             }
-            if (old != null) ThreadPool.QueueUserWorkItem(delegate
+            finally
             {
-                // The domain may already be gone, which is ignored.
-                try { AppDomain.Unload(old); }
-                catch (AppDomainUnloadedException) { }
-            });
+                if (old != null) ThreadPool.QueueUserWorkItem(delegate
+                {
+                    // The domain may already be gone, which is ignored.
+                    try { AppDomain.Unload(old); }
+                    catch (AppDomainUnloadedException) { }
+                });
+            }
         }
     }
 }
