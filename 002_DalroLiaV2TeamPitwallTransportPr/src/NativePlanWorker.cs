@@ -216,7 +216,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
     }
     // Reached only when both attempts hit a conflict. This gives the teammate-conflict status.
     throw new InvalidOperationException("REVISION_CONFLICT");
-   } catch(OperationCanceledException) { } catch(InvalidOperationException error) {
+   } catch(OperationCanceledException) when(own.IsCancellationRequested) { } catch(InvalidOperationException error) {
     lock(sync) if(cancellation==own) status=error.Message=="REVISION_CONFLICT"?"Teamgenoot wijzigde het plan; probeer opnieuw":"Opslaan mislukt; probeer opnieuw";
    } catch {
     lock(sync) if(cancellation==own) status="Opslaan mislukt; probeer opnieuw";
@@ -246,7 +246,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
      }
      lock(sync) if(cancellation==own) { AcceptPacketLocked(response,"Planvoorstel overgenomen"); status="Planvoorstel overgenomen"; proposalOutcome=decisionId+"|SAVED|"+Revision(response).ToString(CultureInfo.InvariantCulture); }
     } finally { socket.Dispose(); }
-   } catch(OperationCanceledException) { } catch(InvalidOperationException error) {
+   } catch(OperationCanceledException) when(own.IsCancellationRequested) { } catch(InvalidOperationException error) {
     lock(sync) if(cancellation==own) { bool stale=error.Message=="STALE_PROPOSAL" || error.Message=="REVISION_CONFLICT"; status=stale?"Voorstel verouderd; nieuw voorstel berekenen":"Voorstel opslaan mislukt; huidig plan behouden"; proposalOutcome=decisionId+(stale?"|REJECTED|-1":"|FAILED|-1"); }
    } catch {
     lock(sync) if(cancellation==own) { status="Voorstel opslaan mislukt; huidig plan behouden"; proposalOutcome=decisionId+"|FAILED|-1"; }
@@ -293,7 +293,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
      } finally { socket.Dispose(); }
     }
     throw new InvalidOperationException("REVISION_CONFLICT");
-   } catch(OperationCanceledException) { } catch(InvalidOperationException error) {
+   } catch(OperationCanceledException) when(own.IsCancellationRequested) { } catch(InvalidOperationException error) {
     lock(sync) if(cancellation==own) status=(error.Message=="REVISION_CONFLICT")?"Teamgenoot wijzigde het plan; automatische pittijd later opnieuw":"Automatische pittijd kon niet worden opgeslagen";
    } catch {
     lock(sync) if(cancellation==own) status="Automatische pittijd kon niet worden opgeslagen";
@@ -323,7 +323,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
      }
      lock(sync) if(cancellation==own) { AcceptPacketLocked(response,"Race afgesloten; nieuw plan is leeg"); status="Race afgesloten; nieuw plan is leeg"; }
     } finally { socket.Dispose(); }
-   } catch(OperationCanceledException) { } catch(InvalidOperationException error) {
+   } catch(OperationCanceledException) when(own.IsCancellationRequested) { } catch(InvalidOperationException error) {
     lock(sync) if(cancellation==own) status=error.Message=="REVISION_CONFLICT"?"Teamgenoot wijzigde het plan; race niet automatisch gewist":"Afgelopen race kon niet worden afgesloten";
    } catch {
     lock(sync) if(cancellation==own) status="Afgelopen race kon niet worden afgesloten";
