@@ -105,7 +105,7 @@ internal static class PrisaTo
     private static void WriteCommand(string command) {
         // Each call overwrites the file, so only the latest command survives; the reader has to
         // pick it up before the next press. The stamp is in UTC ticks.
-        if (string.IsNullOrEmpty(command)) return;Directory.CreateDirectory(Root);string value=DateTime.UtcNow.Ticks + "|" + command;File.WriteAllText(CommandFile,value);
+        if (string.IsNullOrEmpty(command)) return;Directory.CreateDirectory(Root);string value=DateTime.UtcNow.Ticks + "|" + command;try{File.WriteAllText(CommandFile,value);}catch(IOException){}
     }
     private static Dictionary<string,string> ReadStatus() {
         Dictionary<string,string> status=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
