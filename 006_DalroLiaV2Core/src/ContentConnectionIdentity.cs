@@ -6,7 +6,7 @@ namespace DalroLia.V2.Core {
         public static string Fingerprint(bool connected, string trackId, string layoutId, string vehicleId, string sessionType, string vehicleClass, string playerName) {
             var key = new StringBuilder(96);
             key.Append(connected ? '1' : '0');
-            Append(key, trackId); Append(key, layoutId); Append(key, vehicleId); Append(key, sessionType);
+            Append(key, trackId); Append(key, layoutId); Append(key, vehicleId); Append(key, sessionType); Append(key, vehicleClass); Append(key, playerName);
             return key.ToString();
         }
         /// <summary>
