@@ -210,9 +210,19 @@ namespace DalroLia.V2.Ambilight {
 
             }
 
-            // Disposing does not wait for a running Tick; that Tick rechecks _running before
-            // committing state.
-            if (timer != null) timer.Dispose();
+            // Without lights-off, disposing does not wait for a running Tick; that Tick rechecks
+            // _running before committing state. With lights-off, running Ticks finish first.
+            if (timer != null) {
+
+                if (turnLightsOff) {
+
+                    using (var done = new ManualResetEvent(false)) { if (timer.Dispose(done)) done.WaitOne(); }
+
+                }
+
+                else timer.Dispose();
+
+            }
 
             if (turnLightsOff && device != null) {
 
