@@ -225,7 +225,7 @@ namespace DalroLia.V2.Voice
             // At 24000 Hz this keeps 480 samples (20 ms) of quiet around each trimmed clip, and
             // inserts a 600-byte gap, which is 300 samples or 12.5 ms of silence.
             int keepSamples = sampleRate / 50;
-            int gapLength = sampleRate * 2 / 80;
+            int gapLength = sampleRate / 80 * 2;
             var segments = new List<ArraySegment<byte>>();
             int total = 0;
             foreach (var sourceWav in clips)
