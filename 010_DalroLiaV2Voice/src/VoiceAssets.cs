@@ -337,7 +337,7 @@ namespace DalroLia.V2.Voice
             int sampleRate = ReadSampleRate(clips[0]);
             // 20 ms of quiet is kept on each side of the sound; that is 480 samples at 24000 Hz.
             int keepSamples = sampleRate / 50;
-            int silenceSamples = sampleRate * 2 / 80;
+            int silenceSamples = sampleRate / 80 * 2;
             List<ArraySegment<byte>> pcm = new List<ArraySegment<byte>>();
             int total = 0;
             foreach (byte[] clip in clips)
