@@ -422,7 +422,10 @@ namespace DalroLia.V2.Voice
                         "chief_position_gain_alt", "That's one place gained. Good work. Now make it permanent.", now, false);
                 }
 
-                _lastPosition = position;
+                if (snapshot.ClassOpponentDataAvailable || _lastPosition <= 0)
+                {
+                    _lastPosition = position;
+                }
             }
 
             VoiceCue gapCue = GapCue(snapshot, now);
