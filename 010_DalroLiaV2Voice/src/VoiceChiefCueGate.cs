@@ -200,6 +200,7 @@ namespace DalroLia.V2.Voice
                 _pendingFocusedTime = snapshot.LastLapSeconds;
                 _pendingFocusedUntil = now.AddSeconds(10);
             }
+            bool completedLapValid = _focusedPreviousLapValid;
             _focusedPreviousLapValid = snapshot.CurrentLapIsValid;
             _lastObservedLap = snapshot.CurrentLap;
             // PitExit must run on every snapshot to track transitions. It is true only on the
@@ -391,7 +392,7 @@ namespace DalroLia.V2.Voice
             // _lastLapReported stops the same lap being reported twice, for example when focused
             // mode sees the hold on several snapshots in a row.
             if ((raceFocused ? focusedHoldExpired : lapCompleted) && snapshot.CurrentLap != _lastLapReported &&
-                snapshot.CurrentLapIsValid && Valid(snapshot.LastLapSeconds))
+                (raceFocused ? snapshot.CurrentLapIsValid : completedLapValid) && Valid(snapshot.LastLapSeconds))
             {
                 _lastLapReported = snapshot.CurrentLap;
                 if (!raceFocused) return LapCue(snapshot, now);

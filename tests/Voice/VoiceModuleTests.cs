@@ -72,6 +72,26 @@ namespace DalroLia.V2.Tests.Voice
             Assert.Equal(new[] { "chief_box_request" }, radio.Played);
         }
 
+        /// <summary>LMU clears the invalid flag as the next lap begins; the lap it closed stays unreported.</summary>
+        [Fact]
+        public void AnInvalidatedLapGetsNoLapCallAndTheNextCleanLapDoes()
+        {
+            var radio = new RecordingRadio();
+            _engineer = Racing(_now);
+            _engineer.CurrentLapIsValid = false;
+            VoiceModule module = Start(radio, () => _now);
+
+            Tick(module, 0, false);
+            _engineer.CurrentLap = 6; _engineer.CurrentLapIsValid = true; _engineer.LastLapSeconds = 130;
+            Tick(module, 1000, false);
+            _engineer.CurrentLap = 7; _engineer.LastLapSeconds = 112.4;
+            Tick(module, 2000, false);
+            radio.WaitFor(1);
+            module.Stop();
+
+            Assert.StartsWith("chief_lap_good", radio.Played[0]);
+        }
+
         [Fact]
         public void ACommandFromTheListenerGetsItsAnswer()
         {
