@@ -137,6 +137,7 @@ namespace DalroLia.V2.Voice
             try
             {
                 var heartbeat = new JavaScriptSerializer().Deserialize<ListenerHeartbeat>(json);
+                if (heartbeat != null && heartbeat.TimestampUtc.Kind == DateTimeKind.Local) heartbeat.TimestampUtc = heartbeat.TimestampUtc.ToUniversalTime();
                 // The heartbeat must come from this run, be no more than 1 s in the future and no
                 // more than 5 s old. A listener that stops writing drops to STALE_STATE within 5
                 // seconds.
