@@ -166,6 +166,14 @@ namespace DalroLia.V2.TeamPitwall.Preview {
             double plannedPitSeconds) {
             if (!Finite(actualPitSeconds) || actualPitSeconds < 0d) return;
             ObservePitPassage();
+            if (authoritativeLmuPits || !Finite(plannedPitSeconds) ||
+                plannedPitSeconds < 0d) return;
+            var delta = NativePlanView.CompletedPitDeltaSeconds(
+                actualPitSeconds,
+                plannedPitSeconds);
+            if (!Finite(delta)) return;
+            pitDeltaTotal += delta;
+            pitDeltaSamples++;
         }
 
         public void ObservePitPassage() {
