@@ -55,10 +55,11 @@ namespace DalroLia.V2.TeamPitwall.Preview
         public void Observe(PlannerPitLossObservation x, string comparisonBlockers)
         {
             string physical = PhysicalBlocker(x);
-            if (hasPrevious && !SameContext(previous, x))
+            if (!SameContext(previous, x))
             {
                 bool wasRecording = recording;
                 Reset();
+                previous = x;
                 // Reset cleared hasPrevious, so this sample is treated as a first sample below.
                 if (wasRecording) { status = "ABORTED"; Add("PASSAGE_CONTEXT_CHANGED"); sequence++; }
             }

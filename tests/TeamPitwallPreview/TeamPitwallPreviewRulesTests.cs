@@ -50,5 +50,27 @@ namespace DalroLia.V2.Tests.TeamPitwallPreview
             Assert.True(TeamPitwallPreviewModule.ProposalDismissalMatches("g", "k", 3, "f", "k", 3));
             Assert.False(TeamPitwallPreviewModule.ProposalDismissalMatches("g", "k", 4, "f", "k", 3));
         }
+
+        [Fact]
+        public void APitPassageOfOneDriverIsNotKeptForTheNextDriver()
+        {
+            var tracker = new PlannerPitPassageTracker();
+            var start = new DateTime(2026, 6, 13, 14, 0, 0, DateTimeKind.Utc);
+            Func<int, bool, string, bool, PlannerPitLossObservation> sample = (second, inPit, driver, eligible) => new PlannerPitLossObservation
+            {
+                Utc = start.AddSeconds(second), SourceUtc = start.AddSeconds(second), Eligible = eligible, QualityKnown = true, LapValid = true,
+                PitKnown = true, InPit = inPit, Lap = 3, SpeedKmh = 100, Epoch = "1", Track = "Spa", Vehicle = "Hypercar", Driver = driver, Session = "RACE"
+            };
+            tracker.Observe(sample(0, false, "A", true), null);
+            tracker.Observe(sample(1, true, "A", true), null);
+            tracker.Observe(sample(2, false, "A", true), null);
+            Assert.True(tracker.Snapshot().Known);
+
+            // One sample that can't be used, then the next driver.
+            tracker.Observe(sample(3, false, "A", false), null);
+            tracker.Observe(sample(4, false, "B", true), null);
+
+            Assert.False(tracker.Snapshot().Known);
+        }
     }
 }
