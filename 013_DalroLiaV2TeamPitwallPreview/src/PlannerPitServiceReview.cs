@@ -12,7 +12,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         /// <summary>
         /// -1, NaN and DateTime.MinValue mark values not yet known.
         /// </summary>
-        public int EntryLap, ExitLap, ReportedLap = -1, ChangedTyres = -1;
+        public int EntryLap = -1, ExitLap = -1, ReportedLap = -1, ChangedTyres = -1;
         public bool Matched, TyresKnown, DriverSwapReported, PenaltyReported;
         public double EntryEstimateSeconds = double.NaN, PitLaneSeconds = double.NaN, ReportedStopSeconds = double.NaN;
         public DateTime EstimateSourceUtc = DateTime.MinValue, HistorySourceUtc = DateTime.MinValue;
