@@ -119,7 +119,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                     }
                 }
             }
-            catch (OperationCanceledException) { reason = DateTime.UtcNow >= expires ? "Online toegang verlopen." : "Online leaderboard gestopt."; }
+            catch (OperationCanceledException) when (own.IsCancellationRequested) { reason = DateTime.UtcNow >= expires ? "Online toegang verlopen." : "Online leaderboard gestopt."; }
             catch { reason = "Online leaderboardverbinding mislukt of weggevallen. Start opnieuw om te proberen."; }
             finally
             {

@@ -79,7 +79,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                     }
                 }
             }
-            catch (OperationCanceledException) { end = DateTime.UtcNow >= expires ? "Online toegang verlopen." : "Online leaderboard gestopt."; }
+            catch (OperationCanceledException) when (own.IsCancellationRequested) { end = DateTime.UtcNow >= expires ? "Online toegang verlopen." : "Online leaderboard gestopt."; }
             catch { end = "Online leaderboardverbinding mislukt of weggevallen. Start opnieuw om te proberen."; }
             finally { lock (sync) { if (generation == id) { cancellation = null; latest = null; status = end; } } own.Dispose(); }
         }
