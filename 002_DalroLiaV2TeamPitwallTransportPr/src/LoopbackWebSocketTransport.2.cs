@@ -259,7 +259,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
 
         private void SetFaultedIfCurrent(int generation)
         {
-            lock (_sync) { if (generation != _generation) return; ClearQueuesLocked(); _state = TeamPitwallTransportState.Faulted; }
+            lock (_sync) { if (generation != _generation) return; _outbound.Clear(); _outboundBytes = 0; _state = TeamPitwallTransportState.Faulted; }
         }
 
         private void ClearAttemptIfCurrent(int generation, ClientWebSocket socket, CancellationTokenSource cancellation, SemaphoreSlim sendSignal)
