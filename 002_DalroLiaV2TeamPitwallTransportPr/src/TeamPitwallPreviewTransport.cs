@@ -24,4 +24,4 @@ public bool QueueFinishReset(long expectedRevision){lock(sync)return worker!=nul
 /// Unloading happens outside the lock on a pool thread, so a slow unload never blocks callers; an
 /// already unloaded domain is ignored.
 /// </summary>
-public void Stop(){AppDomain old;lock(sync){if(worker!=null)worker.Stop();worker=null;old=domain;domain=null;}if(old!=null)ThreadPool.QueueUserWorkItem(_=>{try{AppDomain.Unload(old);}catch(AppDomainUnloadedException){}});}}}
+public void Stop(){AppDomain old=null;try{lock(sync){try{if(worker!=null)worker.Stop();}finally{worker=null;old=domain;domain=null;}}}finally{if(old!=null)ThreadPool.QueueUserWorkItem(_=>{try{AppDomain.Unload(old);}catch(AppDomainUnloadedException){}});}}}}

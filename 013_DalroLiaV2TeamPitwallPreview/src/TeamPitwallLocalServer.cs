@@ -358,19 +358,28 @@ namespace DalroLia.V2.TeamPitwall.Preview
 
         public void Stop()
         {
-            AppDomain old;
-            lock (sync)
+            AppDomain old = null;
+            try
             {
-                if (worker != null) worker.Stop();
-                worker = null;
-                old = domain;
-                domain = null;
+                lock (sync)
+                {
+                    try { if (worker != null) worker.Stop(); }
+                    finally
+                    {
+                        worker = null;
+                        old = domain;
+                        domain = null;
+                    }
+                }
             }
-            if (old != null) ThreadPool.QueueUserWorkItem(delegate
+            finally
             {
-                try { AppDomain.Unload(old); }
-                catch (AppDomainUnloadedException) { }
-            });
+                if (old != null) ThreadPool.QueueUserWorkItem(delegate
+                {
+                    try { AppDomain.Unload(old); }
+                    catch (AppDomainUnloadedException) { }
+                });
+            }
         }
     }
 }
