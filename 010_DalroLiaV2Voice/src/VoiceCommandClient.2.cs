@@ -136,6 +136,7 @@ namespace DalroLia.V2.Voice
             try
             {
                 ListenerHeartbeat heartbeat = new JavaScriptSerializer().Deserialize<ListenerHeartbeat>(json);
+                if (heartbeat != null && heartbeat.TimestampUtc.Kind == DateTimeKind.Local) heartbeat.TimestampUtc = heartbeat.TimestampUtc.ToUniversalTime();
                 // The heartbeat must fall between the start time and 1 s past now, and be no older
                 // than 5 s. Anything else counts as STALE_STATE.
                 if (heartbeat == null || heartbeat.TimestampUtc < started || heartbeat.TimestampUtc > now.AddSeconds(1)
