@@ -227,7 +227,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     data.YellowFlag = signals.YellowFlagAvailable && signals.YellowFlag;
                 }
             }
-            var cleanLapSampleAllowed = _nativePlanLapQuality.Observe(data.CurrentLap, localMovingBeforeGreen,
+            var completedLapUnsafe = _nativePlanLapQuality.Observe(data.CurrentLap, localMovingBeforeGreen,
                 consumptionInPitLane, data.SafetyCarActive);
 
             DalroLia.V2.Contracts.ModuleTyreTelemetrySnapshot tyreSnapshot = null;
@@ -302,7 +302,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 // baseline, no pit stop counted since then, a stable driver identity, and no
                 // safety car. A jump of several laps never yields a clean sample.
                 var cleanRacePace = raceSession && driverComparisonLapIdentityStable && _nativePlanLastPaceLap > 0 && data.CurrentLap == _nativePlanLastPaceLap + 1 &&
-                    !inPitLane && !cleanLapSampleAllowed && !data.SafetyCarActive && _nativePlanPitStops == _nativePlanPacePitStops;
+                    !inPitLane && !completedLapUnsafe && !data.SafetyCarActive && _nativePlanPitStops == _nativePlanPacePitStops;
 
                 // Damage above 5 % or a penalty means a completed lap
                 // sample cannot represent clean race pace.
