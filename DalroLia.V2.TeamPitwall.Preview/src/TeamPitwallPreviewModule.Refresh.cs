@@ -495,15 +495,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
                                 if (_nativePlanView.TryGetStintService(nativeNext, out nativeNextDriver, out nativeNextService) &&
                                     string.Equals(nativeActualDriver, nativeNextDriver, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    double plannedEnd;
                                     double plannedStart;
-                                    double plannedLength;
-                                    // Shift is elapsed time minus the planned end, clamped to one
-                                    // day either way. Elapsed 7300 s against a planned end of 7200
-                                    // s gives +100 s.
-                                    if (_nativePlanView.TryGetStintTiming(nativeNext, out plannedEnd, out plannedStart, out plannedLength))
+                                    double plannedEnd;
+                                    double plannedPitSeconds;
+                                    // Shift is elapsed time minus the next stint's planned start,
+                                    // clamped to one day either way. Elapsed 7300 s against a
+                                    // planned start of 7200 s gives +100 s.
+                                    if (_nativePlanView.TryGetStintTiming(nativeNext, out plannedStart, out plannedEnd, out plannedPitSeconds))
                                         _nativePlanLiveShiftSeconds = Math.Max(-86400.0,
-                                            Math.Min(86400.0, elapsedPlanTime - plannedEnd));
+                                            Math.Min(86400.0, elapsedPlanTime - plannedStart));
                                     // Max keeps both completed counters from going backwards when
                                     // a handoff repeats or arrives late.
                                     _nativePlanCompletedStints = Math.Max(_nativePlanCompletedStints, nativeNext);
@@ -546,19 +546,19 @@ namespace DalroLia.V2.TeamPitwall.Preview
                             // The stop ends the stint before the current one: a CurrentNumber of 3
                             // gives stint index 2.
                             int nativePitCompleted = nativeCurrent - 1;
-                            double plannedEnd = double.NaN;
-                            double nativePlannedStart = double.NaN;
-                            double plannedLength = double.NaN;
+                            double plannedStart = double.NaN;
+                            double nativePlannedEnd = double.NaN;
+                            double plannedPitSeconds = double.NaN;
                             bool hasNativePlannedPit = nativeTrackCalibrated &&
-                                _nativePlanView.TryGetStintTiming(nativePitCompleted, out plannedEnd,
-                                    out nativePlannedStart, out plannedLength);
+                                _nativePlanView.TryGetStintTiming(nativePitCompleted, out plannedStart,
+                                    out nativePlannedEnd, out plannedPitSeconds);
                             _nativePlanShiftBeforePit = _nativePlanLiveShiftSeconds;
                             _nativePlanPitObservationActive = true;
                             // -1 means the stop has no planned stint. The exit path checks for >=
                             // 0 before using it.
                             _nativePlanPitStint = hasNativePlannedPit ? nativePitCompleted : -1;
                             _nativePlanPitEntryElapsedSeconds = nativeRaceProgress;
-                            _nativePlanPitPlannedSeconds = hasNativePlannedPit ? plannedLength : double.NaN;
+                            _nativePlanPitPlannedSeconds = hasNativePlannedPit ? plannedPitSeconds : double.NaN;
                             // Timing starts out reliable only if the race clock is known at entry.
                             // The checks above can only lower it after that.
                             _nativePlanPitTimingReliable = nativeRaceLeft.HasValue;
@@ -593,10 +593,10 @@ namespace DalroLia.V2.TeamPitwall.Preview
                             BeginPitServiceReviewLocked(nativePlanLapValue, nativeLocalDriver);
                             if (hasNativePlannedPit)
                             {
-                                // The shift at entry is measured against the planned start.
-                                // Elapsed 7300 s with a planned start of 7200 s gives +100 s.
+                                // The shift at entry is measured against the stint's planned
+                                // end. Elapsed 7300 s with a planned end of 7200 s gives +100 s.
                                 _nativePlanLiveShiftSeconds = Math.Max(-86400.0,
-                                    Math.Min(86400.0, elapsedPlanTime - nativePlannedStart));
+                                    Math.Min(86400.0, elapsedPlanTime - nativePlannedEnd));
                                 _nativePlanCompletedStints = Math.Max(_nativePlanCompletedStints, nativePitCompleted + 1);
                                 _nativePlanConfirmedCompletedStints = Math.Max(_nativePlanConfirmedCompletedStints, nativePitCompleted + 1);
                                 timelineChanged = true;
@@ -639,24 +639,24 @@ namespace DalroLia.V2.TeamPitwall.Preview
                             RecordNativePlanPitLocked(exitFuelLitres);
                             _nativePlanLastPitDeltaSeconds = 0.0;
                             _nativePlanRaceReport.ObservePitPassage();
-                            double plannedEnd;
                             double plannedStart;
-                            double plannedLength;
+                            double plannedEnd;
+                            double plannedPitSeconds;
                             if (nativeTrackCalibrated && _nativePlanPitStint >= 0 &&
-                                _nativePlanView.TryGetStintTiming(_nativePlanPitStint + 1, out plannedEnd,
-                                    out plannedStart, out plannedLength))
+                                _nativePlanView.TryGetStintTiming(_nativePlanPitStint + 1, out plannedStart,
+                                    out plannedEnd, out plannedPitSeconds))
                             {
                                 _nativePlanLiveShiftSeconds = Math.Max(-86400.0,
-                                    Math.Min(86400.0, elapsedPlanTime - plannedEnd));
+                                    Math.Min(86400.0, elapsedPlanTime - plannedStart));
                                 _nativePlanCompletedStints = Math.Max(_nativePlanCompletedStints, _nativePlanPitStint + 1);
                                 _nativePlanConfirmedCompletedStints = Math.Max(_nativePlanConfirmedCompletedStints, _nativePlanPitStint + 1);
                             }
                             else if (nativeTrackCalibrated && _nativePlanPitStint >= 0 &&
-                                _nativePlanView.TryGetStintTiming(_nativePlanPitStint, out plannedEnd,
-                                    out plannedStart, out plannedLength) && _nativePlanPitTimingReliable)
+                                _nativePlanView.TryGetStintTiming(_nativePlanPitStint, out plannedStart,
+                                    out plannedEnd, out plannedPitSeconds) && _nativePlanPitTimingReliable)
                             {
                                 _nativePlanLiveShiftSeconds = Math.Max(-86400.0,
-                                    Math.Min(86400.0, nativeRaceProgress - (plannedStart + plannedLength)));
+                                    Math.Min(86400.0, nativeRaceProgress - (plannedEnd + plannedPitSeconds)));
                             }
 
                             // All per-stop fields return to the same sentinels (-1, NaN,
