@@ -234,15 +234,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     }
                     else if (_nativePlanMenuType == "pit")
                     {
-                        int[] minutes = NativePlanPitChoices;
+                        int[] pitSeconds = NativePlanPitChoices;
                         // Same layout as the duration menu: choice 1 is automatic and choice 2
                         // maps to the first entry, giving "pit-set-0".
                         if (choice == 1) choiceEdit = "pit-auto";
                         else
                         {
                             int optionIndex = choice - 2;
-                            if (optionIndex < 0 || optionIndex >= minutes.Length) return ModuleActionResult.Failed("Deze pitkeuze bestaat niet.");
-                            choiceEdit = "pit-set-" + minutes[optionIndex].ToString();
+                            if (optionIndex < 0 || optionIndex >= pitSeconds.Length) return ModuleActionResult.Failed("Deze pitkeuze bestaat niet.");
+                            choiceEdit = "pit-set-" + pitSeconds[optionIndex].ToString();
                         }
                     }
                     else if (_nativePlanMenuType == "tyres")

@@ -306,15 +306,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
 
                 // Damage above 5 % or a penalty means a completed lap
                 // sample cannot represent clean race pace.
-                var engineerVoice = _context as DalroLia.V2.Contracts.IModuleEngineerVoiceReader;
+                var engineerVoiceSource = _context as DalroLia.V2.Contracts.IModuleEngineerVoiceReader;
                 // Shared damage is checked first. Local penalty and damage readings apply only
                 // when shared damage does not already disqualify the lap.
                 if (telemetry != null && !double.IsNaN(telemetry.DamagePercent) && !double.IsInfinity(telemetry.DamagePercent) && telemetry.DamagePercent > 5.0)
                     cleanRacePace = false;
-                else if (localActualDriver && engineerVoice != null)
+                else if (localActualDriver && engineerVoiceSource != null)
                 {
                     DalroLia.V2.Contracts.ModuleEngineerVoiceSnapshot voice = null;
-                    if (engineerVoice.TryReadEngineerVoice(out voice) && voice != null &&
+                    if (engineerVoiceSource.TryReadEngineerVoice(out voice) && voice != null &&
                         (voice.PenaltyCount > 0 || voice.CarDamageMaximum > 5.0))
                         cleanRacePace = false;
                 }
@@ -336,10 +336,10 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 if (cleanRacePace && data.PaceModelKnown &&
                     !double.IsNaN(comparisonLapTimeSeconds) && !double.IsInfinity(comparisonLapTimeSeconds))
                 {
-                    // fuelUsed is the mean of the tank level at the start and end of the lap, not
-                    // the fuel burned. For example (60 + 56) / 2 = 58 L at 0.03 s/L removes 1.74 s
-                    // from the lap time.
-                    var fuelUsed = _nativePlanPaceFuelLap == data.CurrentLap - 1 &&
+                    // averageFuelLitres is the mean of the tank level at the start and end of the
+                    // lap, not the fuel burned. For example (60 + 56) / 2 = 58 L at 0.03 s/L removes
+                    // 1.74 s from the lap time.
+                    var averageFuelLitres = _nativePlanPaceFuelLap == data.CurrentLap - 1 &&
                         !double.IsNaN(_nativePlanPaceFuelLitres) && !double.IsNaN(data.FuelLitres)
                         ? (_nativePlanPaceFuelLitres + data.FuelLitres) / 2.0 : double.NaN;
                     // tyrePercentUsed is 100 minus the mean remaining tyre over the lap. For
@@ -350,11 +350,11 @@ namespace DalroLia.V2.TeamPitwall.Preview
                         ? 100.0 - ((_nativePlanPaceTyreRemaining + data.TyreRemainingPercent) / 2.0) : double.NaN;
 
                     if (!double.IsNaN(data.PaceModelFuelSecondsPerLitre) && !double.IsInfinity(data.PaceModelFuelSecondsPerLitre) &&
-                        !double.IsNaN(fuelUsed) && !double.IsInfinity(fuelUsed))
+                        !double.IsNaN(averageFuelLitres) && !double.IsInfinity(averageFuelLitres))
                     {
                         // A negative mean is clamped to zero so a bad fuel reading can never add
                         // time to the lap.
-                        comparisonLapTimeSeconds -= Math.Max(0.0, fuelUsed) * data.PaceModelFuelSecondsPerLitre;
+                        comparisonLapTimeSeconds -= Math.Max(0.0, averageFuelLitres) * data.PaceModelFuelSecondsPerLitre;
                         comparisonModelApplied = true;
                     }
                     if (!double.IsNaN(data.PaceModelTyreSecondsPerPercentUsed) && !double.IsInfinity(data.PaceModelTyreSecondsPerPercentUsed) &&

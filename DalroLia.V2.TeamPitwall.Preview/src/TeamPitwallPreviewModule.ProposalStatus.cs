@@ -48,8 +48,8 @@ namespace DalroLia.V2.TeamPitwall.Preview
             // gates that apply only to automatic application.
             if (string.Equals(_plannerAutomationMode, "review", StringComparison.Ordinal))
             {
-                string review = Convert.ToString(_nativePlanView.Value("DalroLia.Team.Plan.DecisionMarginLevel"), CultureInfo.InvariantCulture);
-                if (string.Equals(review, "HOOG", StringComparison.Ordinal)) return "CONTROLEER ZELF // BESLISRISICO HOOG";
+                string reviewRisk = Convert.ToString(_nativePlanView.Value("DalroLia.Team.Plan.DecisionMarginLevel"), CultureInfo.InvariantCulture);
+                if (string.Equals(reviewRisk, "HOOG", StringComparison.Ordinal)) return "CONTROLEER ZELF // BESLISRISICO HOOG";
                 return constraintsKnown ? "WACHT OP CONTROLE" : "HANDMATIG MOGELIJK // RIJTIJDREGELS CONTROLEREN";
             }
             if (!constraintsKnown) return "AUTO WACHT OP BEKENDE RIJTIJDREGELS";
@@ -80,10 +80,10 @@ namespace DalroLia.V2.TeamPitwall.Preview
             // A running plan counts as success and keeps any earlier start error.
             if (_nativePlan.Running) return true;
             _nativePlanStartError = string.Empty;
-            string forecastToken;
+            string teamCode;
             // Missing preconditions or credentials return false with the start error left empty,
             // so an empty error means the start was never attempted.
-            if (!_running || _memberProfile == null || string.IsNullOrWhiteSpace(_memberProfile.Name) || !_credentialVault.TryLoad(out forecastToken)) return false;
+            if (!_running || _memberProfile == null || string.IsNullOrWhiteSpace(_memberProfile.Name) || !_credentialVault.TryLoad(out teamCode)) return false;
             try
             {
                 _nativePlanEvent = "DalroLia-Live";
@@ -92,7 +92,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 _nativePlanSelected = -1;
                 _nativePlanPacket = null;
                 _nativePlanCheck = DateTime.MinValue;
-                _nativePlan.Start(_nativePlanEvent, _nativePlanTeam, "PITWALL", TeamMemberProfile.TeamToken(forecastToken), null, DateTime.UtcNow.AddHours(12), _memberProfile.MemberId, _memberProfile.Name);
+                _nativePlan.Start(_nativePlanEvent, _nativePlanTeam, "PITWALL", TeamMemberProfile.TeamToken(teamCode), null, DateTime.UtcNow.AddHours(12), _memberProfile.MemberId, _memberProfile.Name);
                 return true;
             }
             catch (FileLoadException ex)

@@ -465,15 +465,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
             else if (currentLap > 1 && !double.IsNaN(referenceLapSeconds) && !double.IsInfinity(referenceLapSeconds)
                 && referenceLapSeconds >= 20.0 && referenceLapSeconds <= 1800.0)
             {
-                double roundOffset = (currentLap - 1) * referenceLapSeconds;
-                double roundedStart = Math.Round((raceTimeLeftSeconds + roundOffset) / 300.0) * 300.0;
+                double lapOffset = (currentLap - 1) * referenceLapSeconds;
+                double roundedStart = Math.Round((raceTimeLeftSeconds + lapOffset) / 300.0) * 300.0;
                 // The lap estimate is snapped to the nearest 300-second mark and kept only if the
                 // snap does not pass the time left and stays within MaximumMenuHoldSeconds of the
                 // raw estimate. Otherwise the raw lap offset is used. Example: 3000 s left, lap
                 // 11, 95 s laps gives an offset of 950 and a raw 3950, which snaps to 3900. If 50
                 // s is within the hold limit, elapsed is 900.
-                elapsed = roundedStart >= raceTimeLeftSeconds && Math.Abs(roundedStart - (raceTimeLeftSeconds + roundOffset)) <= MaximumMenuHoldSeconds
-                    ? roundedStart - raceTimeLeftSeconds : roundOffset;
+                elapsed = roundedStart >= raceTimeLeftSeconds && Math.Abs(roundedStart - (raceTimeLeftSeconds + lapOffset)) <= MaximumMenuHoldSeconds
+                    ? roundedStart - raceTimeLeftSeconds : lapOffset;
             }
             else if (raceTimeLeftSeconds <= planTotalSeconds + 300.0)
                 elapsed = planTotalSeconds - raceTimeLeftSeconds;
