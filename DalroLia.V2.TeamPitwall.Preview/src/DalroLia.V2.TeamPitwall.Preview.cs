@@ -34,7 +34,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 if (contentOk) { trackKey = ContentTrackKey(content); vehicleKey = content.VehicleIdentifier.Trim(); session = content.SessionType.Trim(); epoch = content.ConnectionEpoch.ToString(CultureInfo.InvariantCulture); }
             }
             var rain = liveFresh && live.RainPercent.HasValue ? live.RainPercent.Value : double.NaN;
-            var roadC = liveFresh && live.RoadCelsius.HasValue ? live.RoadCelsius.Value : double.NaN;
+            var roadCelsius = liveFresh && live.RoadCelsius.HasValue ? live.RoadCelsius.Value : double.NaN;
             var averageWetness = liveFresh && live.AveragePathWetnessRaw.HasValue ? live.AveragePathWetnessRaw.Value : double.NaN;
             var maximumWetness = liveFresh && live.MaximumPathWetnessRaw.HasValue ? live.MaximumPathWetnessRaw.Value : double.NaN;
             PlannerWeather.Observe(data, live, localConfirmed && contentOk && _contentTelemetry != null && string.Equals(session, data.SessionType, StringComparison.OrdinalIgnoreCase), now);
@@ -75,7 +75,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 InPit = rawInPit || (qualityFresh && quality.InPitLane), SafetyCar = data.SafetyCarActive,
                 Damage = qualityFresh ? quality.DamagePercent : double.NaN, Lap = data.CurrentLap, LastLapSeconds = data.LastLapSeconds,
                 Fuel = data.FuelLitres, Energy = data.VirtualEnergyPercent, TyreRemaining = data.TyreRemainingPercent,
-                Rain = rain, RoadCelsius = roadC, AverageWetness = averageWetness, MaximumWetness = maximumWetness,
+                Rain = rain, RoadCelsius = roadCelsius, AverageWetness = averageWetness, MaximumWetness = maximumWetness,
                 RainDetected = liveFresh ? live.RainDetected : null,
                 FuelFactor = data.FuelUsageMultiplierKnown ? data.FuelUsageMultiplier : double.NaN,
                 TyreFactor = data.TyreWearMultiplierKnown ? data.TyreWearMultiplier : double.NaN
@@ -89,7 +89,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 if (sample != null) { _pitStopMemoryStore.RecordPractice(trackKey, vehicleKey, sample); if (_context.Logger != null) _context.Logger.Information("Practicebasis: geschikte ronde " + sample.Lap.ToString(CultureInfo.InvariantCulture) + " beoordeeld; racedata blijft apart."); }
                 // When the content identity is unconfirmed, an empty snapshot is used, so no
                 // stored basis is applied under a track or vehicle that may be wrong.
-                var lookup = contentOk ? _pitStopMemoryStore.LookupPractice(trackKey, vehicleKey, rain, roadC, data.FuelUsageMultiplierKnown ? data.FuelUsageMultiplier : double.NaN, now, averageWetness, maximumWetness, liveFresh ? live.RainDetected : null) : new PracticeLearningSnapshot();
+                var lookup = contentOk ? _pitStopMemoryStore.LookupPractice(trackKey, vehicleKey, rain, roadCelsius, data.FuelUsageMultiplierKnown ? data.FuelUsageMultiplier : double.NaN, now, averageWetness, maximumWetness, liveFresh ? live.RainDetected : null) : new PracticeLearningSnapshot();
                 var blocker = contentOk ? _practiceLapTracker.Blocker : "PRACTICE: CONTENTIDENTITEIT NIET BEVESTIGD";
                 if (PracticeLapTracker.IsPractice(data.SessionType) && !String.IsNullOrEmpty(blocker))
                 {

@@ -57,12 +57,12 @@ namespace DalroLia.V2.TeamPitwall.Preview
             // been seen for 10 s, so 4.2 s still returns the stabilise reason.
             double seen = _nativePlanProposalFirstSeenUtc == DateTime.MinValue ? 0 : (DateTime.UtcNow - _nativePlanProposalFirstSeenUtc).TotalSeconds;
             if (seen < 10) return "VOORSTEL 10 S STABILISEREN";
-            string risk2 = Convert.ToString(_nativePlanView.Value("DalroLia.Team.Plan.DecisionMarginLevel") ?? string.Empty, CultureInfo.InvariantCulture);
+            string decisionRisk = Convert.ToString(_nativePlanView.Value("DalroLia.Team.Plan.DecisionMarginLevel") ?? string.Empty, CultureInfo.InvariantCulture);
             // Automatic application needs exactly HOOG confidence and LAAG risk. An empty risk is
             // shown as ONBEKEND.
             if (!string.Equals(confidenceLevel, "HOOG", StringComparison.OrdinalIgnoreCase)) return "AUTO WACHT OP HOGE ZEKERHEID";
-            if (!string.Equals(risk2, "LAAG", StringComparison.OrdinalIgnoreCase))
-                return "AUTO WACHT // BESLISRISICO " + (string.IsNullOrWhiteSpace(risk2) ? "ONBEKEND" : risk2);
+            if (!string.Equals(decisionRisk, "LAAG", StringComparison.OrdinalIgnoreCase))
+                return "AUTO WACHT // BESLISRISICO " + (string.IsNullOrWhiteSpace(decisionRisk) ? "ONBEKEND" : decisionRisk);
             return "VEILIG AUTOMATISCH TOEPASBAAR";
         }
 
