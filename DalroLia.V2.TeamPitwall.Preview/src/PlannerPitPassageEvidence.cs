@@ -26,7 +26,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         private bool recording, known, hasPrevious;
         private DateTime entry, exit, previousEntryObservedUtc;
         private double seconds = double.NaN, error = double.NaN;
-        private string PreviousComparisonBlockers;
+        private string previousComparisonBlockers;
         private long sequence;
         private PlannerPitLossObservation previous;
 
@@ -39,7 +39,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             reasons.Clear(); status = "WAITING_FOR_PIT_PASSAGE";
             entry = exit = DateTime.MinValue;
             seconds = error = double.NaN;
-            PreviousComparisonBlockers = null;
+            previousComparisonBlockers = null;
             previousEntryObservedUtc = DateTime.MinValue;
         }
 
@@ -74,7 +74,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             {
                 previous = x;
                 hasPrevious = true;
-                PreviousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
+                previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
                 // Starting inside the pit means the entry was never seen. The ABORTED check stops
                 // repeated first samples from raising the sequence again.
                 if (x.InPit && !known && status != "ABORTED")
@@ -90,7 +90,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 if (recording || !previous.InPit && x.InPit)
                     Abort("PASSAGE_SAMPLE_GAP_OR_RESET");
                 previous = x;
-                PreviousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
+                previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
                 return;
             }
             if (!previous.InPit && x.InPit)
@@ -109,7 +109,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     Add(x.ComparisonBlockers);
                     // The blockers of the last outside sample are included, since the entry
                     // happened between the two samples.
-                    Add(PreviousComparisonBlockers);
+                    Add(previousComparisonBlockers);
                     if (!previous.LapValid) Add("PIT_ENTRY_LAP_INVALID");
                 }
             }
@@ -134,7 +134,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             // Runs after the entry branch, so it captures previous.Utc only on the sample that
             // started recording.
             if (status == "RECORDING" && !previous.InPit && x.InPit) previousEntryObservedUtc = previous.Utc;
-            PreviousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
+            previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
             previous = x;
         }
 
