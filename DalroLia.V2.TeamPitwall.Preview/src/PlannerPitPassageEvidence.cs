@@ -52,14 +52,14 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 Add(codes);
         }
 
-        public void Observe(PlannerPitLossObservation x, string comparisonBlockers)
+        public void Observe(PlannerPitLossObservation observation, string comparisonBlockers)
         {
-            string physical = PhysicalBlocker(x);
-            if (!SameContext(previous, x))
+            string physical = PhysicalBlocker(observation);
+            if (!SameContext(previous, observation))
             {
                 bool wasRecording = recording;
                 Reset();
-                previous = x;
+                previous = observation;
                 // Reset cleared hasPrevious, so this sample is treated as a first sample below.
                 if (wasRecording) { status = "ABORTED"; Add("PASSAGE_CONTEXT_CHANGED"); sequence++; }
             }
@@ -72,28 +72,28 @@ namespace DalroLia.V2.TeamPitwall.Preview
             }
             if (!hasPrevious)
             {
-                previous = x;
+                previous = observation;
                 hasPrevious = true;
-                previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
+                previousComparisonBlockers = Join(comparisonBlockers, observation.ComparisonBlockers);
                 // Starting inside the pit means the entry was never seen. The ABORTED check stops
                 // repeated first samples from raising the sequence again.
-                if (x.InPit && !known && status != "ABORTED")
+                if (observation.InPit && !known && status != "ABORTED")
                 {
                     status = "ABORTED"; Add("PIT_ENTRY_NOT_OBSERVED_MOVING"); sequence++;
                 }
                 return;
             }
-            double dt = (x.Utc - previous.Utc).TotalSeconds;
-            if (dt <= 0d || dt > 2d || Source(x) <= Source(previous) || x.Lap < previous.Lap || x.Lap > previous.Lap + 1)
+            double dt = (observation.Utc - previous.Utc).TotalSeconds;
+            if (dt <= 0d || dt > 2d || Source(observation) <= Source(previous) || observation.Lap < previous.Lap || observation.Lap > previous.Lap + 1)
             {
                 // Aborts if recording, or if this gap hides a pit entry.
-                if (recording || !previous.InPit && x.InPit)
+                if (recording || !previous.InPit && observation.InPit)
                     Abort("PASSAGE_SAMPLE_GAP_OR_RESET");
-                previous = x;
-                previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
+                previous = observation;
+                previousComparisonBlockers = Join(comparisonBlockers, observation.ComparisonBlockers);
                 return;
             }
-            if (!previous.InPit && x.InPit)
+            if (!previous.InPit && observation.InPit)
             {
                 known = false; reasons.Clear(); seconds = error = double.NaN; exit = DateTime.MinValue;
                 if (!Finite(previous.SpeedKmh) || previous.SpeedKmh < 20d || previous.SpeedKmh > 500d)
@@ -103,10 +103,10 @@ namespace DalroLia.V2.TeamPitwall.Preview
                     // EntryUtc is the source time of the last outside sample. The entry error runs
                     // from it to this sample's Utc.
                     recording = true; status = "RECORDING"; entry = Source(previous);
-                    error = (x.Utc - entry).TotalSeconds;
+                    error = (observation.Utc - entry).TotalSeconds;
                     sequence++;
                     Add(comparisonBlockers);
-                    Add(x.ComparisonBlockers);
+                    Add(observation.ComparisonBlockers);
                     // The blockers of the last outside sample are included, since the entry
                     // happened between the two samples.
                     Add(previousComparisonBlockers);
@@ -116,15 +116,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
             else if (recording)
             {
                 Add(comparisonBlockers);
-                Add(x.ComparisonBlockers);
-                if ((x.Utc - entry).TotalSeconds > 1800d) Abort("PIT_PASSAGE_TOO_LONG");
-                else if (!x.InPit)
+                Add(observation.ComparisonBlockers);
+                if ((observation.Utc - entry).TotalSeconds > 1800d) Abort("PIT_PASSAGE_TOO_LONG");
+                else if (!observation.InPit)
                 {
-                    exit = x.Utc;
+                    exit = observation.Utc;
                     // Duration runs from the wall-clock Utc of the last outside sample, set below
                     // when recording starts, to the first outside sample after the pit.
                     seconds = (exit - previousEntryObservedUtc).TotalSeconds;
-                    error += (x.Utc - Source(previous)).TotalSeconds;
+                    error += (observation.Utc - Source(previous)).TotalSeconds;
                     // A duration of zero or less is not treated as a passage.
                     recording = false; known = seconds > 0d; status = known ? "REGISTERED" : "ABORTED";
                     if (!known) Add("PASSAGE_DURATION_INVALID");
@@ -133,9 +133,9 @@ namespace DalroLia.V2.TeamPitwall.Preview
             }
             // Runs after the entry branch, so it captures previous.Utc only on the sample that
             // started recording.
-            if (status == "RECORDING" && !previous.InPit && x.InPit) previousEntryObservedUtc = previous.Utc;
-            previousComparisonBlockers = Join(comparisonBlockers, x.ComparisonBlockers);
-            previous = x;
+            if (status == "RECORDING" && !previous.InPit && observation.InPit) previousEntryObservedUtc = previous.Utc;
+            previousComparisonBlockers = Join(comparisonBlockers, observation.ComparisonBlockers);
+            previous = observation;
         }
 
         private void Abort(string reason)
