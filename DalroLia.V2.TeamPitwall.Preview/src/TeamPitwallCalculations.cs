@@ -102,19 +102,19 @@ namespace DalroLia.V2.TeamPitwall.Preview {
         /// matching current weather and surface, and with a 30 to 900 s lap. A current rain or
         /// surface reading that is unusable gives an empty snapshot.
         /// </summary>
-        internal static PracticeLearningSnapshot Summarize(IList<PracticeLapSample> samples,double rain,double road,double fuelFactor,DateTime now,double averageWetness=0,double maximumWetness=0,bool? rainDetected=null){var a=new PracticeLearningSnapshot();var kept=new List<PracticeLapSample>();if(samples==null||PracticeLapTracker.RainState(rain,rainDetected)<0||!PracticeLapTracker.ValidSurface(averageWetness,maximumWetness))return a;foreach(var s in samples)if(s!=null&&s.RecordedUtcTicks>0&&s.RecordedUtcTicks<=now.Ticks&&now.Ticks-s.RecordedUtcTicks<=TimeSpan.FromDays(7).Ticks&&s.SurfaceKnown&&PracticeLapTracker.SameConditions(PracticeLapTracker.SampleRain(s),s.RainDetected,s.AverageWetness,s.MaximumWetness,rain,rainDetected,averageWetness,maximumWetness)&&PracticeLapTracker.Finite(s.LapSeconds)&&s.LapSeconds>=30&&s.LapSeconds<=900)kept.Add(s);
-            if(kept.Count<3){a.Samples=kept.Count;return a;}var times=new List<double>();foreach(var val in kept)times.Add(val.LapSeconds);double median=Median(times);var pace=new List<double>();var fuel=new List<double>();var energy=new List<double>();
+        internal static PracticeLearningSnapshot Summarize(IList<PracticeLapSample> samples,double rain,double road,double fuelFactor,DateTime now,double averageWetness=0,double maximumWetness=0,bool? rainDetected=null){var snapshot=new PracticeLearningSnapshot();var kept=new List<PracticeLapSample>();if(samples==null||PracticeLapTracker.RainState(rain,rainDetected)<0||!PracticeLapTracker.ValidSurface(averageWetness,maximumWetness))return snapshot;foreach(var s in samples)if(s!=null&&s.RecordedUtcTicks>0&&s.RecordedUtcTicks<=now.Ticks&&now.Ticks-s.RecordedUtcTicks<=TimeSpan.FromDays(7).Ticks&&s.SurfaceKnown&&PracticeLapTracker.SameConditions(PracticeLapTracker.SampleRain(s),s.RainDetected,s.AverageWetness,s.MaximumWetness,rain,rainDetected,averageWetness,maximumWetness)&&PracticeLapTracker.Finite(s.LapSeconds)&&s.LapSeconds>=30&&s.LapSeconds<=900)kept.Add(s);
+            if(kept.Count<3){snapshot.Samples=kept.Count;return snapshot;}var times=new List<double>();foreach(var val in kept)times.Add(val.LapSeconds);double median=Median(times);var pace=new List<double>();var fuel=new List<double>();var energy=new List<double>();
             // Outliers are dropped beyond max(3 s, 2.5% of the median). A 100 s median allows 3 s,
             // and a 200 s median allows 5 s. Pace also needs road temperature within 5 °C.
-            foreach(var s in kept){if(Math.Abs(s.LapSeconds-median)>Math.Max(3,median*.025))continue;a.Samples++;if(s.RoadKnown&&PracticeLapTracker.Finite(road)&&PracticeLapTracker.Finite(s.RoadCelsius)&&Math.Abs(road-s.RoadCelsius)<=5)pace.Add(s.LapSeconds);
+            foreach(var s in kept){if(Math.Abs(s.LapSeconds-median)>Math.Max(3,median*.025))continue;snapshot.Samples++;if(s.RoadKnown&&PracticeLapTracker.Finite(road)&&PracticeLapTracker.Finite(s.RoadCelsius)&&Math.Abs(road-s.RoadCelsius)<=5)pace.Add(s.LapSeconds);
                 // Fuel and energy figures only count when the fuel factor matches the current one
                 // within 0.001.
                 if(PracticeLapTracker.Finite(fuelFactor)&&fuelFactor>0&&PracticeLapTracker.Finite(s.FuelFactor)&&Math.Abs(s.FuelFactor-fuelFactor)<=.001){if(PracticeLapTracker.Finite(s.FuelUsed)&&s.FuelUsed>.01&&s.FuelUsed<=100)fuel.Add(s.FuelUsed);if(PracticeLapTracker.Finite(s.EnergyUsed)&&s.EnergyUsed>.01&&s.EnergyUsed<=100)energy.Add(s.EnergyUsed);}} 
             // Each median needs at least 3 values. Samples counts every inlier, even ones not used
             // here.
-            if(pace.Count>=3)a.Pace=Median(pace);if(fuel.Count>=3)a.Fuel=Median(fuel);if(energy.Count>=3)a.Energy=Median(energy);
-            if(PracticeLapTracker.Finite(a.Pace)||PracticeLapTracker.Finite(a.Fuel)||PracticeLapTracker.Finite(a.Energy))a.Status="PRACTICE STARTBASIS // "+(PracticeLapTracker.RainState(rain,rainDetected)==1?(PracticeLapTracker.Finite(rain)?"REGEN":"REGEN; INTENSITEIT ONBEKEND"):maximumWetness==0?"DROOG":"BAANVOCHT")+" // LAAG // COMPOUND NIET BEVESTIGD";
-            return a;
+            if(pace.Count>=3)snapshot.Pace=Median(pace);if(fuel.Count>=3)snapshot.Fuel=Median(fuel);if(energy.Count>=3)snapshot.Energy=Median(energy);
+            if(PracticeLapTracker.Finite(snapshot.Pace)||PracticeLapTracker.Finite(snapshot.Fuel)||PracticeLapTracker.Finite(snapshot.Energy))snapshot.Status="PRACTICE STARTBASIS // "+(PracticeLapTracker.RainState(rain,rainDetected)==1?(PracticeLapTracker.Finite(rain)?"REGEN":"REGEN; INTENSITEIT ONBEKEND"):maximumWetness==0?"DROOG":"BAANVOCHT")+" // LAAG // COMPOUND NIET BEVESTIGD";
+            return snapshot;
         }
         /// <summary>
         /// Sorts the caller's list in place. With an even count, the two middle values are
