@@ -156,13 +156,13 @@ namespace DalroLia.V2.TeamPitwall.Preview
                 "ActionAlertActive","ActionAlertBlink","ActionAlertUrgent" };
             foreach (string suffix in confidenceAlertPageScalars)
                 names.Add(Prefix + suffix);
-            string[] liveMonitorPageScals = new[] {
+            string[] liveMonitorPageScalars = new[] {
                 "LiveRecalculationKnown","LiveRecalculationTrigger",
                 "LiveRecalculationSummary","LiveRecalculationConditional","LiveTrendSamples",
                 "LiveFuelDeviationKnown","LiveFuelDeviationPercent",
                 "LivePaceDeviationKnown","LivePaceDeviationSeconds",
                 "LiveTyreDeviationKnown","LiveTyreWearDeviationPercent" };
-            foreach (string suffix in liveMonitorPageScals)
+            foreach (string suffix in liveMonitorPageScalars)
                 names.Add(Prefix + suffix);
             string[] stintBalancePageScalars = new[] {
                 "StintBalanceKnown","StintBalanceActionRequired","StintBalanceSamples",
