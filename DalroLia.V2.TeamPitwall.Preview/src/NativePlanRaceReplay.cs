@@ -534,15 +534,15 @@ namespace DalroLia.V2.TeamPitwall.Preview
             RunStateful(results, "Solo 75 minuten met pitstop", "dezelfde rijder rijdt beide stints en de planner volgt de pitfase", delegate(NativePlanView view, List<string> trace)
             {
                 int previous = 0; bool ok = true;
-                NativePlanAutomaticData d1 = BaseData(); d1.ActualDriver = "Solo Rijder"; d1.RaceDurationSeconds = SoloPlanSeconds;
-                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 120, 0, false, -1, double.NaN, 0, 2, "SOLO START", 1, "STINT", trace, ref previous, d1);
-                NativePlanAutomaticData d2 = BaseData(); d2.ActualDriver = "Solo Rijder";
+                NativePlanAutomaticData start = BaseData(); start.ActualDriver = "Solo Rijder"; start.RaceDurationSeconds = SoloPlanSeconds;
+                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 120, 0, false, -1, double.NaN, 0, 2, "SOLO START", 1, "STINT", trace, ref previous, start);
+                NativePlanAutomaticData pit = BaseData(); pit.ActualDriver = "Solo Rijder";
                 // Pit entry 2400 s is the end of the 40-minute first solo stint.
-                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 2415, 1, true, 0, 2400, 1, 21, "SOLO PIT", 1, "PIT", trace, ref previous, d2);
-                NativePlanAutomaticData d3 = BaseData(); d3.ActualDriver = "Solo Rijder";
-                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 2500, 1, false, -1, double.NaN, 1, 22, "SOLO S2", 2, "STINT", trace, ref previous, d3);
-                NativePlanAutomaticData d4 = BaseData(); d4.ActualDriver = "Solo Rijder"; d4.RaceFinished = true; d4.RaceReport = new NativePlanRaceReportSnapshot { Ready = true, DataKnown = true, CleanLaps = 37, PitStops = 1, PlannedStops = 1 };
-                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 4540, 1, false, -1, double.NaN, 1, 38, "SOLO FINISH", 2, "STINT", trace, ref previous, d4);
+                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 2415, 1, true, 0, 2400, 1, 21, "SOLO PIT", 1, "PIT", trace, ref previous, pit);
+                NativePlanAutomaticData secondStint = BaseData(); secondStint.ActualDriver = "Solo Rijder";
+                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 2500, 1, false, -1, double.NaN, 1, 22, "SOLO S2", 2, "STINT", trace, ref previous, secondStint);
+                NativePlanAutomaticData finish = BaseData(); finish.ActualDriver = "Solo Rijder"; finish.RaceFinished = true; finish.RaceReport = new NativePlanRaceReportSnapshot { Ready = true, DataKnown = true, CleanLaps = 37, PitStops = 1, PlannedStops = 1 };
+                ok &= ReplayStep(view, SoloPlanPacket, SoloPlanSeconds, 4540, 1, false, -1, double.NaN, 1, 38, "SOLO FINISH", 2, "STINT", trace, ref previous, finish);
                 return ok && Text(view, "CurrentDriver") == "Solo Rijder" && Bool(view, "RaceReportReady");
             });
             RunStateful(results, "Solo 45 minuten zonder geplande stop", "één stint blijft actief tot finish zonder verzonnen pitfase", delegate(NativePlanView view, List<string> trace)
