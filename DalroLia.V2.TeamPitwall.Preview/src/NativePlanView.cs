@@ -249,7 +249,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             }
             // Plan rows are limited to six visible rows, "Row01" to "Row06", and each row carries
             // the full set of stint, service and target fields.
-            for(int row=1;row<=6;row++)
+            for(int row=1;row<=RowsPerPage;row++)
                 foreach(string suffix in new[]{"Number","Driver","Start","End","Minutes",
                     "PitSeconds","PitMode","PitSourceSamples","Tyres",
                     "Note","FuelTargetLitres","FuelTargetMode","FuelTargetDisplay",
