@@ -337,7 +337,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
             if(tyres.Count>0){result.StrategyHistoryTyreKnown=true;result.StrategyHistoryTyreWearPerLap=Median(tyres);}
             if(delta.Count>0){result.StrategyHistoryPitDeltaKnown=true;result.StrategyHistoryPitDeltaSeconds=Median(delta);}
             if(traffic.Count>0){result.StrategyHistoryTrafficKnown=true;result.StrategyHistoryTrafficLossSeconds=Median(traffic);}
-            if(newest>0){double age=Math.Max(0,(DateTime.UtcNow.Ticks-newest)/(double)TimeSpan.TicksPerDay);result.StrategyHistoryAgeDays=age;}
+            if(newest>0){result.StrategyHistoryAgeDays=Math.Max(0,(DateTime.UtcNow.Ticks-newest)/(double)TimeSpan.TicksPerDay);}
             // If the age is not finite, the history still counts as recent. History older than 90
             // days can reach only LAAG.
             bool recent=!Finite(result.StrategyHistoryAgeDays)||result.StrategyHistoryAgeDays<=90;
