@@ -413,7 +413,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         /// JavaScriptSerializer throws when output exceeds MaxJsonLength, so a report past 200000
         /// characters fails rather than being cut short.
         /// </summary>
-        public static string RunBuiltInScenariosJson() { var serializer = new JavaScriptSerializer { MaxJsonLength = 200000 }; return serializer.Serialize(RunBuiltInScenarios()); }
+        public static string RunBuiltInScenariosJson() { return new JavaScriptSerializer { MaxJsonLength = 200000 }.Serialize(RunBuiltInScenarios()); }
         public static string RunBuiltInScenariosText()
         {
             NativePlanReplayReport report = RunBuiltInScenarios();
