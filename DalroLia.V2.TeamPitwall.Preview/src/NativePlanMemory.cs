@@ -101,7 +101,7 @@ namespace DalroLia.V2.TeamPitwall.Preview
         /// enough for the two-level document.
         /// </summary>
         private readonly System.Web.Script.Serialization.JavaScriptSerializer json =
-            new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 256 * 1024, RecursionLimit = 8 };
+            new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = MaximumFileBytes, RecursionLimit = 8 };
         private readonly List<string> rosterNames = new List<string>();
         private DateTime lastObservationUtc = DateTime.MinValue;
         private DateTime lastSaveUtc = DateTime.MinValue;
