@@ -36,13 +36,13 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 try
                 {
                     created.SetData("DalroLia.PlanNonce", nonce);
-                    var created_worker = (INativePlanWorker)created.CreateInstanceFromAndUnwrap(typeof(NativePlanWorker).Assembly.Location, typeof(NativePlanWorker).FullName);
-                    created_worker.Initialize(nonce);
-                    created_worker.Start(eventId, teamId, role, token, plannerToken, expires, memberId, memberName);
+                    var createdWorker = (INativePlanWorker)created.CreateInstanceFromAndUnwrap(typeof(NativePlanWorker).Assembly.Location, typeof(NativePlanWorker).FullName);
+                    createdWorker.Initialize(nonce);
+                    createdWorker.Start(eventId, teamId, role, token, plannerToken, expires, memberId, memberName);
                     // The fields are set only after Start succeeds, so a failed start leaves the
                     // reader stopped.
                     domain = created;
-                    worker = created_worker;
+                    worker = createdWorker;
                 }
                 catch
                 {
