@@ -112,7 +112,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                 }
                 // Null, empty and unencodable strings are rejected. The 131072-byte limit matches
                 // the receive limit.
-                if (!TryByteCount(message, out byteCount) || byteCount <= 0 || byteCount > 131072)
+                if (!TryByteCount(message, out byteCount) || byteCount <= 0 || byteCount > TeamPitwallWebSocketContract.MaximumMessageBytes)
                 {
                     error = "Transportbericht ontbreekt of is te groot.";
                     return false;
@@ -236,7 +236,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
                             throw new InvalidDataException("Alleen tekstframes zijn toegestaan.");
                         // This uses the same overflow-free comparison and is checked before
                         // writing, so the buffer never exceeds 131072 bytes.
-                        if (buffer.Length > 131072 - result.Count)
+                        if (buffer.Length > TeamPitwallWebSocketContract.MaximumMessageBytes - result.Count)
                             throw new InvalidDataException("Loopbackbericht is te groot.");
                         buffer.Write(chunk, 0, result.Count);
                     } while (!result.EndOfMessage);
@@ -318,7 +318,7 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview
         private bool EnqueueInbound(int generation, string message)
         {
             int bytes;
-            if (!TryByteCount(message, out bytes) || bytes <= 0 || bytes > 131072)
+            if (!TryByteCount(message, out bytes) || bytes <= 0 || bytes > TeamPitwallWebSocketContract.MaximumMessageBytes)
                 return false;
             lock (_sync)
             {
