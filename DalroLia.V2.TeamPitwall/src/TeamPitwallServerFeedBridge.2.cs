@@ -52,7 +52,7 @@ namespace DalroLia.V2.TeamPitwall
             // The inner packet must carry format version "1" and repeat the envelope ids, so a
             // feed cannot be relabelled as another car or node.
             if (parts.Length < expected || !string.Equals(parts[0], magic, StringComparison.Ordinal) ||
-                !string.Equals(parts[1], 1.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal) ||
+                !string.Equals(parts[1], TeamPitwallProtocolV1.ProtocolVersion.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal) ||
                 !string.Equals(parts[2], message.EventId, StringComparison.Ordinal) ||
                 !string.Equals(parts[3], message.TeamId, StringComparison.Ordinal) ||
                 !string.Equals(parts[4], message.CarId, StringComparison.Ordinal) ||
