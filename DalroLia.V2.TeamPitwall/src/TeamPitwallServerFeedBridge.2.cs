@@ -45,13 +45,13 @@ namespace DalroLia.V2.TeamPitwall
 
             string[] parts = message.PayloadText.Split('|');
             // Minimum field counts: 33 for DATA, 10 for CARS; extra trailing fields are accepted.
-            int expected = message.DataType == TeamPitwallSocketDataType.Data ? 33 : 10;
-            string magic = message.DataType == TeamPitwallSocketDataType.Data ? "DATA" : "CARS";
+            int minimumFields = message.DataType == TeamPitwallSocketDataType.Data ? 33 : 10;
+            string packetType = message.DataType == TeamPitwallSocketDataType.Data ? "DATA" : "CARS";
             long packetSequence;
             long packetTimestamp;
             // The inner packet must carry format version "1" and repeat the envelope ids, so a
             // feed cannot be relabelled as another car or node.
-            if (parts.Length < expected || !string.Equals(parts[0], magic, StringComparison.Ordinal) ||
+            if (parts.Length < minimumFields || !string.Equals(parts[0], packetType, StringComparison.Ordinal) ||
                 !string.Equals(parts[1], TeamPitwallProtocolV1.ProtocolVersion.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal) ||
                 !string.Equals(parts[2], message.EventId, StringComparison.Ordinal) ||
                 !string.Equals(parts[3], message.TeamId, StringComparison.Ordinal) ||
