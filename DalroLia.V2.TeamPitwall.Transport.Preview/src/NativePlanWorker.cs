@@ -400,10 +400,10 @@ namespace DalroLia.V2.TeamPitwall.Transport.Preview {
     // A driver id not found in the list gives pos -1, which wraps to the first driver.
     if(action=="driver-next") { string current=row["driver"] as string; int pos=-1; for(int i=0;i<drivers.Length;i++) if(string.Equals(Obj(drivers[i])["id"] as string,current,StringComparison.Ordinal)){pos=i;break;} row["driver"]=Obj(drivers[(pos+1)%drivers.Length])["id"]; }
    else if(action.StartsWith("driver-set-",StringComparison.Ordinal)) { int pos=int.Parse(action.Substring(11))-1; if(pos<0||pos>=drivers.Length) throw new InvalidOperationException(); row["driver"]=Obj(drivers[pos])["id"]; }
-    else if(action=="minutes-down" || action=="minutes-up") row["minutes"]=(double)Math.Max(1,Math.Min(240,Num(row,"minutes")+(action=="minutes-up"?5:-5)));
+    else if(action=="minutes-down" || action=="minutes-up") row["minutes"]=Math.Max(1,Math.Min(240,Num(row,"minutes")+(action=="minutes-up"?5:-5)));
     else if(action.StartsWith("minutes-set-",StringComparison.Ordinal)) row["minutes"]=int.Parse(action.Substring(12));
     else if(action=="pit-auto") { row["pitMode"]="auto"; if(!row.ContainsKey("pitSourceSamples")) row["pitSourceSamples"]=0; }
-    else if(action=="pit-down" || action=="pit-up") { row["pitSeconds"]=(double)Math.Max(0,Math.Min(1800,Num(row,"pitSeconds")+(action=="pit-up"?5:-5))); row["pitMode"]="manual"; row.Remove("pitSourceSamples"); }
+    else if(action=="pit-down" || action=="pit-up") { row["pitSeconds"]=Math.Max(0,Math.Min(1800,Num(row,"pitSeconds")+(action=="pit-up"?5:-5))); row["pitMode"]="manual"; row.Remove("pitSourceSamples"); }
     else if(action.StartsWith("pit-set-",StringComparison.Ordinal)) { row["pitSeconds"]=int.Parse(action.Substring(8)); row["pitMode"]="manual"; row.Remove("pitSourceSamples"); }
     else if(action=="tyres-next") { var cycle=new[]{"none","left","right","all"}; var current=row.ContainsKey("tyres")?row["tyres"] as string:"none"; int pos=Array.IndexOf(cycle,current); row["tyres"]=cycle[(pos+1)%cycle.Length]; }
     else if(action.StartsWith("tyres-set-",StringComparison.Ordinal)) row["tyres"]=action.Substring(10);
