@@ -319,7 +319,7 @@ namespace DalroLia.V2.Ambilight
         private static Color AnalyzeArea(byte[] bytes, int stride,
             int startX, int endX, int startY, int endY, int fullWidth, int fullHeight)
         {
-            long rawBlueSum = 0;
+            long rawLuminanceSum = 0;
             long rawWeightSum = 0;
             for (int y = startY; y < endY; y++)
             {
@@ -336,7 +336,7 @@ namespace DalroLia.V2.Ambilight
                     int offset = rowOffset + x * 4;
                     // Format32bppArgb stores bytes as blue, green, red, alpha, so offset+2 is red
                     // and offset is blue.
-                    rawBlueSum += (long)Luminance(bytes[offset + 2], bytes[offset + 1], bytes[offset])
+                    rawLuminanceSum += (long)Luminance(bytes[offset + 2], bytes[offset + 1], bytes[offset])
                         * spatialWeight;
                     rawWeightSum += spatialWeight;
                 }
@@ -347,7 +347,7 @@ namespace DalroLia.V2.Ambilight
                 return Color.Black;
             // Het lichtmeter-gemiddelde dient als referentie. Felle neonkleuren
             // krijgen dan systematisch meer gewicht, terwijl matte randlichten niet verdrinken.
-            int averageLuminance = (int)Math.Round((double)rawBlueSum / rawWeightSum);
+            int averageLuminance = (int)Math.Round((double)rawLuminanceSum / rawWeightSum);
 
             long redSquared = 0;
             long greenSquared = 0;

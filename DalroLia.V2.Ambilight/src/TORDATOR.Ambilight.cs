@@ -209,7 +209,7 @@ namespace DalroLia.V2.Ambilight
                 }
             }
 
-            long frameLuma = 0; long lowerLuma = 0; int lowerSamples = 0; long brightSamples = 0; long frameSamples = 0;
+            long frameLuma = 0; long topLuma = 0; int topSamples = 0; long brightSamples = 0; long frameSamples = 0;
             for (int i = 0; i < _blockCount; i++)
             {
                 // The Max guards against dividing by zero for a block that received no pixels.
@@ -223,7 +223,7 @@ namespace DalroLia.V2.Ambilight
                 // Only the first two fifths of block rows are summed here, at least one row. With
                 // 15 rows that is rows 0 to 5, the top of the image. The result is passed to the
                 // scene detector as its topLuma.
-                if (blockRow < Math.Max(1, _rows * 2 / 5)) { lowerLuma += (long)luma * n; lowerSamples += n; }
+                if (blockRow < Math.Max(1, _rows * 2 / 5)) { topLuma += (long)luma * n; topSamples += n; }
                 if (luma >= 165) brightSamples += n;
                 int redMinusGreen = red - green;
                 int blueMinusGreen = blue - green;
@@ -264,7 +264,7 @@ namespace DalroLia.V2.Ambilight
                 _previousBlueMinusGreen[i] = (short)blueMinusGreen;
             }
             _hasPrevious = true;
-            _sceneDetector.Update(frameLuma / (double)Math.Max(1L, frameSamples), lowerLuma / (double)Math.Max(1L, lowerSamples), brightSamples / (double)Math.Max(1L, frameSamples), driving);
+            _sceneDetector.Update(frameLuma / (double)Math.Max(1L, frameSamples), topLuma / (double)Math.Max(1L, topSamples), brightSamples / (double)Math.Max(1L, frameSamples), driving);
             // The counter stops at LearningFrames, so MaskReady stays true and LearningPercent
             // stays at 100.
             if (driving && _drivingFrames < LearningFrames) _drivingFrames++;
@@ -470,8 +470,8 @@ namespace DalroLia.V2.Ambilight
                 {
                     int index = r * _columns + c;
                     int n = Math.Max(1, _sampleCount[index]);
-                    int r1 = _sumRed[index] / n, g1 = _sumGreen[index] / n, b1 = _sumBlue[index] / n;
-                    neighbourhoodSpread += Math.Max(r1, Math.Max(g1, b1)) - Math.Min(r1, Math.Min(g1, b1));
+                    int blockRed = _sumRed[index] / n, blockGreen = _sumGreen[index] / n, blockBlue = _sumBlue[index] / n;
+                    neighbourhoodSpread += Math.Max(blockRed, Math.Max(blockGreen, blockBlue)) - Math.Min(blockRed, Math.Min(blockGreen, blockBlue));
                     neighbours++;
                 }
 
