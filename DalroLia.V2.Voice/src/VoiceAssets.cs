@@ -298,13 +298,13 @@ namespace DalroLia.V2.Voice
                 double position = i / (double)Math.Max(1, samples - 1);
                 // The sine envelope starts and ends at zero, so the click fades in and out.
                 double envelope = Math.Sin(Math.PI * position);
-                double start = opening
+                double frequency = opening
                     ? (position < 0.48 ? 1040.0 : 760.0)
                     : (690.0 - 210.0 * position);
                 seed = seed * 1664525u + 1013904223u;
                 // The top 24 bits of the generator state are scaled to the range -1 to 1.
                 double noise = ((seed >> 8) / 16777215.0) * 2.0 - 1.0;
-                double tone = Math.Sin(2.0 * Math.PI * start * i / sampleRate);
+                double tone = Math.Sin(2.0 * Math.PI * frequency * i / sampleRate);
                 // Before the spike, the peak stays near 0.14 of full scale (0.115 + 0.025).
                 double value = envelope * (0.115 * tone + 0.025 * noise);
                 // The closing click gets one extra spike of 0.22, 22 samples before its end.

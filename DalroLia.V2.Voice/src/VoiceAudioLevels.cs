@@ -31,7 +31,7 @@ namespace DalroLia.V2.Voice
             int windowSamples = Math.Max(1, sampleRate / 50);
             int totalSamples = dataBytes / 2;
             double loudest = 0.0;
-            double sourceSquared = 0.0;
+            double peak = 0.0;
             for (int offset = 0; offset < totalSamples; offset += windowSamples)
             {
                 int count = Math.Min(windowSamples, totalSamples - offset);
@@ -41,12 +41,12 @@ namespace DalroLia.V2.Voice
                     short sample = BitConverter.ToInt16(source, 44 + i * 2);
                     double normalized = sample / 32768.0;
                     squared += normalized * normalized;
-                    // sourceSquared holds the peak absolute sample, not a sum of squares.
-                    sourceSquared = Math.Max(sourceSquared, Math.Abs(normalized));
+                    // peak holds the largest absolute sample, not a sum of squares.
+                    peak = Math.Max(peak, Math.Abs(normalized));
                 }
                 loudest = Math.Max(loudest, squared / count);
             }
-            if (loudest < 0.00000001 || sourceSquared < 0.0001) return source;
+            if (loudest < 0.00000001 || peak < 0.0001) return source;
 
             double speechRms = 0.0;
             int speechWindows = 0;
@@ -69,10 +69,10 @@ namespace DalroLia.V2.Voice
             if (speechWindows == 0) return source;
             // The smaller gain wins, so peaks never exceed the ceiling. With speech RMS 0.1 and
             // peak 0.6, gain = min(2.11, 1.49) = 1.49.
-            double gain = Math.Min(TargetRms / Math.Sqrt(speechRms / speechWindows), PeakCeiling / sourceSquared);
+            double gain = Math.Min(TargetRms / Math.Sqrt(speechRms / speechWindows), PeakCeiling / peak);
             // Returns the same array when the change would be under 0.2% and the peak is already
             // under the ceiling.
-            if (Math.Abs(gain - 1.0) < 0.002 && sourceSquared <= PeakCeiling) return source;
+            if (Math.Abs(gain - 1.0) < 0.002 && peak <= PeakCeiling) return source;
             // The copy keeps the header and any trailing bytes, and leaves the source untouched.
             byte[] result = (byte[])source.Clone();
             for (int i = 44; i < 44 + dataBytes; i += 2)

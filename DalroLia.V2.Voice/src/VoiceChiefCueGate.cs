@@ -387,11 +387,11 @@ namespace DalroLia.V2.Voice
             // This is true only while the lap number and last-lap time still match the held values
             // and the ten-second hold has not run out. A changed lap time or a late snapshot drops
             // the report.
-            bool focusedHoldExpired = raceFocused && snapshot.CurrentLap == _pendingFocusedLap &&
+            bool focusedHoldActive = raceFocused && snapshot.CurrentLap == _pendingFocusedLap &&
                 snapshot.LastLapSeconds == _pendingFocusedTime && now <= _pendingFocusedUntil;
             // _lastLapReported stops the same lap being reported twice, for example when focused
             // mode sees the hold on several snapshots in a row.
-            if ((raceFocused ? focusedHoldExpired : lapCompleted) && snapshot.CurrentLap != _lastLapReported &&
+            if ((raceFocused ? focusedHoldActive : lapCompleted) && snapshot.CurrentLap != _lastLapReported &&
                 (raceFocused ? snapshot.CurrentLapIsValid : completedLapValid) && Valid(snapshot.LastLapSeconds))
             {
                 _lastLapReported = snapshot.CurrentLap;
@@ -1019,16 +1019,16 @@ namespace DalroLia.V2.Voice
             if (minutes < 0 || minutes > 9) return feedback;
 
             // Each value has its own prerecorded clip.
-            string hundred = millis.ToString("000");
+            string millisecondDigits = millis.ToString("000");
             var parts = new List<string>();
             parts.Add("chief_lap_time_intro");
             if (minutes > 0) parts.Add("chief_lap_minute_" + minutes);
             parts.Add("chief_lap_second_" + seconds.ToString("00"));
-            parts.Add("chief_lap_digit_" + hundred[0]);
-            parts.Add("chief_lap_digit_" + hundred[1]);
-            parts.Add("chief_lap_digit_" + hundred[2]);
+            parts.Add("chief_lap_digit_" + millisecondDigits[0]);
+            parts.Add("chief_lap_digit_" + millisecondDigits[1]);
+            parts.Add("chief_lap_digit_" + millisecondDigits[2]);
             if (feedback != null) parts.Add(feedback.CueId);
-            string formatted = minutes + ":" + seconds.ToString("00") + "." + hundred;
+            string formatted = minutes + ":" + seconds.ToString("00") + "." + millisecondDigits;
             // When feedback is present, its cue id is reused. AddLapTime does not touch the
             // normal-call clock, so callers must do that themselves.
             return new VoiceCue(feedback == null ? "chief_lap_time_report" : feedback.CueId,
@@ -1116,7 +1116,7 @@ namespace DalroLia.V2.Voice
                 !snapshot.InPitLane && (fuelRange || energyRange) && !snapshot.YellowFlag &&
                 !snapshot.SafetyCarActive && !snapshot.RedFlag;
             double projected;
-            string limitedBy;
+            string cueId;
             string message;
             if (!eligible) { ResetLocalPitTrend(); return null; }
             // A jump of more than one lap between checks restarts tracking, so the comparison
@@ -1145,11 +1145,11 @@ namespace DalroLia.V2.Voice
             // This is spoken once per tracking run. Pit-lane entry, ineligibility or a skipped lap
             // resets it.
             _localPitTrendAnnounced = true;
-            limitedBy = fuelRange ? "chief_box_trend_fuel" : "chief_box_trend_energy";
+            cueId = fuelRange ? "chief_box_trend_fuel" : "chief_box_trend_energy";
             message = fuelRange
                 ? "Fuel range has dropped against the earlier projection. We may need to bring the next stop forward. Review the pit timing."
                 : "Energy range has dropped against the earlier projection. We may need to bring the next stop forward. Review the pit timing.";
-            return Cue(limitedBy, message, now, true);
+            return Cue(cueId, message, now, true);
         }
 
         private void ResetLocalPitTrend()
