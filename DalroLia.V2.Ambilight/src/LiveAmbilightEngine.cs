@@ -498,7 +498,7 @@ namespace DalroLia.V2.Ambilight {
             double normalized = ClampPercent(responsiveness) / 100.0;
             if (normalized >= 1) return 1;
             var safeInterval = Math.Max(1, intervalMilliseconds);
-            return 1.0 - Math.Pow(1.0 - normalized, safeInterval / 250.0);
+            return 1.0 - Math.Pow(1.0 - normalized, safeInterval / (double)PreviousCaptureIntervalMilliseconds);
         }
 
         private static int ClampPercent(int value) { return Math.Max(10, Math.Min(100, value)); }

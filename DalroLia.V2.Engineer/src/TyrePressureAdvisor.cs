@@ -470,7 +470,7 @@ namespace DalroLia.V2.Engineer
             public bool ConfirmedWarning(DateTime timestampUtc)
             {
                 return WarningSinceUtc != DateTime.MinValue &&
-                    (timestampUtc - WarningSinceUtc).TotalSeconds >= 2.0;
+                    (timestampUtc - WarningSinceUtc).TotalSeconds >= WarningConfirmationSeconds;
             }
 
             public bool ConfirmedLeak(DateTime timestampUtc)

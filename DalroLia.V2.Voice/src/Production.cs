@@ -505,7 +505,7 @@ namespace DalroLia.V2.Voice
             // Resulting limits are 4 s for the spotter, 25 s for other 80+ cues, 15 s for the 70
             // tier, 10 s for requested answers, 7 s for the 40 tier and 5 s for the rest.
             if (priority >= 100) return 4;
-            if (priority >= 80) return 25;
+            if (priority >= CriticalPriority) return 25;
             if (priority >= 70) return 15;
             if (message != null && message.IsRequestedAnswer) return OptionalPriority;
             if (priority >= 40) return 7;
