@@ -708,7 +708,7 @@ namespace DalroLia.V2.Ambilight
                     stored.Columns < 4 || stored.Rows < 4) return false;
                 byte[] weights = Convert.FromBase64String(stored.WeightsBase64 ?? string.Empty);
                 // The decoded weights must number between 16 and 600 and equal columns times rows.
-                if (weights.Length < MaximumProfiles || weights.Length > MaximumWeights || weights.Length != stored.Columns * stored.Rows) return false;
+                if (weights.Length < 16 || weights.Length > MaximumWeights || weights.Length != stored.Columns * stored.Rows) return false;
                 profile = new CockpitMaskSnapshot(stored.Columns, stored.Rows, weights);
                 return true;
             }
@@ -717,7 +717,7 @@ namespace DalroLia.V2.Ambilight
 
         public bool Save(string vehicleKey, CockpitMaskSnapshot profile)
         {
-            if (!ValidKey(vehicleKey) || profile == null || profile.Weights == null || profile.Weights.Length < MaximumProfiles || profile.Weights.Length > MaximumWeights ||
+            if (!ValidKey(vehicleKey) || profile == null || profile.Weights == null || profile.Weights.Length < 16 || profile.Weights.Length > MaximumWeights ||
                 profile.Weights.Length != profile.Columns * profile.Rows) return false;
             try
             {

@@ -507,7 +507,7 @@ namespace DalroLia.V2.Voice
             if (priority >= 100) return 4;
             if (priority >= CriticalPriority) return 25;
             if (priority >= 70) return 15;
-            if (message != null && message.IsRequestedAnswer) return OptionalPriority;
+            if (message != null && message.IsRequestedAnswer) return 10;
             if (priority >= 40) return 7;
             return 5;
         }
