@@ -169,8 +169,7 @@ namespace DalroLia.V2.Ambilight
             int sampleHeight = Math.Max(32, Math.Min(90, (int)Math.Round((160.0 * source.Height) / source.Width)));
             using (Bitmap sampled = new Bitmap(160, sampleHeight, PixelFormat.Format32bppArgb))
             {
-                bool gpuCopied = TryCopyGpuFrame(screen, sampled);
-                if (!gpuCopied)
+                if (!TryCopyGpuFrame(screen, sampled))
                 {
                     CaptureScaled(source, sampled);
                     lock (_sync)

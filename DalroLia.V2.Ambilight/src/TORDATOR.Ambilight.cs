@@ -762,8 +762,7 @@ namespace DalroLia.V2.Ambilight
             FileInfo info = new FileInfo(_path);
             // Ignore an empty or implausibly large file rather than reading it.
             if (info.Length <= 0 || info.Length > MaximumFileBytes) return NewFile();
-            string contents = File.ReadAllText(_path);
-            MaskProfileFile parsed = _json.Deserialize<MaskProfileFile>(contents);
+            MaskProfileFile parsed = _json.Deserialize<MaskProfileFile>(File.ReadAllText(_path));
             // A parsed file with the wrong schema or more than 16 profiles is treated as empty
             // rather than partly used.
             if (parsed == null || parsed.SchemaVersion != 1 || parsed.Profiles == null || parsed.Profiles.Count > MaximumProfiles) return NewFile();

@@ -257,8 +257,7 @@ namespace DalroLia.V2.Voice
             // Besides requiring fresh figures, this check is what makes value.Strategy non-null
             // for the strategy branches of Answer, which dereference it without checking.
             if (IsStrategyQuestion(question) && !FreshStrategy(value, now)) { LastStatus = "NO_FRESH_STRATEGY"; return null; }
-            VoiceCue fun = RequestedFun(question);
-            VoiceCue result = fun ?? Answer(question, value);
+            VoiceCue result = RequestedFun(question) ?? Answer(question, value);
             bool closingOnAhead = Normal(command) == "GAPAHEAD";
             // The trend line is added only to answers that already have an audio sequence. The
             // original CueId is kept.
