@@ -41,10 +41,10 @@ namespace DalroLia.V2.Core {
                 // CreateNew throws if the file already exists.
                 using (var input = entry.Open()) using (var output = new FileStream(target, FileMode.CreateNew)) ContentUpdateClient.CopyBounded(input, output, entry.Length);
             }
-            var json = new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 }.Deserialize<ContentRelease>(File.ReadAllText(Path.Combine(root, "content.json")));
+            var manifest = new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 }.Deserialize<ContentRelease>(File.ReadAllText(Path.Combine(root, "content.json")));
             // The package's own manifest must agree with the catalogue entry it was downloaded
             // for.
-            if (json.id != release.id || json.version != release.version || json.minimumHubVersion != release.minimumHubVersion) throw new InvalidDataException("Pakket en catalogus komen niet overeen.");
+            if (manifest.id != release.id || manifest.version != release.version || manifest.minimumHubVersion != release.minimumHubVersion) throw new InvalidDataException("Pakket en catalogus komen niet overeen.");
             var installer = typeof(ContentInstallPreparation).Assembly.GetManifestResourceStream("DalroLia.ContentInstaller.ps1");
             try { if (installer == null) throw new InvalidDataException("De HUB mist de vertrouwde componentinstaller."); using (var output = File.Create(Path.Combine(root, "Install-DalroLiaContent.ps1"))) installer.CopyTo(output); }
             finally { if (installer != null) installer.Dispose(); }

@@ -48,12 +48,12 @@ namespace DalroLia.V2.Core
 
         public string InstalledVersion
         {
-            get { HubReleaseManifest i = ReadInstalledRelease(); return IsValidVersion(i == null ? null : i.version) ? i.version : null; }
+            get { HubReleaseManifest installed = ReadInstalledRelease(); return IsValidVersion(installed == null ? null : installed.version) ? installed.version : null; }
         }
 
         public string InstalledChannel
         {
-            get { HubReleaseManifest i = ReadInstalledRelease(); string c = i == null ? null : i.channel; return string.IsNullOrWhiteSpace(c) ? null : c.Trim().ToLowerInvariant(); }
+            get { HubReleaseManifest installed = ReadInstalledRelease(); string channel = installed == null ? null : installed.channel; return string.IsNullOrWhiteSpace(channel) ? null : channel.Trim().ToLowerInvariant(); }
         }
 
         private HubReleaseManifest ReadInstalledRelease()

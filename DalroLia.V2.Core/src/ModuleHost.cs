@@ -362,12 +362,12 @@ namespace DalroLia.V2.Core
                 || target.Health.State == ModuleHealthState.Stopped
                 || target.Health.State == ModuleHealthState.Faulted)
                 return ModuleActionResult.Failed("Schakel de nieuwe iFlags-module eerst in.");
-            IDalroLiaActionModule action2 = target.Instance as IDalroLiaActionModule;
-            if (action2 == null)
+            IDalroLiaActionModule iFlagsModule = target.Instance as IDalroLiaActionModule;
+            if (iFlagsModule == null)
                 return ModuleActionResult.Failed("De nieuwe iFlags-module heeft geen commandoroute.");
             try
             {
-                return action2.ExecuteAction(iFlagsAction)
+                return iFlagsModule.ExecuteAction(iFlagsAction)
                     ?? ModuleActionResult.Failed("De nieuwe iFlags-module gaf geen resultaat.");
             }
             catch
@@ -916,11 +916,11 @@ namespace DalroLia.V2.Core
         /// </summary>
         private bool ShouldAutoStart(ModuleRuntime runtime)
         {
-            string state = EnabledPreferenceFile(runtime.Manifest.ModuleId);
-            if (File.Exists(state))
+            string preferenceFile = EnabledPreferenceFile(runtime.Manifest.ModuleId);
+            if (File.Exists(preferenceFile))
             {
                 bool enabled;
-                return bool.TryParse(File.ReadAllText(state).Trim(), out enabled) && enabled;
+                return bool.TryParse(File.ReadAllText(preferenceFile).Trim(), out enabled) && enabled;
             }
             IDalroLiaActivationPreference activation = runtime.Instance as IDalroLiaActivationPreference;
             return activation != null && activation.DefaultEnabled;
