@@ -330,14 +330,14 @@ namespace DalroLia.V2.UI
         {
             // A missing capability and a null list from the provider are both treated as an empty
             // list.
-            var settings = _textSettings == null ? new List<ModuleTextSetting>() : _textSettings.GetTextSettings() ?? new List<ModuleTextSetting>();
+            var textSettings = _textSettings == null ? new List<ModuleTextSetting>() : _textSettings.GetTextSettings() ?? new List<ModuleTextSetting>();
             var actions = _actions == null ? new List<ModuleAction>() : _actions.GetActions() ?? new List<ModuleAction>();
             var moduleSettings = _settings == null ? new List<ModuleSetting>() : _settings.GetSettings() ?? new List<ModuleSetting>();
             var choiceSettings = _choiceSettings == null ? new List<ModuleChoiceSetting>() : _choiceSettings.GetChoiceSettings() ?? new List<ModuleChoiceSetting>();
             var secretSettings = _secretSettings == null ? new List<ModuleSecretSetting>() : _secretSettings.GetSecretSettings() ?? new List<ModuleSecretSetting>();
             // With nothing to show and no advanced action, no settings area is built, and
             // _settingsToggle and _settingsPanel stay null.
-            if (settings.Count == 0 && actions.Count == 0 && moduleSettings.Count == 0 && choiceSettings.Count == 0 && secretSettings.Count == 0 && _advancedAction == null) return null;
+            if (textSettings.Count == 0 && actions.Count == 0 && moduleSettings.Count == 0 && choiceSettings.Count == 0 && secretSettings.Count == 0 && _advancedAction == null) return null;
             // Functietest hoort in het basispaneel. Een module kan extra testknoppen
             // als "Test functie 1", "Test functie 2", enz. aanbieden zonder dezelfde
             // knoptekst te krijgen als de algemene status-test.
@@ -397,7 +397,7 @@ namespace DalroLia.V2.UI
             }
             // This check counts configuration actions only. A module that offers nothing but test
             // actions still gets its test buttons wired, but no settings toggle or panel.
-            if (settings.Count == 0 && configurationActions.Count == 0 && moduleSettings.Count == 0 && choiceSettings.Count == 0 && secretSettings.Count == 0 && _advancedAction == null) return null;
+            if (textSettings.Count == 0 && configurationActions.Count == 0 && moduleSettings.Count == 0 && choiceSettings.Count == 0 && secretSettings.Count == 0 && _advancedAction == null) return null;
             var wrapper = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
             _settingsToggle = PitwallTheme.ActionButton(_teamPlannerSetup ? "Planner aanmelden" : "Instellingen");
             _settingsToggle.Width = _teamPlannerSetup ? 190 : 150;
@@ -470,7 +470,7 @@ namespace DalroLia.V2.UI
                 card.Margin = new Thickness(0, 0, 12, 12);
                 cards.Children.Add(card);
             }
-            foreach (ModuleTextSetting setting in settings)
+            foreach (ModuleTextSetting setting in textSettings)
             {
                 var panel = new StackPanel();
                 panel.Children.Add(new TextBlock { Text = setting.Title, Foreground = PitwallTheme.Brush(PitwallTheme.Text), FontSize = 15, FontWeight = FontWeights.SemiBold });

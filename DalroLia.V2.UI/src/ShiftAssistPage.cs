@@ -153,9 +153,9 @@ namespace DalroLia.V2.UI
             // An empty target is saved as "0" (off), e.g. "" and " 100" become "0|100"; range
             // checks are left to SetTextSetting.
             Action save = () => report(_settings.SetTextSetting(setting.SettingId, (string.IsNullOrWhiteSpace(rpm.Text) ? "0" : rpm.Text.Trim()) + "|" + advance.Text.Trim()));
-            var save2 = PitwallTheme.ActionButton("Opslaan");
-            save2.Name = "Save_" + setting.SettingId;
-            save2.Click += (sender, e) => save();
+            var saveButton = PitwallTheme.ActionButton("Opslaan");
+            saveButton.Name = "Save_" + setting.SettingId;
+            saveButton.Click += (sender, e) => save();
             // Return saves, and Handled stops the key from being processed further.
             rpm.KeyDown += (sender, e) => { if (e.Key == Key.Return) { save(); e.Handled = true; } };
             advance.KeyDown += (sender, e) => { if (e.Key == Key.Return) { save(); e.Handled = true; } };
@@ -179,7 +179,7 @@ namespace DalroLia.V2.UI
                 report(result);
             };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-            buttons.Children.Add(save2);
+            buttons.Children.Add(saveButton);
             buttons.Children.Add(reset);
             stack.Children.Add(buttons);
             var card = PitwallTheme.Card(stack);
