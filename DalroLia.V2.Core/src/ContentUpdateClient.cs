@@ -16,8 +16,7 @@ namespace DalroLia.V2.Core {
             // and a leading BOM is removed.
             using (var body = new MemoryStream()) { _receive(new Uri(BaseUrl + "catalogue.json"), body, 65536);
                 if (body.Length > 65536) throw new InvalidDataException("Catalogus te groot.");
-                var json = new System.Text.UTF8Encoding(false, true).GetString(body.ToArray()).TrimStart('\uFEFF');
-                return ContentLibrary.Parse(json); }
+                return ContentLibrary.Parse(new System.Text.UTF8Encoding(false, true).GetString(body.ToArray()).TrimStart('\uFEFF')); }
         }
         public string Download(ContentRelease release, string cacheRoot) {
             // Revalidates the single release, so the package name is a safe file name before it is

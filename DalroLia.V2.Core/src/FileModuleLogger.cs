@@ -34,8 +34,7 @@ namespace DalroLia.V2.Core {
         }
         bool EnsureCapacity(int incomingBytes) {
             if (!File.Exists(_file)) return true;
-            long current = new FileInfo(_file).Length;
-            if (current + incomingBytes <= MaximumLogFileBytes) return true;
+            if (new FileInfo(_file).Length + incomingBytes <= MaximumLogFileBytes) return true;
             return Rotate();
         }
         bool Rotate() {

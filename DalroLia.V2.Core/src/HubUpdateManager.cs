@@ -72,8 +72,7 @@ namespace DalroLia.V2.Core
             string installed = InstalledVersion;
             try
             {
-                string json = ReadSmallHttpsText(StableManifestUrl);
-                var release = ParseAndValidateManifest(json);
+                var release = ParseAndValidateManifest(ReadSmallHttpsText(StableManifestUrl));
                 // A missing or unparseable installed version counts as out of date, so any valid
                 // release is offered.
                 bool available = installed == null || CompareVersions(release.version, installed) > 0;
@@ -149,8 +148,7 @@ namespace DalroLia.V2.Core
             // Json.Length counts characters, and the limit matches the serializer's MaxJsonLength
             // of 65536.
             if (string.IsNullOrWhiteSpace(json) || json.Length > MaximumManifestBytes) throw new InvalidDataException("Ongeldige releasemelding.");
-            JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes };
-            HubReleaseManifest manifest = serializer.Deserialize<HubReleaseManifest>(json);
+            HubReleaseManifest manifest = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes }.Deserialize<HubReleaseManifest>(json);
             ValidateManifest(manifest);
             return manifest;
         }

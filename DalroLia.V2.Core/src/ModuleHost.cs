@@ -276,8 +276,7 @@ namespace DalroLia.V2.Core
 
         public bool Start(string moduleId)
         {
-            ModuleRuntime runtime = Find(moduleId);
-            return StartRuntime(runtime, true);
+            return StartRuntime(Find(moduleId), true);
         }
 
         private bool StartRuntime(ModuleRuntime runtime, bool rememberEnabled)
@@ -937,8 +936,7 @@ namespace DalroLia.V2.Core
         {
             // Preferences are stored as one "<id>.enabled" file per module under
             // Config/ModuleState in the user root, holding "true" or "false".
-            string root = Path.Combine(_userRoot, "Config", "ModuleState");
-            return ManifestValidator.SafeChildPath(root, moduleId + ".enabled");
+            return ManifestValidator.SafeChildPath(Path.Combine(_userRoot, "Config", "ModuleState"), moduleId + ".enabled");
         }
     }
 }

@@ -26,8 +26,7 @@ namespace DalroLia.V2.Core {
             if (json == null || json.Length > 1048576) {
                 throw new InvalidDataException("Ongeldige dashboardlijst.");
             }
-            var serializer = new JavaScriptSerializer { MaxJsonLength = 1048576 };
-            var document = serializer.DeserializeObject(json) as Dictionary<string, object>;
+            var document = new JavaScriptSerializer { MaxJsonLength = 1048576 }.DeserializeObject(json) as Dictionary<string, object>;
             object values;
             // The list must be an object holding a ShownItemsNoFilter sequence of groups, each
             // with a Value sequence of dashboards.

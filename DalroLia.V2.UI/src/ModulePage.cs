@@ -624,8 +624,7 @@ namespace DalroLia.V2.UI
                 button.Click += (sender, args) =>
                 {
                     var actionButton = sender as Button;
-                    string actionId = actionButton == null ? null : actionButton.Tag as string;
-                    ExecuteModuleAction(actionId);
+                    ExecuteModuleAction(actionButton == null ? null : actionButton.Tag as string);
                 };
                 // Registering the button here is what lets the toggle and health refresh lock and
                 // unlock it later.
