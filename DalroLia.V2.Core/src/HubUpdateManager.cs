@@ -48,12 +48,12 @@ namespace DalroLia.V2.Core
 
         public string InstalledVersion
         {
-            get { HubReleaseManifest i = ReadInstalledRelease(); return IsValidVersion(i == null ? null : i.version) ? i.version : null; }
+            get { HubReleaseManifest installed = ReadInstalledRelease(); return IsValidVersion(installed == null ? null : installed.version) ? installed.version : null; }
         }
 
         public string InstalledChannel
         {
-            get { HubReleaseManifest i = ReadInstalledRelease(); string c = i == null ? null : i.channel; return string.IsNullOrWhiteSpace(c) ? null : c.Trim().ToLowerInvariant(); }
+            get { HubReleaseManifest installed = ReadInstalledRelease(); string channel = installed == null ? null : installed.channel; return string.IsNullOrWhiteSpace(channel) ? null : channel.Trim().ToLowerInvariant(); }
         }
 
         private HubReleaseManifest ReadInstalledRelease()
@@ -72,8 +72,7 @@ namespace DalroLia.V2.Core
             string installed = InstalledVersion;
             try
             {
-                string json = ReadSmallHttpsText(StableManifestUrl);
-                var release = ParseAndValidateManifest(json);
+                var release = ParseAndValidateManifest(ReadSmallHttpsText(StableManifestUrl));
                 // A missing or unparseable installed version counts as out of date, so any valid
                 // release is offered.
                 bool available = installed == null || CompareVersions(release.version, installed) > 0;
@@ -149,8 +148,7 @@ namespace DalroLia.V2.Core
             // Json.Length counts characters, and the limit matches the serializer's MaxJsonLength
             // of 65536.
             if (string.IsNullOrWhiteSpace(json) || json.Length > MaximumManifestBytes) throw new InvalidDataException("Ongeldige releasemelding.");
-            JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes };
-            HubReleaseManifest manifest = serializer.Deserialize<HubReleaseManifest>(json);
+            HubReleaseManifest manifest = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes }.Deserialize<HubReleaseManifest>(json);
             ValidateManifest(manifest);
             return manifest;
         }

@@ -276,8 +276,7 @@ namespace DalroLia.V2.Core
 
         public bool Start(string moduleId)
         {
-            ModuleRuntime runtime = Find(moduleId);
-            return StartRuntime(runtime, true);
+            return StartRuntime(Find(moduleId), true);
         }
 
         private bool StartRuntime(ModuleRuntime runtime, bool rememberEnabled)
@@ -362,12 +361,12 @@ namespace DalroLia.V2.Core
                 || target.Health.State == ModuleHealthState.Stopped
                 || target.Health.State == ModuleHealthState.Faulted)
                 return ModuleActionResult.Failed("Schakel de nieuwe iFlags-module eerst in.");
-            IDalroLiaActionModule action2 = target.Instance as IDalroLiaActionModule;
-            if (action2 == null)
+            IDalroLiaActionModule iFlagsModule = target.Instance as IDalroLiaActionModule;
+            if (iFlagsModule == null)
                 return ModuleActionResult.Failed("De nieuwe iFlags-module heeft geen commandoroute.");
             try
             {
-                return action2.ExecuteAction(iFlagsAction)
+                return iFlagsModule.ExecuteAction(iFlagsAction)
                     ?? ModuleActionResult.Failed("De nieuwe iFlags-module gaf geen resultaat.");
             }
             catch
@@ -916,11 +915,11 @@ namespace DalroLia.V2.Core
         /// </summary>
         private bool ShouldAutoStart(ModuleRuntime runtime)
         {
-            string state = EnabledPreferenceFile(runtime.Manifest.ModuleId);
-            if (File.Exists(state))
+            string preferenceFile = EnabledPreferenceFile(runtime.Manifest.ModuleId);
+            if (File.Exists(preferenceFile))
             {
                 bool enabled;
-                return bool.TryParse(File.ReadAllText(state).Trim(), out enabled) && enabled;
+                return bool.TryParse(File.ReadAllText(preferenceFile).Trim(), out enabled) && enabled;
             }
             IDalroLiaActivationPreference activation = runtime.Instance as IDalroLiaActivationPreference;
             return activation != null && activation.DefaultEnabled;
@@ -937,8 +936,7 @@ namespace DalroLia.V2.Core
         {
             // Preferences are stored as one "<id>.enabled" file per module under
             // Config/ModuleState in the user root, holding "true" or "false".
-            string root = Path.Combine(_userRoot, "Config", "ModuleState");
-            return ManifestValidator.SafeChildPath(root, moduleId + ".enabled");
+            return ManifestValidator.SafeChildPath(Path.Combine(_userRoot, "Config", "ModuleState"), moduleId + ".enabled");
         }
     }
 }
