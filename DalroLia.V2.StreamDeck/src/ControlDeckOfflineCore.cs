@@ -73,11 +73,11 @@ namespace DalroLia.V2.StreamDeck
         /// </summary>
         private static double? AverageBrakes(ControlDeckCoreStatusInput input)
         {
-            double? front1 = ValidNumber(input.BrakeFrontLeftC, 0, 2000);
-            double? front2 = ValidNumber(input.BrakeFrontRightC, 0, 2000);
-            double? rear1 = ValidNumber(input.BrakeRearLeftC, 0, 2000);
-            double? rear2 = ValidNumber(input.BrakeRearRightC, 0, 2000);
-            if (front1.HasValue && front2.HasValue && rear1.HasValue && rear2.HasValue) return (front1.Value + front2.Value + rear1.Value + rear2.Value) / 4.0;
+            double? frontLeft = ValidNumber(input.BrakeFrontLeftC, 0, 2000);
+            double? frontRight = ValidNumber(input.BrakeFrontRightC, 0, 2000);
+            double? rearLeft = ValidNumber(input.BrakeRearLeftC, 0, 2000);
+            double? rearRight = ValidNumber(input.BrakeRearRightC, 0, 2000);
+            if (frontLeft.HasValue && frontRight.HasValue && rearLeft.HasValue && rearRight.HasValue) return (frontLeft.Value + frontRight.Value + rearLeft.Value + rearRight.Value) / 4.0;
             return null;
         }
 
