@@ -325,17 +325,17 @@ internal static class PitMenuControls
         // index. That index then picks the type name from the compound list. Mixed or missing data
         // gives empty, and the preset refuses to change tyres.
         if (wheels.Length != 4 || compounds.Length == 0) return String.Empty;
-        int? front = null;
+        int? shared = null;
         foreach (var rawWheel in wheels)
         {
             var wheel = rawWheel as Dictionary<string, object>;
             if (wheel == null || !wheel.ContainsKey("compound")) return String.Empty;
             int compound = Convert.ToInt32(wheel["compound"], CultureInfo.InvariantCulture);
-            if (front.HasValue && front.Value != compound) return String.Empty;
-            front = compound;
+            if (shared.HasValue && shared.Value != compound) return String.Empty;
+            shared = compound;
         }
-        if (!front.HasValue || front.Value < 0 || front.Value >= compounds.Length) return String.Empty;
-        return StringValue(compounds[front.Value] as Dictionary<string, object>, "type");
+        if (!shared.HasValue || shared.Value < 0 || shared.Value >= compounds.Length) return String.Empty;
+        return StringValue(compounds[shared.Value] as Dictionary<string, object>, "type");
     }
 
     private static void Apply(string actionSuffix, Func<IList<Dictionary<string, object>>, bool> change)

@@ -133,7 +133,7 @@ internal static class PrisaTo
         else if(action.EndsWith(".testoff")){string mode=StatusValue(status,"IFlagsMode");bool ready=mode=="OFF"||mode=="IDLE"||mode.Length==0;title="TEST\n"+(ready?"OFF":"STOP");image=ready?"green":"red";}
         else if(action.EndsWith(".damage")){double damage;if(!StatusNumber(status,"DamagePercent",out damage)){title="DAMAGE\n?";image="blue";}else if(damage<2){title="DAMAGE\nOK";image="green";}else if(damage<15){title="DAMAGE\n"+damage.ToString("0",CultureInfo.InvariantCulture)+"%";image="yellow";}else{title="DAMAGE\n"+damage.ToString("0",CultureInfo.InvariantCulture)+"%";image="red";}}
         else if(action.EndsWith(".tyres")){double temp;if(!StatusNumber(status,"TyreAverage",out temp)){title="TYRES\n?";image="blue";}else{title="TYRES\n"+temp.ToString("0",CultureInfo.InvariantCulture)+"C";image=temp<60?"blue":temp<=105?"green":temp<=120?"yellow":"red";}}
-        else if(action.EndsWith(".weather")){string wet=StatusValue(status,"Weather");string ambient=StatusRaw(status,"Ambient");title=(wet=="RAIN"?"RAIN":wet=="DRY"?"DRY":"WEATHER")+(ambient.Length>0?"\n"+ambient+"C":"");image=wet=="RAIN"?"blue":wet=="DRY"?"green":"neutral";}
+        else if(action.EndsWith(".weather")){string weather=StatusValue(status,"Weather");string ambient=StatusRaw(status,"Ambient");title=(weather=="RAIN"?"RAIN":weather=="DRY"?"DRY":"WEATHER")+(ambient.Length>0?"\n"+ambient+"C":"");image=weather=="RAIN"?"blue":weather=="DRY"?"green":"neutral";}
         else if(action.EndsWith(".pit")){title="PIT\nINFO";}
         else if(action.EndsWith(".pitcheck")){
             bool pitLane=StatusBool(status,"InPitLane"),limiter=StatusBool(status,"PitLimiter");
@@ -230,23 +230,23 @@ internal static class PrisaTo
         try{
             // Anything over 256 bytes is treated as no data without being parsed.
             if(!File.Exists(PitReadyFile)||new FileInfo(PitReadyFile).Length>256)return blank;
-            string[] p=File.ReadAllText(PitReadyFile).Trim().Split('|');
-            if(p.Length!=6)return blank;
+            string[] fields=File.ReadAllText(PitReadyFile).Trim().Split('|');
+            if(fields.Length!=6)return blank;
             long stamp;
-            if(!long.TryParse(p[0],NumberStyles.Integer,CultureInfo.InvariantCulture,out stamp))return blank;
+            if(!long.TryParse(fields[0],NumberStyles.Integer,CultureInfo.InvariantCulture,out stamp))return blank;
             long age=DateTime.UtcNow.Ticks-stamp;
             // Stamps older than 5 seconds or in the future count as no data. This stops a stalled
             // writer from leaving a stale state on the key.
             if(age<0||age>TimeSpan.FromSeconds(5).Ticks)return blank;
-            string status=p[1];
+            string status=fields[1];
             // IDLE, OFF and NO_DATA pass this check but get no branch of their own, so they
             // display as "PIT ---".
             if(status!="READY"&&status!="WAIT"&&status!="ERROR"&&status!="MANUAL"&&status!="IDLE"&&status!="OFF"&&status!="NO_DATA")return blank;
             double required,minimum,reserve,used;
             // A READY line is rejected unless fields 2 to 5 all parse, the first two differ by at
             // most 1.01, and the last two differ by at most 0.001.
-            if(status=="READY"&&(!double.TryParse(p[2],NumberStyles.Float,CultureInfo.InvariantCulture,out required)||!double.TryParse(p[3],NumberStyles.Float,CultureInfo.InvariantCulture,out minimum)||!double.TryParse(p[4],NumberStyles.Float,CultureInfo.InvariantCulture,out reserve)||!double.TryParse(p[5],NumberStyles.Float,CultureInfo.InvariantCulture,out used)||Math.Abs(required-minimum)>1.01||Math.Abs(reserve-used)>0.001))return blank;
-            return p;
+            if(status=="READY"&&(!double.TryParse(fields[2],NumberStyles.Float,CultureInfo.InvariantCulture,out required)||!double.TryParse(fields[3],NumberStyles.Float,CultureInfo.InvariantCulture,out minimum)||!double.TryParse(fields[4],NumberStyles.Float,CultureInfo.InvariantCulture,out reserve)||!double.TryParse(fields[5],NumberStyles.Float,CultureInfo.InvariantCulture,out used)||Math.Abs(required-minimum)>1.01||Math.Abs(reserve-used)>0.001))return blank;
+            return fields;
         }catch{return blank;}
     }
     private static string CameraTitle(string action){
@@ -365,6 +365,6 @@ internal static class PrisaTo
     /// <summary>
     /// A name given as the last argument has no value after it and is treated as absent.
     /// </summary>
-    private static string Arg(string[] a, string name) { for (int i = 0; i + 1 < a.Length; i++) if (string.Equals(a[i], name, StringComparison.OrdinalIgnoreCase)) return a[i + 1]; return ""; }
-    private static string Value(Dictionary<string, object> m, string k) { object v; return m.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : ""; }
+    private static string Arg(string[] args, string name) { for (int i = 0; i + 1 < args.Length; i++) if (string.Equals(args[i], name, StringComparison.OrdinalIgnoreCase)) return args[i + 1]; return ""; }
+    private static string Value(Dictionary<string, object> message, string key) { object value; return message.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : ""; }
 }
