@@ -125,7 +125,7 @@ internal static class PrisaTo
     private static async Task UpdateVisual(string context, string action, Dictionary<string,string> status) {
         string title="";
         string image="neutral";
-        if(action.EndsWith(".fuel")){string fuel=status.ContainsKey("Fuel")?"FUEL\n"+status["Fuel"]+" L":"FUEL";title=fuel;image=FuelImage(status);}
+        if(action.EndsWith(".fuel")){title=status.ContainsKey("Fuel")?"FUEL\n"+status["Fuel"]+" L":"FUEL";image=FuelImage(status);}
         else if(action.EndsWith(".voice")){bool voice=StatusBool(status,"Voice");title="VOICE\n"+(voice?"ON":"OFF");image=voice?"green":"red";}
         else if(action.EndsWith(".brighter")){title="BRIGHT+\n"+(status.ContainsKey("Brightness")?status["Brightness"]+"%":"");}
         else if(action.EndsWith(".dimmer")){title="DIM-\n"+(status.ContainsKey("Brightness")?status["Brightness"]+"%":"");}
