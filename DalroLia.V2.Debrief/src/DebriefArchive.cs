@@ -79,11 +79,11 @@ namespace DalroLia.V2.Debrief
             if (new FileInfo(path).Length > 1024 * 1024) throw new InvalidOperationException("Sessie is te groot (maximaal 1 MB).");
             // This first parse checks only the format header, so foreign JSON is rejected before
             // full conversion.
-            var f = _json.Deserialize<Exchange>(File.ReadAllText(path)); if (f == null || f.Format != "DalroLia.Debrief" || f.Version != 1) throw new InvalidOperationException("Kies een DalroLia Debrief-export.");
+            var header = _json.Deserialize<Exchange>(File.ReadAllText(path)); if (header == null || header.Format != "DalroLia.Debrief" || header.Version != 1) throw new InvalidOperationException("Kies een DalroLia Debrief-export.");
             // The file is parsed a second time into raw dictionaries so nulls can be turned back
             // into NaN before the typed conversion.
             var raw = _json.DeserializeObject(File.ReadAllText(path)); RestoreUnknownNumbers(raw);
-            var e = _json.ConvertToType<ModuleDebriefEntry>(raw); Validate(e); return e;
+            var entry = _json.ConvertToType<ModuleDebriefEntry>(raw); Validate(entry); return entry;
         }
         /// <summary>
         /// JSON has no literal for NaN or infinity, so values that Finite rejects are stored as
@@ -110,24 +110,24 @@ namespace DalroLia.V2.Debrief
             var list = value as object[];
             if (list != null) foreach (var item in list) RestoreUnknownNumbers(item);
         }
-        private static void Validate(ModuleDebriefEntry e)
+        private static void Validate(ModuleDebriefEntry entry)
         {
-            if (e == null || e.Snapshot == null || e.Snapshot.Laps == null || e.Snapshot.Laps.Count < 1 || e.Snapshot.Laps.Count > 2000) throw new InvalidOperationException("De sessie moet 1 tot 2000 ronden bevatten.");
-            if (string.IsNullOrEmpty(e.Id)) e.Id = Guid.NewGuid().ToString("N");
+            if (entry == null || entry.Snapshot == null || entry.Snapshot.Laps == null || entry.Snapshot.Laps.Count < 1 || entry.Snapshot.Laps.Count > 2000) throw new InvalidOperationException("De sessie moet 1 tot 2000 ronden bevatten.");
+            if (string.IsNullOrEmpty(entry.Id)) entry.Id = Guid.NewGuid().ToString("N");
             // Ids contain only letters, digits and hyphens, so no path separators or dots reach
             // the file name.
-            if (e.Id.Length > 80 || e.Id.Any(c => !char.IsLetterOrDigit(c) && c != '-')) throw new InvalidOperationException("Ongeldig sessiekenmerk.");
-            foreach (var text in new[] { e.Driver, e.Circuit, e.Conditions, e.Setup }) if (text != null && text.Length > 160) throw new InvalidOperationException("Gebruik maximaal 160 tekens per veld.");
-            if ((e.Notes ?? "").Length > 4000 || (e.IncidentLaps ?? "").Length > 2000) throw new InvalidOperationException("De sessienotities zijn te lang.");
+            if (entry.Id.Length > 80 || entry.Id.Any(c => !char.IsLetterOrDigit(c) && c != '-')) throw new InvalidOperationException("Ongeldig sessiekenmerk.");
+            foreach (var text in new[] { entry.Driver, entry.Circuit, entry.Conditions, entry.Setup }) if (text != null && text.Length > 160) throw new InvalidOperationException("Gebruik maximaal 160 tekens per veld.");
+            if ((entry.Notes ?? "").Length > 4000 || (entry.IncidentLaps ?? "").Length > 2000) throw new InvalidOperationException("De sessienotities zijn te lang.");
             var laps = new HashSet<int>();
             // Lap numbers start at 1 and must be unique, and lap times must lie between 20 and
             // 1800 seconds.
-            foreach (var lap in e.Snapshot.Laps) if (lap == null || lap.LapNumber < 1 || !laps.Add(lap.LapNumber) || !DebriefSessionBuilder.Finite(lap.LapSeconds) || lap.LapSeconds < 20 || lap.LapSeconds > 1800) throw new InvalidOperationException("De sessie bevat ongeldige of dubbele ronden.");
-            foreach (var text in (e.IncidentLaps ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var lap in entry.Snapshot.Laps) if (lap == null || lap.LapNumber < 1 || !laps.Add(lap.LapNumber) || !DebriefSessionBuilder.Finite(lap.LapSeconds) || lap.LapSeconds < 20 || lap.LapSeconds > 1800) throw new InvalidOperationException("De sessie bevat ongeldige of dubbele ronden.");
+            foreach (var text in (entry.IncidentLaps ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
             { int lap; if (!int.TryParse(text, out lap) || !laps.Contains(lap)) throw new InvalidOperationException("Vul bestaande incidentronden in, gescheiden door komma's."); }
             // A bound of 0 means the whole session, and the order is only checked when LastLap is
             // set.
-            if (e.FirstLap < 0 || e.LastLap < 0 || (e.FirstLap > 0 && !laps.Contains(e.FirstLap)) || (e.LastLap > 0 && !laps.Contains(e.LastLap)) || (e.LastLap > 0 && e.FirstLap > e.LastLap))
+            if (entry.FirstLap < 0 || entry.LastLap < 0 || (entry.FirstLap > 0 && !laps.Contains(entry.FirstLap)) || (entry.LastLap > 0 && !laps.Contains(entry.LastLap)) || (entry.LastLap > 0 && entry.FirstLap > entry.LastLap))
                 throw new InvalidOperationException("Kies een geldig rondebereik voor de stint, of gebruik 0 voor de hele sessie.");
         }
         public sealed class Exchange { public string Format { get; set; } public int Version { get; set; } }

@@ -23,7 +23,7 @@ namespace DalroLia.V2.Debrief {
         public ModuleDebriefSnapshot Load(){
             // A missing or oversized file, any read or parse failure, or a schema version other
             // than 1 returns the empty placeholder instead of throwing.
-            try{if(string.IsNullOrWhiteSpace(_file)||!File.Exists(_file)||new FileInfo(_file).Length>1048576L)return Empty();var p=_json.Deserialize<PersistedDebrief>(File.ReadAllText(_file,Utf8));return p==null||p.SchemaVersion!=1?Empty():Sanitize(p.Snapshot);}catch{return Empty();}
+            try{if(string.IsNullOrWhiteSpace(_file)||!File.Exists(_file)||new FileInfo(_file).Length>1048576L)return Empty();var persisted=_json.Deserialize<PersistedDebrief>(File.ReadAllText(_file,Utf8));return persisted==null||persisted.SchemaVersion!=1?Empty():Sanitize(persisted.Snapshot);}catch{return Empty();}
         }
         public void Save(ModuleDebriefSnapshot snapshot){
             // A snapshot without completed laps never overwrites the stored session.

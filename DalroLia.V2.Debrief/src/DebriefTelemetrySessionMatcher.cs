@@ -24,14 +24,14 @@ namespace DalroLia.V2.Debrief {
         }
         static string LapAgreement(IList<ModuleLmuTelemetryLap> recorded,IList<ModuleDebriefLap> debrief){
             if(recorded==null||debrief==null||recorded.Count<2||debrief.Count<2)return"Te weinig volledige ronden om rondetijden te vergelijken.";
-            int best=0,bestOffset=0;
+            int best=0,bestAlignments=0;
             // Slides the recorded laps across the debrief laps to find the longest run of
-            // consecutive times within 0.5 s. bestOffset counts how many alignments reach that
+            // consecutive times within 0.5 s. bestAlignments counts how many alignments reach that
             // run, and an answer is given only when exactly one does. With 3 recorded and 5
             // debrief laps, offsets -2 to 4 are tried.
-            for(int offset=-recorded.Count+1;offset<debrief.Count;offset++){int run=0,maxRun=0;for(int i=0;i<recorded.Count;i++){int j=i+offset;bool same=j>=0&&j<debrief.Count&&recorded[i]!=null&&debrief[j]!=null&&Math.Abs(recorded[i].Seconds-debrief[j].LapSeconds)<=0.5;run=same?run+1:0;if(run>maxRun)maxRun=run;}if(maxRun>best){best=maxRun;bestOffset=1;}else if(maxRun==best&&maxRun>=2)bestOffset++;}
+            for(int offset=-recorded.Count+1;offset<debrief.Count;offset++){int run=0,maxRun=0;for(int i=0;i<recorded.Count;i++){int j=i+offset;bool same=j>=0&&j<debrief.Count&&recorded[i]!=null&&debrief[j]!=null&&Math.Abs(recorded[i].Seconds-debrief[j].LapSeconds)<=0.5;run=same?run+1:0;if(run>maxRun)maxRun=run;}if(maxRun>best){best=maxRun;bestAlignments=1;}else if(maxRun==best&&maxRun>=2)bestAlignments++;}
             if(best<2)return"Rondetijden komen niet voldoende overeen; opname niet bevestigen.";
-            if(bestOffset!=1)return"Rondetijden passen op meerdere plekken; opname blijft ambigu.";
+            if(bestAlignments!=1)return"Rondetijden passen op meerdere plekken; opname blijft ambigu.";
             return best+" opeenvolgende rondetijden komen binnen 0,5 s overeen; opname blijft ter controle.";
         }
         static bool IsCandidate(ModuleLmuTelemetryProbe probe,DateTime recorded,ModuleDebriefEntry entry){
