@@ -41,9 +41,9 @@ namespace DalroLia.V2.IFlags
 
         public static IFlagsMatrixFrame Solid(byte red, byte green, byte blue)
         {
-            var frame = new List<IFlagsRgb>(PixelCount);
-            for (var i = 0; i < PixelCount; i++) frame.Add(new IFlagsRgb(red, green, blue));
-            return new IFlagsMatrixFrame(frame);
+            var pixels = new List<IFlagsRgb>(PixelCount);
+            for (var i = 0; i < PixelCount; i++) pixels.Add(new IFlagsRgb(red, green, blue));
+            return new IFlagsMatrixFrame(pixels);
         }
     }
 
