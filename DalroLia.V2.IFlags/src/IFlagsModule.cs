@@ -297,9 +297,9 @@ namespace DalroLia.V2.IFlags
                     case "DalroLia.iFlags.StudioLeftPattern":
                         // With no active preview, each side gets 64 dots, a blank pattern of the
                         // same length as the saved patterns.
-                        return _running && StudioPreviewActiveUnsafe() ? _studioPreviewEffect.LeftPattern : new string('.', 64);
+                        return _running && StudioPreviewActiveUnsafe() ? _studioPreviewEffect.LeftPattern : new string('.', IFlagsMatrixFrame.PixelCount);
                     case "DalroLia.iFlags.StudioRightPattern":
-                        return _running && StudioPreviewActiveUnsafe() ? _studioPreviewEffect.RightPattern : new string('.', 64);
+                        return _running && StudioPreviewActiveUnsafe() ? _studioPreviewEffect.RightPattern : new string('.', IFlagsMatrixFrame.PixelCount);
                     case "DalroLia.iFlags.Brightness":
                         // Brightness and speed are published even while stopped, since they are
                         // persisted settings and not live state.

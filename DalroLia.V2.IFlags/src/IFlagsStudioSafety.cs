@@ -106,7 +106,7 @@ namespace DalroLia.V2.IFlags {
         /// A pattern is exactly 64 characters, each '#' (lit) or '.' (off).
         /// </summary>
         public static bool IsPattern(string value) {
-            if (string.IsNullOrEmpty(value) || value.Length != 64) {
+            if (string.IsNullOrEmpty(value) || value.Length != IFlagsMatrixFrame.PixelCount) {
                 return false;
             }
             foreach (var character in value) {
@@ -154,7 +154,7 @@ namespace DalroLia.V2.IFlags {
             }
             var frame = IFlagsOfflineEffectRenderer.Render(
                 effectId, left ? IFlagsLogicalSide.Left : IFlagsLogicalSide.Right);
-            var builder = new StringBuilder(64);
+            var builder = new StringBuilder(IFlagsMatrixFrame.PixelCount);
             foreach (var pixel in frame.Pixels) {
                 builder.Append(pixel.Red == 0 && pixel.Green == 0 && pixel.Blue == 0 ? '.' : '#');
             }
