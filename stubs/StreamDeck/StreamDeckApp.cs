@@ -69,27 +69,27 @@ namespace DalroLia.V2.Stubs.StreamDeck
                 string line;
                 while ((line = input.ReadLine()) != null)
                 {
-                    string[] p = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (p.Length == 0 || p[0].StartsWith("#")) continue;
-                    if (p[0] == "quit") break;
-                    try { deck.Run(p); } catch (Exception error) { Console.WriteLine("! " + error.Message); }
+                    string[] words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length == 0 || words[0].StartsWith("#")) continue;
+                    if (words[0] == "quit") break;
+                    try { deck.Run(words); } catch (Exception error) { Console.WriteLine("! " + error.Message); }
                 }
             }
             return 0;
         }
 
-        private void Run(string[] p)
+        private void Run(string[] words)
         {
-            switch (p[0])
+            switch (words[0])
             {
-                case "appear": Appear(p[1], p[2]); break;
-                case "disappear": Disappear(p[1]); break;
-                case "down": KeyDown(p[1]); break;
-                case "up": KeyUp(p[1]); break;
-                case "press": KeyDown(p[1]); KeyUp(p[1]); break;
-                case "rotate": Rotate(p[1], int.Parse(p[2], CultureInfo.InvariantCulture)); break;
-                case "wait": Thread.Sleep(int.Parse(p[1], CultureInfo.InvariantCulture)); break;
-                default: throw new ArgumentException("Onbekende opdracht: " + p[0]);
+                case "appear": Appear(words[1], words[2]); break;
+                case "disappear": Disappear(words[1]); break;
+                case "down": KeyDown(words[1]); break;
+                case "up": KeyUp(words[1]); break;
+                case "press": KeyDown(words[1]); KeyUp(words[1]); break;
+                case "rotate": Rotate(words[1], int.Parse(words[2], CultureInfo.InvariantCulture)); break;
+                case "wait": Thread.Sleep(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                default: throw new ArgumentException("Onbekende opdracht: " + words[0]);
             }
         }
 
