@@ -200,7 +200,7 @@ namespace DalroLia.V2.Voice
                     return Variant("box", "chief_box_request", "Box this lap. Fuel is set. Try not to reorganise the pit wall.",
                         "chief_box_request_alt", "Box this lap. Fuel is ready. Bring it in cleanly and leave the furniture where it is.", now, true);
                 }
-                return Cue("chief_test", "Box this lap. Confirm on pit entry.", now, true);
+                return new VoiceCue("chief_box_reminder", "Box this lap. Confirm on pit entry.", "chief_test");
             }
 
             // While a box request stands, every lower-priority call is held back, so nothing talks
